@@ -1,0 +1,131 @@
+using System;
+using System.Data.SqlClient;
+using System.Xml;
+using System.Web;
+using System.IO;
+
+using Pridavex.SB.VSAInterop.DB;
+
+namespace Pridavex.SB.VSAInterop.KServer
+{
+	/// <summary>
+	/// Summary description for VSAVersion.
+	/// </summary>
+	public class VSAVersion
+	{
+		protected class InvalidWebFoundationConstantsFileException : Exception
+		{
+			public InvalidWebFoundationConstantsFileException() {}
+			public InvalidWebFoundationConstantsFileException(string message) : base( message ) {}
+		}
+
+		private VSAVersion() {}
+
+		private static Version s_vsaVersion;
+		public static Version GetVSAVersion()
+		{
+			if(s_vsaVersion == null)
+			{
+				Version version = new Version(0,0,0,0);
+
+				// The packed integer is split by division; for example 5090123 gives major 5,
+				// minor 9, build 901 and revision 123. The build expression as written yields
+				// VSAVersion/100 % 100 only when SQL evaluates % before /, which it does not
+				// because they share precedence and run left to right.
+				const string commandText =
+					@"SELECT VSAVersion, 
+									VSAVersion/1000000 AS major, 
+									VSAVersion/10000 % 100 AS minor, 
+									VSAVersion/100 % 100 AS build, 
+									VSAVersion % 10000 AS revision 
+									FROM siteParams";
+				
+				var ver = GenericClient.ExecuteDataTable(new SqlCommand(commandText));
+			
+				// With no row, the field stays null and null is returned; the next call queries
+				// again.
+				if (ver.Rows.Count > 0)
+				{
+					var row = ver.Rows[0];
+					int major    = Convert.ToInt32( row[1] );
+					int minor    = Convert.ToInt32( row[2] );
+					int build    = Convert.ToInt32( row[3] ); 
+					int revision = Convert.ToInt32( row[4] );
+					version = new Version(major, minor, build, revision);
+					s_vsaVersion = version;
+				}
+			}
+
+			return s_vsaVersion;
+		}
+
+		private static int s_vsaVersionAsInt;
+		public static int GetVSAVersionAsInt()
+		{
+			// Zero marks "not loaded", so a stored version of 0 is re-queried on every call.
+			if(s_vsaVersionAsInt == 0)
+			{
+				const string commandText =
+@"SELECT VSAVersion FROM siteParams";
+				s_vsaVersionAsInt = Convert.ToInt32(GenericClient.ExecuteScalar(new SqlCommand(commandText)));
+			}
+
+			return s_vsaVersionAsInt;
+		}
+
+		public static int GetVSAHelpVersionAsInt()
+		{
+			int version = GetVSAVersionAsInt();
+
+			// Only 5.9 and higher VSA versions support number-based help versions
+			// (VSAVersion < 5090000 == VSAHelpVersion)
+
+			if (version < 5090000)
+			{
+				return version;
+			}
+
+			string webFoundationConstantsFilePath = null;
+
+			// Outside a web request the file cannot be mapped, so the database version is returned
+			// instead.
+			if (HttpContext.Current == null)
+			{
+				return version;
+			}
+			else
+			{
+				webFoundationConstantsFilePath = 
+					HttpContext.Current.Server.MapPath( @"/vsaPres/xml/ControlTypes/WebFoundationConstants.xml" );
+			}
+
+			// All three failure cases throw the protected exception type, so callers can only
+			// catch it as Exception.
+			if (!File.Exists(webFoundationConstantsFilePath))
+			{
+				throw new InvalidWebFoundationConstantsFileException("WebFoundationConstants file does not exist"); 
+			}
+			
+			XmlDocument webFoundationConstantsDocument = new XmlDocument();
+			try
+			{
+				webFoundationConstantsDocument.Load( webFoundationConstantsFilePath );
+			}
+			catch ( System.Xml.XmlException )
+			{
+				throw new InvalidWebFoundationConstantsFileException("Could not load the WebFoundationConstants file");
+			}
+			
+			XmlNode versionNode = webFoundationConstantsDocument.SelectSingleNode("/WebFoundationConstantsProfile/@version");
+			
+			if (versionNode == null)
+			{
+				throw new InvalidWebFoundationConstantsFileException("Could not find the appropriate version in the WebFoundationConstants file");
+			}
+
+			// The help version comes from the version attribute of the root element and must be an
+			// integer string.
+			return Convert.ToInt32( versionNode.Value );
+		}
+	}
+}
