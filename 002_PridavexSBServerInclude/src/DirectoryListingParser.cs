@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
+using Pridavex.SB.VSAInterop.HelperApp;
 
 namespace Pridavex.SB.ServerInclude {
     /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using Pridavex.Utility.Extensions;
 using Pridavex.SB.VSAInterop.Utilities;
 using ChartDirector;
 using Pridavex.Utility.Globalization;

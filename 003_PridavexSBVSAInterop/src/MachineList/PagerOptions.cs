@@ -1,5 +1,4 @@
 using System;
-using Pridavex.Utility.Extensions;
 using Pridavex.SB.VSAInterop.Admin;
 using Pridavex.SB.VSAInterop.DB;
 using Pridavex.Utility.Globalization;

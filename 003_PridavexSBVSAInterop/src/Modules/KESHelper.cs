@@ -1,6 +1,5 @@
 using System.Web;
 using System.IO;
-using Pridavex.Utility.FileUtil;
 
 namespace Pridavex.SB.VSAInterop.Modules
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Pridavex.SB.ServerInclude {
+namespace Pridavex.SB.VSAInterop.HelperApp {
     /// <summary>
     /// The struct is copied by value, but copies share the same SubFilesAndFolders list.
     /// </summary>
