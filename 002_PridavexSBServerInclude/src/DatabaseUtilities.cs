@@ -793,10 +793,8 @@ namespace Pridavex.SB.ServerInclude
             }
             else
             {
-                // For show-all, rows are matched to an empty admin name instead of the current
-                // admin. Group ids are then taken from rows with adminName = '', which the '*'
-                // rows are already excluded from.
-                SQL2.Append("''");
+                // For show-all, every admin's rows match, so all mapped groups are listed once.
+                SQL2.Append("g.adminName");
             }
             SQL2.Append(") ORDER BY g.groupId; ");
             using (SqlConnection conn = OpenConnection())

@@ -71,7 +71,7 @@ namespace Pridavex.SB.VSAInterop.Browser
         [Obsolete("Use VSAInterop.MachineList.FilterTableGenerator.SetupMachChecksTable instead")]
         public static void SetupMachChecksTable(bool selectAll, string exceptionList, string rootRelativePathToUserListWhereASP)
         {
-            Regex agentidTest = new Regex("[\\s\\d,]+");
+            Regex agentidTest = new Regex("^[\\s\\d,]*$");
             if (!agentidTest.IsMatch(exceptionList))
                 throw new ArgumentException("Invalid list of guids");
 

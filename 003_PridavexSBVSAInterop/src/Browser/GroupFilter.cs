@@ -59,7 +59,7 @@ namespace Pridavex.SB.VSAInterop.Browser
             if (!userIsMaster)
                 sql.Append("@adminName");
             else
-                sql.Append("''");
+                sql.Append("g.adminName");
             sql.Append(") ORDER BY g.groupId; ");
 
             cmd = new SqlCommand(sql.ToString());
@@ -89,7 +89,7 @@ namespace Pridavex.SB.VSAInterop.Browser
 
             string s = "SELECT TOP 1 groupId FROM groupIdMap WHERE adminScopeFK = @sessionScope";
             SqlCommand cmd = new SqlCommand(s);
-            cmd.Parameters.Add(new SqlParameter("sessionScope", admin.SessionScope));
+            cmd.Parameters.Add(new SqlParameter("sessionScope", (object)admin.SessionScope ?? DBNull.Value));
             bool sessionIsMaster = "*" == Convert.ToString(GenericClient.ExecuteScalar(cmd));
 
             if (sessionIsMaster)
@@ -102,7 +102,7 @@ namespace Pridavex.SB.VSAInterop.Browser
             {
                 s = "SELECT g.groupId FROM groupIdMap g WHERE g.adminScopeFK = @sessionScope ORDER BY g.groupId; ";
                 cmd = new SqlCommand(s);
-                cmd.Parameters.Add(new SqlParameter("sessionScope", admin.SessionScope));
+                cmd.Parameters.Add(new SqlParameter("sessionScope", (object)admin.SessionScope ?? DBNull.Value));
             }
 
             StringCollection groupList = new StringCollection();

@@ -43,7 +43,7 @@ namespace Pridavex.SB.VSAInterop.MachineList
             }
             else
             {
-                duplicateAvoidanceClause = " AND " + duplicateAvoidanceClause;
+                duplicateAvoidanceClause = (whereClauseOnSelect.Length == 0 ? " WHERE " : " AND ") + duplicateAvoidanceClause;
             }
 
             List<String> columnNames = new List<string>();
@@ -67,7 +67,7 @@ namespace Pridavex.SB.VSAInterop.MachineList
                 insertCommandString = string.Format(@"
 								INSERT {0}
 									({1}, {4})
-									(SELECT {2}, agentGuid FROM {3} WHERE agentGuid NOT IN (SELECT {4} FROM {0} {5} {6}))
+									(SELECT {2}, agentGuid FROM {3} WHERE agentGuid NOT IN (SELECT {4} FROM {0} {6} {5}))
 							", TableToChange, string.Join(", ", columnNames.ToArray()), string.Join(", ", paramNames.ToArray()), filteredMachineTable, AgentGuidColumn, duplicateAvoidanceClause, whereClauseOnSelect);
             }
 

@@ -275,7 +275,7 @@ namespace Pridavex.SB.VSAInterop.MachineList
 				}
 
 				DataTable iconDataTable = GenericClient.ExecuteDataTable(command);
-				meta["endIndex"] = new JValue(pagerOptions.StartRow + iconDataTable.Rows.Count);
+				meta["endIndex"] = new JValue(pagerOptions.StartRow + iconDataTable.Rows.Count - 1);
 				meta["count"] = new JValue(iconDataTable.Rows.Count);
 				meta["rowPerMachine"] = new JValue(RowsPerMachine);
 
@@ -347,7 +347,7 @@ namespace Pridavex.SB.VSAInterop.MachineList
 				}
 
 				DataTable iconDataTable = GenericClient.ExecuteDataTable(command);
-				meta["endIndex"] = new JValue(pagerOptions.StartRow + iconDataTable.Rows.Count);
+				meta["endIndex"] = new JValue(pagerOptions.StartRow + iconDataTable.Rows.Count - 1);
 				meta["count"] = new JValue(iconDataTable.Rows.Count);
 				// Rows per machine vary here, so the client receives the string "Variable" instead
 				// of a number.
@@ -469,7 +469,7 @@ namespace Pridavex.SB.VSAInterop.MachineList
 				// overwrites these strings.
 				if (fragment.LimitRowsPerAgent != null)
 				{
-					limitRowsPerAgentWhereClause = String.Format(" rn = {0} ", (int)fragment.LimitRowsPerAgent);
+					limitRowsPerAgentWhereClause = String.Format(" rn <= {0} ", (int)fragment.LimitRowsPerAgent);
 					string orderString = "";
 					if (!String.IsNullOrEmpty(fragment.LimitRowsPerAgentPartitionOrder))
 					{
@@ -479,11 +479,10 @@ namespace Pridavex.SB.VSAInterop.MachineList
 				}
 			}
 
-			// Agent ids are joined unquoted into an IN list; an empty page list adds no condition,
-			// leaving the whole filtered set.
-			if (agentGuidsInPage != null && agentGuidsInPage.Count  > 0)
+			// Agent ids are joined unquoted into an IN list; an empty page list matches no row.
+			if (agentGuidsInPage != null)
 			{
-				where.Add(String.Format(" {0}.agentGuid IN ({1}) ", baseTableAlias, String.Join(",", agentGuidsInPage.ToArray())));
+				where.Add(agentGuidsInPage.Count == 0 ? " 1 = 0 " : String.Format(" {0}.agentGuid IN ({1}) ", baseTableAlias, String.Join(",", agentGuidsInPage.ToArray())));
 			}
 
 			where.Add(String.Format(" {0}.agentGuid IN (SELECT agentGuid FROM {1})", baseTableAlias, GetFilteredMachineTable(pagerOptions)));

@@ -21,6 +21,12 @@ namespace Pridavex.SB.VSAInterop.Security
 	{
 		public static bool UserCanAccess(string agentGuid)
 		{
+			// if we were passed an empty guid, allow access
+			if (string.IsNullOrEmpty(agentGuid)) 
+			{
+				return true;
+			}
+
 			// check for legit data first
 			Regex regexAgentIdFormat = new Regex(@"^[0-9]+$");
 			// Agent ids must be digits only; anything else is refused before the database is
@@ -28,12 +34,6 @@ namespace Pridavex.SB.VSAInterop.Security
 			if (!regexAgentIdFormat.IsMatch(agentGuid))
 			{
 				return false;
-			}
-
-			// if we were passed an empty guid, allow access
-			if (string.IsNullOrEmpty(agentGuid)) 
-			{
-				return true;
 			}
 
             // grab the logged in user - if the user is a master, access is granted
