@@ -85,7 +85,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
             if ( this.AgentOperatingSystem == OperatingSystemType.Windows )
             {
                 // Windows runs the named DLL; Mac runs the bare command name once.
-                action = new RunDLLComand( commandNameNoExtension + ".dll",
+                action = new RunDLLCommand( commandNameNoExtension + ".dll",
                     commandLine, true, false );
             }
             else if ( this.AgentOperatingSystem == OperatingSystemType.MacOSX )
