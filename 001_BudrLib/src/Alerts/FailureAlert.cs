@@ -69,7 +69,7 @@ namespace BudrLib.Alerts
                     { "alertType", ((int)BackupAlertType.BackupFailed).ToString(CultureInfo.InvariantCulture)},
                     { "agentGuid", m_agentGuid },
                     { "errMsg", m_errorMessage },
-                    { "backupType", m_type == BackupType.FullVolume ? "volume" : "folder"}};
+                    { "backupType", m_type == BackupType.Volume ? "volume" : "folder"}};
             }
         }
     }

@@ -63,7 +63,7 @@ namespace BudrLib.Alerts
                     { "agentGuid", m_agentGuid },
                     { "imageLoc", m_imageLocation },
                     { "imageLocFreeSpace", (m_freeSpace / (1000 * 1000)).ToString(CultureInfo.InvariantCulture)},
-                    { "backupType", m_type == BackupType.FullVolume ? "volume" : "folder"}};
+                    { "backupType", m_type == BackupType.Volume ? "volume" : "folder"}};
             }
         }
     }

@@ -56,7 +56,7 @@ namespace BudrLib.Alerts
                     {"alertType", ((int)BackupAlertType.IncrementalDifferentialSuccessfulWithFullAfter).ToString(CultureInfo.InvariantCulture)},
                     {"agentGuid", m_agentGuid},
                     {"errMsg", string.Empty},
-                    {"backupType", m_type == BackupType.FullVolume ? "volume" : "folder"}
+                    {"backupType", m_type == BackupType.Volume ? "volume" : "folder"}
 
                 };
             }
