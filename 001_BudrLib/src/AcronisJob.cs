@@ -109,7 +109,7 @@ namespace BudrLib
 			if (table.Rows.Count > 0)
 			{
 				// Any status type other than 0 counts as a folder backup.
-				m_type = Convert.ToInt32(table.Rows[0]["statusType"]) == 0 ? BackupType.VolumeBackup : BackupType.FolderBackup;
+				m_type = Convert.ToInt32(table.Rows[0]["statusType"]) == 0 ? BackupType.Volume : BackupType.Folder;
 				m_parameters.SetType(m_type);
 				m_startTime = Convert.ToDateTime(table.Rows[0]["startTime"]);
 				m_completeTime = Convert.ToDateTime(table.Rows[0]["completeTime"]);
@@ -148,7 +148,7 @@ namespace BudrLib
 		protected void CleanupOldLog(string backupLogFile, string logInfix)
 		{
 			//move the log file
-			string backupFileNameFormat = m_type == BackupType.VolumeBackup ? "vol" : "folder";
+			string backupFileNameFormat = m_type == BackupType.Volume ? "vol" : "folder";
 			string dateFormatString = "yyyy.MM.dd_HH.mm.ss";
 			string archivedLogFileName;
 			if (File.Exists(backupLogFile))
@@ -406,7 +406,7 @@ namespace BudrLib
 				}
 
 				// The script id depends only on whether this is a volume or a folder backup.
-				int budrScriptId = (m_type == BackupType.VolumeBackup) ? 277 : 278;
+				int budrScriptId = (m_type == BackupType.Volume) ? 277 : 278;
 				Pridavex.SB.VSAInterop.Scheduler.ClassicScheduler.ScheduleScript(budrScriptId, m_agentGuid, DateTime.Now);
 
 				return;
@@ -437,7 +437,7 @@ namespace BudrLib
 			cmd.Parameters.Add(new SqlParameter("agentGuid", m_agentGuid));
 			// backupVol codes a volume backup as 0 and a folder backup as 1, unlike backupStatus,
 			// which uses 0 and 2.
-			cmd.Parameters.Add(new SqlParameter("bakType", m_type == BackupType.VolumeBackup ? 0 : 1));
+			cmd.Parameters.Add(new SqlParameter("bakType", m_type == BackupType.Volume ? 0 : 1));
 			GenericClient.ExecuteNonQuery(cmd);
 
 			// Run after the delete, this shifts every remaining index down by one so the set again
@@ -454,7 +454,7 @@ namespace BudrLib
 							bakType = @bakType";
 			cmd = new SqlCommand(sql);
 			cmd.Parameters.Add(new SqlParameter("agentGuid", m_agentGuid));
-			cmd.Parameters.Add(new SqlParameter("bakType", m_type == BackupType.VolumeBackup ? 0 : 1));
+			cmd.Parameters.Add(new SqlParameter("bakType", m_type == BackupType.Volume ? 0 : 1));
 			GenericClient.ExecuteNonQuery(cmd);
 
 			CleanupLastBackupVolumeStatus();
@@ -478,7 +478,7 @@ namespace BudrLib
 										backupParamsId = @backupParamsId";
 			// Here a folder backup is status type 2, matching the query in
 			// ReadLatestBackupInformation.
-			GenericClient.ExecuteNonQuery(new SqlCommand(sql) { Parameters = { new SqlParameter("backupParamsId", m_parameters.Id), new SqlParameter("statusType", m_type == BackupType.VolumeBackup ? 0 : 2) } });
+			GenericClient.ExecuteNonQuery(new SqlCommand(sql) { Parameters = { new SqlParameter("backupParamsId", m_parameters.Id), new SqlParameter("statusType", m_type == BackupType.Volume ? 0 : 2) } });
 		}
 
 		/// <summary>

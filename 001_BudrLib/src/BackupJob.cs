@@ -54,9 +54,8 @@ namespace BudrLib
 
             try
             {
-                // Created before the second-call check. Because backup is then non-null, the
-                // finally block still runs SchedulePostScript and InsertBackupLog even on the
-                // early return below.
+                // Created before the second-call check. The early return below leaves the log
+                // entry null, so the finally block writes nothing for it.
                 backup = new BackupJob(agentGuid);
 
                 // Check if this is the second call
@@ -208,9 +207,9 @@ namespace BudrLib
             }
             finally
             {
-                if (backup != null)
+                if (backup != null && backup.m_logEntry != null)
                 {
-                    // Runs on success, failure and the second-call return. The post script is
+                    // Runs on success and failure, not on the second-call return. The post script is
                     // scheduled before the log row is written.
                     backup.SchedulePostScript();
 
@@ -248,11 +247,11 @@ namespace BudrLib
                     // so UnusableTibException makes the catch block run CleanupAfterFailure.
                     if (m_logEntry.EntryText == null)
                     {
-                        AnalyseFailure(m_startTime, m_completeTime, m_logEntry.EntryText);
                         if (m_logEntry.NoLogFile)
                         {
                             throw new NoLogException();
                         }
+                        AnalyseFailure(m_startTime, m_completeTime, m_logEntry.EntryText);
 
                         throw new AcronisFailureException();
                     }
@@ -268,8 +267,7 @@ namespace BudrLib
             // above did not throw.
             if (m_logEntry.Status == BackupStatus.Failed)
             {
-                // A missing log skips AnalyseFailure here, unlike the synthetic-full branch, which
-                // analyses first.
+                // A missing log skips AnalyseFailure, as in the synthetic-full branch.
                 if (m_logEntry.NoLogFile)
                 {
                     throw new NoLogException();
@@ -910,7 +908,7 @@ namespace BudrLib
         protected void ScheduleCleanupScript(String additionalSetToDelete)
         {
             List<String> backupSetsToDelete = BackupUtilities.DetermineWhichBackupSetsToDelete(m_agentGuid, m_type, m_parameters);
-            if (additionalSetToDelete != null)
+            if (!String.IsNullOrEmpty(additionalSetToDelete))
             {
                 // The set from a failed full is added to the list built from the retention rules.
                 // The list returned by DetermineWhichBackupSetsToDelete is changed in place.
@@ -989,7 +987,7 @@ namespace BudrLib
 								bp.agentGuid = @agentGuid";
 
                 cmd = new SqlCommand(getName);
-                cmd.Parameters.Add(new SqlParameter("statusType", m_type == BackupType.Volume ? 0 : 1));
+                cmd.Parameters.Add(new SqlParameter("statusType", m_type == BackupType.Volume ? 0 : 2));
                 cmd.Parameters.Add(new SqlParameter("agentGuid", m_agentGuid));
 
                 // Loops until the lowest successful set index is 1, or 0 when no successful rows

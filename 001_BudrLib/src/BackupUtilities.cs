@@ -186,7 +186,8 @@ namespace BudrLib
                     logType = BackupLogType.VolumeSyntheticFullBackup;
                 else if (fullOrPartial == BackupFullOrPartial.Full)
                 {
-                    if (status == BackupStatus.SucceededButIncrementalRanAsFull)
+                    if (status == BackupStatus.SucceededButIncrementalRanAsFull ||
+                        status == BackupStatus.SucceededButDifferentialRanAsFull)
                         logType = BackupLogType.VolumePartialRanAsFull;
                     else
                         logType = BackupLogType.VolumeFullBackup;
@@ -657,8 +658,8 @@ namespace BudrLib
 
                 command = new SqlCommand(cmd);
                 command.Parameters.Add(new SqlParameter("agentGuid", agentGuid));
-                command.Parameters.Add(new SqlParameter("offsiteSyntheticFullBackup", (int)BackupScriptIds.OffsiteSyntheticFull));
-                command.Parameters.Add(new SqlParameter("offsiteSyntheticFullBackupDone", (int)BackupScriptIds.OffsiteSyntheticFullDone));
+                command.Parameters.Add(new SqlParameter("offsiteSyntheticFullBackup", (int)BackupScriptIds.OffsiteSyntheticFullBackup));
+                command.Parameters.Add(new SqlParameter("offsiteSyntheticFullBackupDone", (int)BackupScriptIds.OffsiteSyntheticFullBackupDone));
 
                 String status = Convert.ToString(GenericClient.ExecuteScalar(command));
                 
@@ -693,8 +694,8 @@ namespace BudrLib
 					command.Parameters.AddRange
 					(new SqlParameter[] {
 						new SqlParameter("agentGuid", agentGuid),
-						new SqlParameter("offsiteSyntheticFullBackupDone", (int)BackupScriptIds.OffsiteSyntheticFullDone),
-						new SqlParameter("checkTrueImageCmdStatus", (int)BackupScriptIds.ParseTrueImageCmdStatus)
+						new SqlParameter("offsiteSyntheticFullBackupDone", (int)BackupScriptIds.OffsiteSyntheticFullBackupDone),
+						new SqlParameter("checkTrueImageCmdStatus", (int)BackupScriptIds.CheckTrueImageCmdStatus)
 					});
 
 					int scriptAssignments = Convert.ToInt32(GenericClient.ExecuteScalar(command));
@@ -756,13 +757,13 @@ namespace BudrLib
                     cmd = @" SELECT COUNT(*) FROM scriptAssignment WHERE agentGuid = @agentGuid AND scriptId = @scriptId";
                     command = new SqlCommand(cmd);
                     command.Parameters.Add(new SqlParameter("agentGuid", agentGuid));
-                    command.Parameters.Add(new SqlParameter("scriptId", (int)BackupScriptIds.OffsiteSyntheticFull));
+                    command.Parameters.Add(new SqlParameter("scriptId", (int)BackupScriptIds.OffsiteSyntheticFullBackup));
 
                     int scriptAlreadyExists = Convert.ToInt32(GenericClient.ExecuteScalar(command));
 
                     if (scriptAlreadyExists == 0)
                     {
-                        ClassicScheduler.ScheduleScript((int)BackupScriptIds.OffsiteSyntheticFull, agentGuid, DateTime.Now);
+                        ClassicScheduler.ScheduleScript((int)BackupScriptIds.OffsiteSyntheticFullBackup, agentGuid, DateTime.Now);
                     }
                 } 
             }
@@ -803,10 +804,10 @@ namespace BudrLib
 
         public static void ScheduleNextAgentBackupAsFull(string agentGuid, BackupType type)
         {            
-            int forceScriptId = (type == BackupType.Folder) ? (int)BackupScriptIds.CreateFolderIncrementalImage :
-                (int)BackupScriptIds.PrepareVolumeIncrementalBackup;
+            int forceScriptId = (type == BackupType.Folder) ? (int)BackupScriptIds.ForceFullFolderBackup :
+                (int)BackupScriptIds.ForceFullVolumeBackup;
 
-            int incScriptId = (type == BackupType.Folder) ? (int)BackupScriptIds.FolderScheduleBackup : (int)BackupScriptIds.VolumeScheduleBackup;
+            int incScriptId = (type == BackupType.Folder) ? (int)BackupScriptIds.BackupFolderImage : (int)BackupScriptIds.BackupVolumeImage;
 
             //Determine if the next scheduled backup was going to be an incremental backup.
             String cmd = 
@@ -821,7 +822,7 @@ namespace BudrLib
                         { 
                             new SqlParameter("agentGuid", agentGuid),
                             new SqlParameter("forceScriptId", forceScriptId),
-                            new SqlParameter("fullScriptId", (type == BackupType.Volume) ? (int)BackupScriptIds.ScheduleVolumeImage : (int)BackupScriptIds.ScheduleFolderImage),
+                            new SqlParameter("fullScriptId", (type == BackupType.Volume) ? (int)BackupScriptIds.FullVolumeBackup : (int)BackupScriptIds.FullFolderBackup),
                             new SqlParameter("incScriptId", incScriptId)
                         }
                     });

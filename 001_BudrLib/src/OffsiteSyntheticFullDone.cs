@@ -7,7 +7,6 @@ using Pridavex.SB.VSAInterop.DB;
 using Pridavex.SB.VSAInterop.DBData;
 using Pridavex.SB.VSAInterop.HelperApp;
 using Pridavex.SB.VSAInterop.Agent;
-using Pridavex.SB.ServerInclude;
 using Pridavex.Utility.Globalization;
 
 namespace BudrLib
@@ -32,12 +31,12 @@ namespace BudrLib
                     string sql = @"IF NOT EXISTS (SELECT 'X' FROM syscolumns where id = object_id(N'offsiteSyntheticFullQueue') AND name = N'retryCount')
 										ALTER TABLE offsiteSyntheticFullQueue ADD retryCount INT NULL";
                     SqlCommand cmd = new SqlCommand(sql);
-                    DB.GenericClient.ExecuteNonQuery(cmd);
+                    GenericClient.ExecuteNonQuery(cmd);
 
                     sql = @"IF NOT EXISTS (SELECT 'X' FROM syscolumns where id = object_id(N'offsiteSrvr') AND name = N'retrySyntheticFull')
 										ALTER TABLE offsiteSrvr ADD retrySyntheticFull int NULL";
                     cmd = new SqlCommand(sql);
-                    DB.GenericClient.ExecuteNonQuery(cmd);
+                    GenericClient.ExecuteNonQuery(cmd);
 
                     s_checkedColumns = true;
                 }
@@ -114,7 +113,7 @@ namespace BudrLib
             int retryCount = 1;
             BackupType type = BackupType.Unknown;
 
-            DataTable resultsTable = DB.GenericClient.ExecuteDataTable(cmd);
+            DataTable resultsTable = GenericClient.ExecuteDataTable(cmd);
             if (resultsTable.Rows.Count == 0)
             {
                 TempData.InsertTempData("BUDR-Error", "Nothing in process after an offsite synthetic full finished", DateTime.Now.AddMonths(6));
@@ -201,7 +200,7 @@ namespace BudrLib
                 sql = @"SELECT ISNULL(retrySyntheticFull, 1) FROM offsiteSrvr WHERE agentGuid = @serverAgentGuid";
                 cmd = new SqlCommand(sql);
                 cmd.Parameters.Add(new SqlParameter("serverAgentGuid", offsiteServerAgentGuid));
-                int retrySyntheticFull = Convert.ToInt32(DB.GenericClient.ExecuteScalar(cmd));
+                int retrySyntheticFull = Convert.ToInt32(GenericClient.ExecuteScalar(cmd));
 
                 // retryCount starts at 1 when NULL, and so does retrySyntheticFull. With both at
                 // their defaults, 1 < 1 is false and a first failure is never retried. A setting
@@ -230,7 +229,7 @@ namespace BudrLib
                     cmd = new SqlCommand(sql);
                     cmd.Parameters.AddRange(new SqlParameter[] { new SqlParameter("offsiteServerAgentGuid", offsiteServerAgentGuid),
 																new SqlParameter("retryCount", retryCount + 1)});
-                    DB.GenericClient.ExecuteNonQuery(cmd);
+                    GenericClient.ExecuteNonQuery(cmd);
                     BackupUtilities.ScheduleOffsiteSyntheticFullIfNecessary(offsiteServerAgentGuid);
                     return "Retrying after failure";
                 }
@@ -268,10 +267,10 @@ namespace BudrLib
                     cmd.Parameters.Add(new SqlParameter("scriptId", 283));
                     // The duration is measured from the last run of script 283 on this server.
                     // When no run exists, start falls back to now and the duration is about 0.
-                    DateTime start = (DB.GenericClient.ExecuteScalar(cmd) as DateTime?) ?? DateTime.Now;
+                    DateTime start = (GenericClient.ExecuteScalar(cmd) as DateTime?) ?? DateTime.Now;
 
                     // Insert backup log
-                    BackupLogType logType = (type == BackupType.Volume) ? BackupLogType.BackupOffsiteSyntheticVol : BackupLogType.BackupOffsiteSyntheticDir;
+                    BackupLogType logType = (type == BackupType.Volume) ? BackupLogType.VolumeSyntheticFullBackup : BackupLogType.FolderSyntheticFullBackup;
                     sql = @"INSERT INTO backupLog (agentGuid, eventTime, description, durationSec, statusType, result, imageSize)
 									VALUES(@agentGuid, CURRENT_TIMESTAMP, @logMessage, @durationSec, @backupLogType, 1, 0);
 								INSERT INTO backupLog (agentGuid, eventTime, description, durationSec, statusType, result, imageSize)
@@ -288,7 +287,7 @@ namespace BudrLib
                     cmd.Parameters.Add(new SqlParameter("offsiteClientAgentGuid", clientAgentGuid));
                     // The stored file name is relativePathToBackups\newSetName\newBackupTibName.
                     cmd.Parameters.Add(new SqlParameter("fileName", Path.Combine(relativePathToBackups, Path.Combine(newSetName, newBackupTibName))));
-                    DB.GenericClient.ExecuteNonQuery(cmd);
+                    GenericClient.ExecuteNonQuery(cmd);
                 }
                 result = "Offsite Synthetic Full Succeeded";
             }
@@ -315,7 +314,7 @@ namespace BudrLib
 									backupClientAgentGuid = @backupClientAgentGuid
 										AND
 									tibIdPath = @tibIdPath";
-                int remaining = Convert.ToInt32(DB.GenericClient.ExecuteScalar(new SqlCommand(sql)
+                int remaining = Convert.ToInt32(GenericClient.ExecuteScalar(new SqlCommand(sql)
                 {
                     Parameters =
 						{
@@ -356,7 +355,7 @@ namespace BudrLib
 															AND
 														inProcess = 1)";
 
-            DB.GenericClient.ExecuteNonQuery(new SqlCommand(sql)
+            GenericClient.ExecuteNonQuery(new SqlCommand(sql)
             {
                 Parameters =
 				{
@@ -381,7 +380,7 @@ namespace BudrLib
             string setName = null;
             string backupClientAgentGuid = null;
 
-            DataTable results = DB.GenericClient.ExecuteDataTable(cmd);
+            DataTable results = GenericClient.ExecuteDataTable(cmd);
             foreach (DataRow row in results.Rows)
             {
                 clientAgentGuid = Convert.ToString(row["clientAgentGuid"]);
@@ -433,7 +432,7 @@ namespace BudrLib
             cmd.Parameters.Add(new SqlParameter("offsiteServerAgentGuid", offsiteServerAgentGuid));
             cmd.Parameters.Add(new SqlParameter("offsiteErrorMessage", clientMessage));
 
-            DB.GenericClient.ExecuteNonQuery(cmd);
+            GenericClient.ExecuteNonQuery(cmd);
 
             string[] agentGuids = new string[] { offsiteServerAgentGuid, offsiteClientAgentGuid };
             foreach (string agentGuid in agentGuids)
@@ -448,7 +447,7 @@ namespace BudrLib
 
             // This transaction only commits when a later queued row depends on the failed set.
             // Otherwise both updates are skipped and the transaction is disposed without changes.
-            using (SqlConnection conn = DatabaseUtilities.OpenConnection())
+            using (SqlConnection conn = Pridavex.SB.ServerInclude.DatabaseUtilities.OpenConnection())
             {
                 using (SqlTransaction tran = conn.BeginTransaction())
                 {
@@ -462,7 +461,7 @@ namespace BudrLib
                     cmd.Parameters.Add(new SqlParameter("clientAgentGuid", offsiteClientAgentGuid));
                     cmd.Parameters.Add(new SqlParameter("backupClientAgentGuid", backupClientAgentGuid));
                     cmd.Parameters.Add(new SqlParameter("newSetNameToRemove", newSetNameToRemove));
-                    DateTime? nextBackupAfterFailed = DB.GenericClient.ExecuteScalar(cmd) as DateTime?;
+                    DateTime? nextBackupAfterFailed = GenericClient.ExecuteScalar(cmd) as DateTime?;
                     if (nextBackupAfterFailed != null)
                     {
                         // change future full dependant backups into new full backups

@@ -114,16 +114,14 @@ namespace BudrLib
                 else
                     job.m_logEntry = logEntry;
 
-                // exceptionMessage is null when parsing failed after the log entry was read. In
-                // that case the details text carries the cause.
-                BackupFailureAlert alert = new BackupFailureAlert(agentGuid, job.m_type, exceptionMessage, job.m_logEntry.DetailsText);
+                VerifyFailureAlert alert = new VerifyFailureAlert(agentGuid, job.m_type, logEntry.EntryText, job.m_logEntry.DetailsText);
                 alert.Save();
             }
             finally
             {
-                // This block runs on every path, including the early return after the second-call
-                // check and the failure path that builds a fallback entry.
-                if (job != null)
+                // This block runs on success and on the failure path that builds a fallback entry;
+                // the early return after the second-call check has no log entry and writes nothing.
+                if (job != null && job.m_logEntry != null)
                 {
                     // 10: Alert the system that the verify has taken place
                     job.SchedulePostScript(); // Do this first in case InsertBackupLog fails
@@ -144,7 +142,7 @@ namespace BudrLib
             // Find the Acronis index and TIB file index of the full backup (we don't care about the last backup since we are verifying the latest full)
             string findIndicesSql = "SELECT TOP 1 archiveIndex, backupIndex FROM backupStatus WHERE statusType = @statusType AND fullBakIndex = 1 " +
                                     " AND backupParamsId = @backupParamsId ORDER BY completeTime DESC";
-            // The statusType picks full or incremental backup rows by job type. Only the newest
+            // The statusType picks volume (0) or folder (2) backup rows by job type. Only the newest
             // row with fullBakIndex = 1 is read. With no row, both indices keep their earlier
             // values.
             DataTable resultsTable = GenericClient.ExecuteDataTable(
@@ -152,7 +150,7 @@ namespace BudrLib
                 {
                     Parameters = 
                     { 
-                        new SqlParameter("statusType", (int)m_type == (int)BackupType.Full ? (int)BackupLogType.FullBackup : (int)BackupLogType.IncBackup),
+                        new SqlParameter("statusType", (int)m_type == (int)BackupType.Volume ? (int)BackupLogType.VolumeFullBackup : (int)BackupLogType.VolumeIncrementalBackup),
                         new SqlParameter("backupParamsId", m_parameters.Id)
                     }
                 });
@@ -215,7 +213,7 @@ namespace BudrLib
                 {
                     new SqlParameter("backupParamsId", m_parameters.Id),
                     new SqlParameter("backupResult", Succeeded ? 1 : 0), 
-                    new SqlParameter("statusType", (int)m_type == (int)BackupType.Full ? (int)BackupLogType.FullBackup : (int)BackupLogType.IncBackup)
+                    new SqlParameter("statusType", (int)m_type == (int)BackupType.Volume ? (int)BackupLogType.VolumeFullBackup : (int)BackupLogType.VolumeIncrementalBackup)
                 }
             });
         }
@@ -279,8 +277,8 @@ namespace BudrLib
             if (m_completeTime == DateTime.MinValue)
                 m_completeTime = DateTime.Now;
 
-            // The log row uses the verify status types (FullVerify/IncVerify), while the
-            // backupStatus queries use the backup types.
+            // The log row uses the verify status types (10 volume, 11 folder), while the
+            // backupStatus queries use the status types 0 and 2.
             GenericClient.ExecuteNonQuery(new SqlCommand(backupLogSql)
             {
                 Parameters = {
@@ -288,7 +286,7 @@ namespace BudrLib
                     new SqlParameter("eventTime", DateTime.Now),
                     new SqlParameter("description", description),
                     new SqlParameter("durationSec", verifyDuration),
-                    new SqlParameter("backupLogType", (int)m_type == (int)BackupType.Full ? BackupLogType.FullVerify : BackupLogType.IncVerify),
+                    new SqlParameter("backupLogType", (int)m_type == (int)BackupType.Volume ? BackupLogType.VolumeVerification : BackupLogType.FolderVerification),
                     new SqlParameter("backupResult", Succeeded ? 1 : 0)
                 }
             });
@@ -297,8 +295,8 @@ namespace BudrLib
         //---------------------------------------------------
         protected void SchedulePostScript()
         {
-            // Post scripts are scheduled only after a full verify.
-            if (m_type != BackupType.Full) // It was a partial verify run
+            // Post scripts are scheduled only after a volume verify.
+            if (m_type != BackupType.Volume) // It was a folder verify run
                 return;
 
             if (m_parameters == null || m_parameters.PostScriptId == 0)

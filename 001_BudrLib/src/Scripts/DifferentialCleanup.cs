@@ -23,7 +23,7 @@ namespace BudrLib.Scripts
             String agentBackupSet = BackupUtilities.GetLatestBackupSetFolderName(agentGuid, type);
             // Without a backup set there is no path to build, so the script is refused rather than
             // run against the type folder.
-            if (agentBackupSet == null)
+            if (String.IsNullOrEmpty(agentBackupSet))
             {
                 throw new BackupException("Could not find the backup set");
             }

@@ -21,7 +21,7 @@ namespace BudrLib.Scripts
             // get the backup set in question
             String agentBackupSet = BackupUtilities.GetLatestBackupSetFolderName(agentGuid, type);
             // Without a backup set the move targets cannot be built, so the script is refused.
-            if (agentBackupSet == null)
+            if (String.IsNullOrEmpty(agentBackupSet))
             {
                 throw new BackupException("Could not find the backup set");
             }

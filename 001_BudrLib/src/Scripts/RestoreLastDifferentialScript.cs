@@ -27,7 +27,7 @@ namespace BudrLib.Scripts
             String agentBackupSet = BackupUtilities.GetLatestBackupSetFolderName(agentGuid, type);
             // Without a backup set there is no lastDiff folder to restore from, so the script is
             // refused.
-            if (agentBackupSet == null)
+            if (String.IsNullOrEmpty(agentBackupSet))
             {
                 throw new BackupException("Could not find the backup set");
             }
