@@ -323,7 +323,7 @@ namespace Pridavex.SB.ServerInclude
                     		Parameters = 
                     		{
                         		new SqlParameter("tempName", name),
-                        		new SqlParameter("newValue", value),
+                        		new SqlParameter("newValue", value.Substring(0, Math.Min(4000, value.Length))),
 								new SqlParameter("expire", expires)
                     		}
                 		}
