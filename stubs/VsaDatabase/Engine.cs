@@ -479,7 +479,13 @@ namespace VsaDatabase
 
 	public static class Functions
 	{
-		public static string Format(DateTime? d) => d?.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+		/// <summary>Text form of a datetime in the database, rounded to SQL Server's 1/300 s steps.</summary>
+		public static string Format(DateTime? d)
+		{
+			if (d == null) return null;
+			double ticks300 = Math.Round(Math.Round(d.Value.TimeOfDay.TotalMilliseconds) * 0.3);
+			return d.Value.Date.AddMilliseconds(Math.Round(ticks300 / 0.3)).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+		}
 
 		static readonly string[] s_formats = { "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd",
 			"yyyyMMdd", "yyyyMMdd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ss" };

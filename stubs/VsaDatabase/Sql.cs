@@ -170,7 +170,7 @@ namespace VsaDatabase
 				else if (d == 0 && k.Is(";")) { i++; break; }
 				else if (k.Is("CASE")) caseDepth++;
 				else if (k.Is("END") && caseDepth > 0) caseDepth--;
-				else if (d == 0 && k.Kind == TokKind.Word && StartWords.Contains(k.Text))
+				else if (d == 0 && caseDepth == 0 && k.Kind == TokKind.Word && StartWords.Contains(k.Text))
 				{
 					var prev = stmt.Toks[stmt.Toks.Count - 1];
 					bool go = false;
@@ -470,11 +470,12 @@ namespace VsaDatabase
 						new Tok(TokKind.Str, NormalizeName(t[i + 2].Text)), W("COLLATE"), W("NOCASE"), O(")") });
 					i = Match(t, i + 1);
 				}
-				else if ((k.Is("fn_ScopedOrgMachines") || k.Is("fn_GetFuncAccess")) && call)
+				else if (k.IsName && (k.Text.Equals("fn_ScopedOrgMachines", StringComparison.OrdinalIgnoreCase)
+					|| k.Text.Equals("fn_GetFuncAccess", StringComparison.OrdinalIgnoreCase)) && call)
 				{
 					int close = Match(t, i + 1);
 					var args = SplitTopLevel(t.GetRange(i + 2, close - i - 2), ",");
-					string body = k.Is("fn_ScopedOrgMachines") ? Procedures.ScopedOrgMachines : Procedures.GetFuncAccess;
+					string body = k.Text.Equals("fn_ScopedOrgMachines", StringComparison.OrdinalIgnoreCase) ? Procedures.ScopedOrgMachines : Procedures.GetFuncAccess;
 					for (int a = 0; a < args.Count; a++) body = body.Replace("{" + a + "}", Join(args[a]));
 					r.Add(W("(" + body + ")"));
 					i = close;
@@ -486,6 +487,8 @@ namespace VsaDatabase
 					r.Add(k);
 					r.Add(new Tok(TokKind.Quoted, t[++i].Text));
 				}
+				else if (k.Kind == TokKind.Num && k.Text.Length > 18 && !k.Text.Contains('.'))
+					r.Add(new Tok(TokKind.Str, k.Text));   // agent ids beyond 64-bit integers stay exact as text
 				else r.Add(k);
 			}
 			return Join(r);
