@@ -6,6 +6,7 @@ cd "$(dirname "$0")/.."
 ROOT=$(pwd)
 export VSA_DB_PORT=${VSA_DB_PORT:-14330}
 export VSA_DB_FILE=${VSA_DB_FILE:-$ROOT/example/App_Data/vsa.db}
+export VSA_DB_SEED=$ROOT/example/data.sql
 export VSA_CONNECTION_STRING="Data Source=127.0.0.1,$VSA_DB_PORT;Initial Catalog=ksubscribers;User ID=sa;Password=example"
 EXAMPLE_PORT=${EXAMPLE_PORT:-8080}
 FASTCGI_PORT=${FASTCGI_PORT:-9000}
@@ -13,9 +14,10 @@ RUN=$(mktemp -d)
 mkdir -p "$(dirname "$VSA_DB_FILE")"
 
 dotnet build example/Example.csproj -v q -nologo
+dotnet build stubs/VsaDatabase -c Release -v q -nologo
 trap 'kill $(jobs -p) 2>/dev/null; nginx -p "$RUN" -c "$RUN/nginx.conf" -s stop 2>/dev/null; rm -rf "$RUN"' EXIT
 
-stubs/VsaDatabase/start > "$RUN/db.log" 2>&1 &
+dotnet run --project stubs/VsaDatabase -c Release --no-build > "$RUN/db.log" 2>&1 &
 until grep -q listening "$RUN/db.log"; do sleep 0.5; done
 
 MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$ROOT/example" /socket=tcp:127.0.0.1:$FASTCGI_PORT > "$RUN/fastcgi.log" 2>&1 &

@@ -1,7 +1,8 @@
 // Stand-in for the remote-management server's SQL Server database: a small TDS server on
 // 127.0.0.1 that runs the project's T-SQL on SQLite.
 // Settings (environment): VSA_DB_PORT (default 14330), VSA_DB_FILE (default data/vsa.db beside
-// this project), VSA_DB_SCHEMA (default db/schema.sql of the repository).
+// this project), VSA_DB_SCHEMA (default db/schema.sql of the repository), VSA_DB_SEED (rows that a
+// new data file gets after the schema, e.g. example/data.sql; none by default).
 using System.Net;
 using System.Net.Sockets;
 
@@ -32,6 +33,8 @@ namespace VsaDatabase
 					try
 					{
 						engine.ExecuteBatch(File.ReadAllText(schema), new Dictionary<string, Var>(), new List<object>());
+						string seed = Environment.GetEnvironmentVariable("VSA_DB_SEED");
+						if (!string.IsNullOrEmpty(seed)) engine.ExecuteBatch(File.ReadAllText(seed), new Dictionary<string, Var>(), new List<object>());
 					}
 					catch (Exception e)
 					{
