@@ -48,8 +48,12 @@ namespace VsaDatabase
 					}
 				}
 			}
-			catch (IOException)
+			catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException)
 			{
+			}
+			catch (Exception e)
+			{
+				Console.Error.WriteLine("session: " + e);
 			}
 			finally
 			{
@@ -247,7 +251,7 @@ namespace VsaDatabase
 			{
 				if (request == 5)
 				{
-					if (!m_engine.InTransaction) m_engine.Query("BEGIN");
+					if (!m_engine.InTransaction) m_engine.Query("BEGIN IMMEDIATE");
 					m_transaction = Interlocked.Increment(ref s_nextTransaction);
 					w.EnvChangeBytes(8, BitConverter.GetBytes(m_transaction), new byte[0]);
 				}
