@@ -117,6 +117,12 @@ namespace VsaDatabase
 		/// <summary>Runs a batch; results and DONE records go to output (kept even when an error is thrown).</summary>
 		public void ExecuteBatch(string text, Dictionary<string, Var> parameters, List<object> output)
 		{
+			m_identity = null;   // SCOPE_IDENTITY() sees only the inserts of its own batch
+			RunBatch(text, parameters, output);
+		}
+
+		void RunBatch(string text, Dictionary<string, Var> parameters, List<object> output)
+		{
 			m_vars = parameters;
 			m_out = output;
 			foreach (var s in Sql.Parse(Sql.Tokenize(text)))
@@ -128,16 +134,18 @@ namespace VsaDatabase
 		{
 			var vars = m_vars;
 			var output = m_out;
+			var identity = m_identity;
 			try
 			{
 				var p = new Dictionary<string, Var>();
 				foreach (var a in args) p[a.Key.ToLowerInvariant()] = new Var { Value = a.Value };
-				ExecuteBatch(text, p, new List<object>());
+				RunBatch(text, p, new List<object>());
 			}
 			finally
 			{
 				m_vars = vars;
 				m_out = output;
+				m_identity = identity;
 			}
 		}
 
@@ -316,7 +324,7 @@ namespace VsaDatabase
 					var type = ColType.FromDecl(raw.sqlite3_column_decltype(stmt, i).utf8_to_string());
 					if (type.Ty == Ty.Unknown && tables != null && items.Count == cols) type = Infer(items[i], tables);
 					if (type.Ty == Ty.Unknown) type = FromValues(rs.Rows, i);
-					rs.Names.Add(name.Contains('(') ? "" : name);
+					rs.Names.Add(name.Length == 0 || name.IndexOfAny("( @'+-*/".ToCharArray()) >= 0 || char.IsDigit(name[0]) ? "" : name);
 					rs.Types.Add(type);
 				}
 				return rs;
