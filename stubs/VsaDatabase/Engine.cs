@@ -179,7 +179,7 @@ namespace VsaDatabase
 				case "EXEC":
 					Exec(s.Toks);
 					return;
-				case "BEGIN": case "COMMIT": case "ROLLBACK": case "PRINT":
+				case "BEGIN": case "COMMIT": case "ROLLBACK": case "PRINT": case "USE":
 					return;
 			}
 			if (s.Kind == "SELECT" && s.Toks.Count > 2 && s.Toks[1].Kind == TokKind.Var && s.Toks[2].Is("="))

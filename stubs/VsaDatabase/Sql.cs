@@ -30,7 +30,7 @@ namespace VsaDatabase
 	{
 		static readonly HashSet<string> StartWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
 		{ "SELECT", "INSERT", "UPDATE", "DELETE", "IF", "ELSE", "BEGIN", "END", "DECLARE", "SET", "EXEC", "EXECUTE",
-		  "ALTER", "DROP", "CREATE", "WITH", "WHILE", "RETURN", "TRUNCATE", "PRINT" };
+		  "ALTER", "DROP", "CREATE", "WITH", "WHILE", "RETURN", "TRUNCATE", "PRINT", "USE", "COMMIT", "ROLLBACK" };
 
 		public static List<Tok> Tokenize(string s)
 		{

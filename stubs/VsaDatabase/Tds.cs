@@ -580,6 +580,7 @@ namespace VsaDatabase
 				case long l: return l;
 				case double d: return (long)d;
 				default:
+					if (bool.TryParse(Text(v), out bool b)) return b ? 1 : 0;
 					if (long.TryParse(Text(v), NumberStyles.Integer, CultureInfo.InvariantCulture, out long r)) return r;
 					if (double.TryParse(Text(v), NumberStyles.Float, CultureInfo.InvariantCulture, out double f)) return (long)f;
 					return null;
