@@ -402,6 +402,11 @@ CREATE TABLE applicationEventAttributes (
 	attributeName nvarchar(100) NULL,
 	attributeValue nvarchar(4000) NULL
 );
+-- The event handler types the hosting server registers for each event type (EventHandlerDatabaseReader).
+CREATE TABLE applicationEventHandlers (
+	eventType uniqueidentifier NOT NULL,
+	handlerType nvarchar(400) NOT NULL
+);
 
 -- KUSM module
 CREATE TABLE kusmScriptAssignment (
