@@ -379,6 +379,13 @@ CREATE TABLE errorLog (
 	eventTime datetime NULL,
 	description nvarchar(1000) NULL
 );
+CREATE TABLE adminHistory (
+	adminName nvarchar(100) NULL,
+	tabName nvarchar(100) NULL,
+	functionName nvarchar(100) NULL,
+	functionId bigint NULL,
+	eventTime datetime NULL
+);
 CREATE TABLE alertAction (
 	id int IDENTITY(1,1) NOT NULL,
 	alertType int NULL,

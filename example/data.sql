@@ -5,3 +5,10 @@ INSERT INTO administrators (adminName, adminType, firstName, lastName) VALUES ('
 INSERT INTO administrators (adminName, adminType, firstName, lastName) VALUES ('operator', 1, 'Standard', 'Admin');
 INSERT INTO adminIdTab (adminId, adminName) VALUES (1001, 'master');
 INSERT INTO adminIdTab (adminId, adminName) VALUES (1002, 'operator');
+-- Administrator groups: funcAccess rows deny a function to a group (Live Connect remote control, 170100, to group 2).
+INSERT INTO adminGroupAcl (adminId, adminGroupId) VALUES (1001, 1);
+INSERT INTO adminGroupAcl (adminId, adminGroupId) VALUES (1002, 2);
+INSERT INTO funcAccess (id, adminGroupId) VALUES (170100, 2);
+-- One machine with the KUSM client installed and one KUSM action scheduled.
+INSERT INTO kusmParams (agentGuid, migrationInstall, policyInstall) VALUES (123456789012345678, 0, 1);
+INSERT INTO kusmScriptAssignment (agentGuid, scriptId) VALUES (123456789012345678, 1);

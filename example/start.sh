@@ -15,6 +15,7 @@ mkdir -p "$(dirname "$VSA_DB_FILE")"
 
 dotnet build example/Example.csproj -v q -nologo
 dotnet build stubs/VsaDatabase -c Release -v q -nologo
+trap 'exit' INT TERM
 trap 'kill $(jobs -p) 2>/dev/null; nginx -p "$RUN" -c "$RUN/nginx.conf" -s stop 2>/dev/null; rm -rf "$RUN"' EXIT
 
 dotnet run --project stubs/VsaDatabase -c Release --no-build > "$RUN/db.log" 2>&1 &

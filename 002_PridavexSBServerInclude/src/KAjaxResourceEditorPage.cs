@@ -81,11 +81,11 @@ namespace Pridavex.SB.ServerInclude
         }
 
         /// <summary>
-        /// Default rule: any admin with AdminInfo present may edit. Override for per-resource
-        /// checks.
+        /// Default rule: any signed-in admin may edit (a request without a session gets
+        /// AdminInfo.Empty). Override for per-resource checks.
         /// </summary>
         public virtual bool CheckPermissionsOnResource() {
-            return this.AdminInfo != null;
+            return this.AdminInfo != null && this.AdminInfo != Pridavex.SB.VSAInterop.Admin.AdminInfo.Empty;
         }
 
         public virtual string FailedToUsePostMessage

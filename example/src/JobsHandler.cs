@@ -18,6 +18,7 @@ namespace Example
         static partial void AddMachineListJobs(Dictionary<string, Func<HttpContext, string>> jobs);
         static partial void AddAgentJobs(Dictionary<string, Func<HttpContext, string>> jobs);
         static partial void AddLogAlertJobs(Dictionary<string, Func<HttpContext, string>> jobs);
+        static partial void AddLiveConnectJobs(Dictionary<string, Func<HttpContext, string>> jobs);
 
         private static readonly Dictionary<string, Func<HttpContext, string>> s_jobs = CreateJobs();
 
@@ -31,6 +32,7 @@ namespace Example
             AddMachineListJobs(jobs);
             AddAgentJobs(jobs);
             AddLogAlertJobs(jobs);
+            AddLiveConnectJobs(jobs);
             return jobs;
         }
 

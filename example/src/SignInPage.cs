@@ -1,6 +1,6 @@
 // Stand-in for the hosting server's sign-in (not rebuilt): for the administrator named in the request it
-// opens a session the way the library reads it back (an appSession row, adminIdTab.sessionId and the
-// sessionId cookie).
+// opens a session the way the library reads it back (an appSession row with the administrator's group,
+// adminIdTab.sessionId and the sessionId cookie).
 using System;
 using System.Data.SqlClient;
 using System.Web;
@@ -30,7 +30,8 @@ namespace Example
 
             int sessionId = new Random().Next(10000000, 99999999);
             cmd = new SqlCommand(
-                "INSERT INTO appSession (appSessionId, adminId, partitionStr, sessionexpiration) VALUES (@sessionId, @adminId, '1', @expires); " +
+                "INSERT INTO appSession (appSessionId, adminId, adminGroupId, partitionStr, sessionexpiration) " +
+                "SELECT @sessionId, @adminId, (SELECT MIN(adminGroupId) FROM adminGroupAcl WHERE adminId = @adminId), '1', @expires; " +
                 "UPDATE adminIdTab SET sessionId = @sessionId WHERE adminId = @adminId");
             cmd.Parameters.Add(new SqlParameter("sessionId", sessionId));
             cmd.Parameters.Add(new SqlParameter("adminId", adminId));

@@ -1,0 +1,2 @@
+<%@ Page Language="C#" %>
+<p>Cached content</p>
