@@ -84,6 +84,7 @@ namespace Pridavex.Tests
         public void VerifyJobSetsTheVerifyResultOfTheLatestBackup()
         {
             string audit = SeedFinishedFullBackup();
+            Db.Execute("UPDATE backupStatus SET result = 1, archiveIndex = 1, backupIndex = 1 WHERE backupParamsId = 601");
             File.WriteAllText(Path.Combine(audit, "verifyLog.xml"), Log("The archive was successfully verified"));
 
             VerifyJob job = VerifyJob.CreateFromVerifyLog(Agent);
