@@ -153,8 +153,7 @@ namespace Pridavex.SB.VSAInterop.KServer
 				throw new InvalidOperationException( "Trying to cache a KServer param of unknown value" );
 			}
 
-			// The converted value is never added to the cache here, so every call reads the
-			// database again.
+			s_cachedKServerParams[paramName] = val;
 			return ( T )val;
 		}
 
@@ -422,7 +421,7 @@ namespace Pridavex.SB.VSAInterop.KServer
 		/// <summary>
 		/// Only master administrators can write; for anyone else the call returns without error.
 		/// Only existing rows are updated, and no row is inserted for an unknown name. The cache is
-		/// not cleared here.
+		/// cleared, so the next read sees the new value.
 		/// </summary>
 		public static void SetKServerParam( string paramName, object paramValue )
         {
@@ -435,6 +434,7 @@ namespace Pridavex.SB.VSAInterop.KServer
                 SQLCommand.Parameters.AddWithValue( "paramName", paramName );
 
                 GenericClient.ExecuteNonQuery( SQLCommand );
+                ClearCache();
             }
         }
     }

@@ -28,16 +28,14 @@ namespace Pridavex.SB.VSAInterop.KServer
 			{
 				Version version = new Version(0,0,0,0);
 
-				// The packed integer is split by division; for example 5090123 gives major 5,
-				// minor 9, build 901 and revision 123. The build expression as written yields
-				// VSAVersion/100 % 100 only when SQL evaluates % before /, which it does not
-				// because they share precedence and run left to right.
+				// The packed integer holds two decimal digits per part below the major; for
+				// example 5090123 gives major 5, minor 9, build 1 and revision 23.
 				const string commandText =
 					@"SELECT VSAVersion, 
 									VSAVersion/1000000 AS major, 
 									VSAVersion/10000 % 100 AS minor, 
 									VSAVersion/100 % 100 AS build, 
-									VSAVersion % 10000 AS revision 
+									VSAVersion % 100 AS revision 
 									FROM siteParams";
 				
 				var ver = GenericClient.ExecuteDataTable(new SqlCommand(commandText));
