@@ -266,6 +266,27 @@ CREATE TABLE funcList (
 	id int NOT NULL,
 	label nvarchar(260) NULL
 );
+-- One object with per-object access (the caller names its three tables): the object, its access
+-- rows (an admin or admin group id) and the rows being edited, keyed by the editing admin's id.
+CREATE TABLE sharedObject (
+	ID int NOT NULL,
+	name nvarchar(260) NULL,
+	ShareAll bit NULL,
+	ReadWrite int NULL
+);
+CREATE TABLE sharedObjectSecurity (
+	ID int NOT NULL,
+	AdminID int NOT NULL,
+	ObjectType int NOT NULL
+);
+CREATE TABLE sharedObjectSecurityTemp (
+	ID int NOT NULL,
+	AdminID int NOT NULL,
+	ObjectType int NOT NULL,
+	ShareAll bit NULL,
+	ReadWrite int NULL,
+	TempRowIsShareValues bit NOT NULL
+);
 CREATE TABLE userLogon (
 	agentGuid numeric(26,0) NOT NULL,
 	loginName nvarchar(100) NULL,
@@ -302,7 +323,10 @@ CREATE TABLE userIpInfo (
 CREATE TABLE agentState (
 	agentGuid numeric(26,0) NOT NULL,
 	online int NULL,
-	transitionTime datetime NULL
+	transitionTime datetime NULL,
+	checkinIpAddress nvarchar(50) NULL,
+	primaryKServer nvarchar(260) NULL,
+	secondaryKServer nvarchar(260) NULL
 );
 CREATE TABLE machNameTab (
 	agentGuid numeric(26,0) NOT NULL,
