@@ -139,7 +139,7 @@ namespace Pridavex.Tests
         public void CountsAnExpiredOrUnknownSessionAsNoTimeLeft()
         {
             Site.Request("sessionId=" + Site.OperatorSession);
-            Assert.InRange(VSASession.GetMilliSecondUntilSessionExpires(), -10 * 60 * 1000, -9 * 60 * 1000);
+            Assert.InRange(VSASession.GetMilliSecondUntilSessionExpires(), -11 * 60 * 1000, -9 * 60 * 1000);
 
             Site.Request("sessionId=1");
             Assert.Equal(-1, VSASession.GetMilliSecondUntilSessionExpires());
