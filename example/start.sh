@@ -19,7 +19,7 @@ trap 'exit' INT TERM
 trap 'kill $(jobs -p) 2>/dev/null; nginx -p "$RUN" -c "$RUN/nginx.conf" -s stop 2>/dev/null; rm -rf "$RUN"' EXIT
 
 dotnet run --project stubs/VsaDatabase -c Release --no-build > "$RUN/db.log" 2>&1 &
-until grep -q listening "$RUN/db.log"; do sleep 0.5; done
+until grep -qs listening "$RUN/db.log"; do sleep 0.5; done
 
 MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$ROOT/example" /socket=tcp:127.0.0.1:$FASTCGI_PORT > "$RUN/fastcgi.log" 2>&1 &
 
