@@ -1,0 +1,262 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Web;
+using Pridavex.SB.ServerInclude;
+using Pridavex.SB.VSAInterop.AgentProcedure;
+using Pridavex.SB.VSAInterop.AgentProcedure.Action;
+using Pridavex.SB.VSAInterop.LiveConnectAPI;
+using Pridavex.SB.VSAInterop.Scheduler;
+using Xunit;
+
+namespace Pridavex.Tests
+{
+    public class AgentProcedureTests
+    {
+        private const string Agent = "75000000000000001";
+        private const string Other = "75000000000000002";
+        private const int AdminId = 7501;
+        private const int SessionId = 75000001;
+        private static readonly DateTime When = new DateTime(2030, 1, 2, 3, 4, 5);
+
+        public AgentProcedureTests()
+        {
+            if (Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM siteParams")) == 0)
+            {
+                Db.Execute("INSERT INTO siteParams (serverName, VSAVersion) VALUES ('SITE', 9050312)");
+            }
+            foreach (string table in new[] { "scriptIdTab", "scriptIf", "scriptThenElse", "scriptAssignment", "scriptDoneAction", "orgCalendarSchedule", "Hermes.Event", "Hermes.EventInstance", "Hermes.EventInstanceHistory", "scriptPromptVars", "machChecks", "appSession" })
+            {
+                Db.Execute("DELETE FROM " + table);
+            }
+            Db.Execute("DELETE FROM adminIdTab WHERE adminId = @id", "id", AdminId);
+            Db.Execute("DELETE FROM administrators WHERE adminName = 'procedures'");
+            Db.Execute("INSERT INTO administrators (adminName, adminType) VALUES ('procedures', 2)");
+            Db.Execute("INSERT INTO adminIdTab (adminId, adminName) VALUES (@id, 'procedures')", "id", AdminId);
+            Db.Execute("INSERT INTO appSession (appSessionId, adminId) VALUES (@session, @id)", "session", SessionId, "id", AdminId);
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/Jobs.ashx", "sessionId=" + SessionId), new HttpResponse(new StringWriter()));
+        }
+
+        private static long CreatePromptingScript(string name)
+        {
+            Script script = new Script();
+            script.Name = name;
+            script.AddAction(new DefineVariableBase(DefineVariableBase.VariableTypeEnum.ScriptPrompt, "Folder to clean", "folder"));
+            script.AddAction(new UseCredentials(), true);
+            script.AddAction(new ExecuteShellCommand("rmdir /S /Q #folder#", RunAs.User), true);
+            script.AddAction(new ExecuteFile("#agentTempDir#\\clean.exe", "-n 14", RunAs.System, Continue.WithoutWaiting));
+            script.CreateScript();
+            return script.Id;
+        }
+
+        private static DataTable Assignments(long scriptId)
+        {
+            return Db.Table("SELECT agentGuid, execScriptTime, runcount, execPeriod, actionAdmin FROM scriptAssignment WHERE scriptId = @id ORDER BY agentGuid", "id", scriptId);
+        }
+
+        [Fact]
+        public void CreatesAProcedureWithItsActionRows()
+        {
+            long id = CreatePromptingScript("Clean folder");
+
+            Assert.Equal("Clean folder", Script.GetScriptNameFromId(id));
+            DataTable steps = Db.Table("SELECT stepNumber, teType, teFunc, teFuncParam1, teFuncParam2, teFuncParam3, contOnFail FROM scriptThenElse WHERE scriptId = @id ORDER BY stepNumber", "id", id);
+            Assert.Equal(4, steps.Rows.Count);
+            Assert.Equal(new object[] { 1, "0", 26, "0", "Folder to clean", "folder", "0" }, Values(steps.Rows[0]));
+            Assert.Equal(new object[] { 2, "0", 32, "", "", "", "1" }, Values(steps.Rows[1]));
+            Assert.Equal(new object[] { 3, "0", 20, "rmdir /S /Q #folder#", "0", "", "1" }, Values(steps.Rows[2]));
+            Assert.Equal(new object[] { 4, "0", 7, "#agentTempDir#\\clean.exe", "-n 14", "3", "0" }, Values(steps.Rows[3]));
+        }
+
+        private static object[] Values(DataRow row)
+        {
+            object[] values = row.ItemArray;
+            values[0] = Convert.ToInt32(values[0]);
+            values[2] = Convert.ToInt32(values[2]);
+            return values;
+        }
+
+        [Fact]
+        public void CreatingAgainUnderTheSameIdReplacesTheDefinitionOnly()
+        {
+            Script script = new Script();
+            script.Name = "First";
+            script.AddAction(new UseCredentials());
+            script.CreateScript();
+            ClassicScheduler.ScheduleScript(script.Id, Agent, When);
+
+            Script again = new Script();
+            again.Id = script.Id;
+            again.Name = "Second";
+            again.AddAction(new WriteFile("a.txt", "b.txt"));
+            again.AddAction(new WriteFile("c.txt", "d.txt"));
+            again.CreateScript();
+
+            Assert.Equal(1, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM scriptIdTab WHERE scriptId = @id", "id", script.Id)));
+            Assert.Equal("Second", Script.GetScriptNameFromId(script.Id));
+            Assert.Equal(2, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM scriptThenElse WHERE scriptId = @id", "id", script.Id)));
+            Assert.Equal(1, Assignments(script.Id).Rows.Count);
+        }
+
+        [Fact]
+        public void SchedulesReschedulesAndCancelsForOneAgent()
+        {
+            long id = CreatePromptingScript("Scheduled");
+
+            long assignmentId = ClassicScheduler.ScheduleScript(id, Agent, When);
+            DataTable rows = Assignments(id);
+            Assert.True(assignmentId > 0);
+            Assert.Equal(When, rows.Rows[0]["execScriptTime"]);
+            Assert.Equal(1, Convert.ToInt32(rows.Rows[0]["runcount"]));
+            Assert.Equal(86400, Convert.ToInt32(rows.Rows[0]["execPeriod"]));
+            Assert.Equal("*System*", rows.Rows[0]["actionAdmin"]);
+
+            Assert.Equal(1, ClassicScheduler.RescheduleScript(id, Agent, When.AddDays(1)));
+            Assert.Equal(When.AddDays(1), Assignments(id).Rows[0]["execScriptTime"]);
+            Assert.Equal(0, ClassicScheduler.RescheduleScript(id + 100, Agent, When));
+
+            ClassicScheduler.CancelScript(id, Agent);
+            Assert.Equal(0, Assignments(id).Rows.Count);
+        }
+
+        [Fact]
+        public void SchedulesForTheSelectedMachinesAndOnTheServer()
+        {
+            long id = CreatePromptingScript("Selected");
+            Db.Execute("INSERT INTO machChecks (sessionAdminId, agentGuid) VALUES (@admin, @agent), (@admin, @other)", "admin", AdminId, "agent", Agent, "other", Other);
+
+            ClassicScheduler.ScheduleScriptForAgentsInMachChecks(id, When, Pridavex.SB.VSAInterop.Admin.AdminInfo.GetLoggedInAdminInfo());
+            ClassicScheduler.ScheduleScriptOnKServer(id, When);
+            ClassicScheduler.RescheduleScriptOnKServer(id, When.AddHours(1));
+
+            DataTable rows = Assignments(id);
+            Assert.Equal(new object[] { "123456789", Agent, Other }, new[] { rows.Rows[0]["agentGuid"], rows.Rows[1]["agentGuid"], rows.Rows[2]["agentGuid"] });
+            Assert.Equal(When.AddHours(1), rows.Rows[0]["execScriptTime"]);
+            Assert.Equal("procedures", rows.Rows[1]["actionAdmin"]);
+        }
+
+        [Fact]
+        public void DeletesAProcedureWithItsSchedules()
+        {
+            long id = CreatePromptingScript("To delete");
+            ClassicScheduler.ScheduleScript(id, Agent, When);
+            HermesScheduler.ScheduleScript(id, Other, "{}");
+            DatabaseUtilities.AddScriptDoneAction((int)id, "/done.aspx");
+
+            ScriptUtilities.DeleteScriptByName("To delete");
+
+            foreach (string table in new[] { "scriptIdTab", "scriptThenElse", "scriptAssignment", "scriptDoneAction", "orgCalendarSchedule" })
+            {
+                Assert.Equal(0, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM " + table + " WHERE scriptId = @id", "id", id)));
+            }
+            Assert.Equal(0, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM Hermes.Event")));
+        }
+
+        [Fact]
+        public void WritesAndCancelsACalendarSchedule()
+        {
+            long id = CreatePromptingScript("Calendar");
+
+            HermesScheduler.ScheduleScript(id, Agent, "{\"start\":\"2030-01-02T03:04:05\"}");
+            DataTable schedule = Db.Table("SELECT o.agentGuid, o.rowDesc, o.adminId, o.scheduleData, e.EventEndPoint, e.Data FROM orgCalendarSchedule o JOIN Hermes.Event e ON e.orgCalendarScheduleId = o.id WHERE o.scriptId = @id", "id", id);
+            Assert.Equal(1, schedule.Rows.Count);
+            Assert.Equal(Agent, schedule.Rows[0]["agentGuid"]);
+            Assert.Equal("Calendar", schedule.Rows[0]["rowDesc"]);
+            Assert.Equal(AdminId, Convert.ToInt32(schedule.Rows[0]["adminId"]));
+            Assert.Contains("<scriptPromptVars />", (string)schedule.Rows[0]["Data"]);
+
+            HermesScheduler.CancelScript(id, Agent);
+            Assert.Equal(0, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM orgCalendarSchedule")));
+            Assert.Equal(0, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM Hermes.Event")));
+        }
+
+        [Fact]
+        public void CalendarScheduleOfAnUnknownProcedureFails()
+        {
+            Exception ex = Assert.Throws<Exception>(() => HermesScheduler.ScheduleScript(987654, Agent, "{}"));
+            Assert.Equal("Scheduling agent procedure failed with error: Failed: there is no agent procedure with id 987654", ex.Message);
+            Assert.Equal(0, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM orgCalendarSchedule")));
+        }
+
+        [Fact]
+        public void CalendarSchedulesAndCancelsForTheSelectedMachines()
+        {
+            long id = CreatePromptingScript("Calendar selected");
+            Db.Execute("INSERT INTO machChecks (sessionAdminId, agentGuid) VALUES (@admin, @agent), (@admin, @other)", "admin", AdminId, "agent", Agent, "other", Other);
+            ClassicScheduler.ScheduleScriptForAgentsInMachChecks(id, When, Pridavex.SB.VSAInterop.Admin.AdminInfo.GetLoggedInAdminInfo());
+
+            HermesScheduler.ScheduleScriptForAgentsInMachChecksTable(id, "{}");
+            Assert.Equal(2, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM orgCalendarSchedule o JOIN Hermes.Event e ON e.orgCalendarScheduleId = o.id WHERE o.scriptId = @id", "id", id)));
+
+            // The same parameters go to the four Hermes deletes and then to the scriptAssignment delete.
+            HermesScheduler.CancelScriptForAgentsInMachChecksTable(id);
+            Assert.Equal(0, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM orgCalendarSchedule")));
+            Assert.Equal(0, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM Hermes.Event")));
+            Assert.Equal(0, Assignments(id).Rows.Count);
+        }
+
+        [Fact]
+        public void SchedulesAnEndPointAgainByItsDescriptionAndCancelsIt()
+        {
+            string description;
+            Assert.True(HermesScheduler.ScheduleHermesEndPoint("Nightly check|CheckEndPoint", "{}", Agent, out description));
+            Assert.Equal("Nightly check", description);
+            Assert.True(HermesScheduler.ScheduleHermesEndPoint("Nightly check", "{}", Agent, out description));
+            Assert.False(HermesScheduler.ScheduleHermesEndPoint("Nightly check", "{}", Other, out description));
+
+            DataTable events = Db.Table("SELECT e.EventEndPoint, e.Data FROM orgCalendarSchedule o JOIN Hermes.Event e ON e.orgCalendarScheduleId = o.id WHERE o.agentGuid = @agent", "agent", Agent);
+            Assert.Equal(2, events.Rows.Count);
+            Assert.Equal("AgentGuid=" + Agent + ";AdminName=procedures", events.Rows[1]["Data"]);
+
+            HermesScheduler.CancelHermesEndPoint("CheckEndPoint", Agent);
+            Assert.Equal(0, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM orgCalendarSchedule")));
+        }
+
+        [Fact]
+        public void SavesPromptValues()
+        {
+            long id = CreatePromptingScript("Prompting");
+            Assert.Null(ScriptPrompt.GetPromptForScript(id + 100));
+
+            ScriptPrompt prompt = ScriptPrompt.GetPromptForScript(id);
+            Assert.Equal("Folder to clean", prompt.Variables[0].PromptText);
+            prompt.Variables[0] = new ScriptPrompt.Variable { Name = "folder", Value = "C:\\Old" };
+
+            long assignmentId = ClassicScheduler.ScheduleScript(id, Agent, When);
+            prompt.SaveToScriptPromptVars(assignmentId);
+            Assert.Equal("C:\\Old", Db.Scalar("SELECT varValue FROM scriptPromptVars WHERE scriptAssignmentId = @id AND varName = 'folder'", "id", assignmentId));
+
+            HermesScheduler.ScheduleScript(id, Agent, "{}");
+            long scheduleId = Convert.ToInt64(Db.Scalar("SELECT id FROM orgCalendarSchedule WHERE scriptId = @id", "id", id));
+            prompt.SaveToHermesEvent(scheduleId);
+            Assert.Contains("<scriptPromptVars>~~folder||C:\\Old</scriptPromptVars>", (string)Db.Scalar("SELECT Data FROM Hermes.Event WHERE orgCalendarScheduleId = @id", "id", scheduleId));
+        }
+
+        [Fact]
+        public void CreatesAndSchedulesTheLogCleaner()
+        {
+            CleanKLCLogsScript script = new CleanKLCLogsScript(Agent);
+            script.CreateScript();
+            script.ScheduleOn(Agent);
+
+            Assert.Equal(3, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM scriptThenElse WHERE scriptId = @id", "id", script.Id)));
+            Assert.Equal(Agent, Assignments(script.Id).Rows[0]["agentGuid"]);
+        }
+
+        [Fact]
+        public void TheOlderUtilitiesScheduleOnTheServerAndDelete()
+        {
+            long id = CreatePromptingScript("Older");
+
+            DatabaseUtilities.ScheduleScriptOnKServer(null, (int)id, When);
+            DatabaseUtilities.RescheduleScriptOnKServer((int)id, When.AddDays(2));
+            DataTable rows = Db.Table("SELECT scriptName, execScriptTime FROM scriptAssignment WHERE scriptId = @id AND agentGuid = '123456789'", "id", id);
+            Assert.Equal("Older", rows.Rows[0]["scriptName"]);
+            Assert.Equal(When.AddDays(2), rows.Rows[0]["execScriptTime"]);
+
+            DatabaseUtilities.DeleteScriptByName("Older");
+            Assert.Equal("", DatabaseUtilities.GetScriptNameFromId(id));
+            Assert.Equal(0, Assignments(id).Rows.Count);
+        }
+    }
+}
