@@ -190,7 +190,9 @@ CREATE TABLE orgCalendarSchedule (
 	id int IDENTITY(1,1) NOT NULL,
 	scriptId int NULL,
 	agentGuid numeric(26,0) NULL,
-	rowDesc nvarchar(260) NULL
+	rowDesc nvarchar(260) NULL,
+	adminId int NULL,
+	scheduleData nvarchar(max) NULL
 );
 CREATE TABLE Hermes.Event (
 	orgCalendarScheduleId int NOT NULL,

@@ -3,6 +3,7 @@ using System.Data;
 using System.IO;
 using System.Web;
 using Pridavex.SB.ServerInclude;
+using Pridavex.SB.VSAInterop.Agent;
 using Pridavex.SB.VSAInterop.AgentProcedure;
 using Pridavex.SB.VSAInterop.AgentProcedure.Action;
 using Pridavex.SB.VSAInterop.LiveConnectAPI;
@@ -130,7 +131,7 @@ namespace Pridavex.Tests
             ClassicScheduler.RescheduleScriptOnKServer(id, When.AddHours(1));
 
             DataTable rows = Assignments(id);
-            Assert.Equal(new object[] { "123456789", Agent, Other }, new[] { rows.Rows[0]["agentGuid"], rows.Rows[1]["agentGuid"], rows.Rows[2]["agentGuid"] });
+            Assert.Equal(new[] { "123456789", Agent, Other }, new[] { Convert.ToString(rows.Rows[0]["agentGuid"]), Convert.ToString(rows.Rows[1]["agentGuid"]), Convert.ToString(rows.Rows[2]["agentGuid"]) });
             Assert.Equal(When.AddHours(1), rows.Rows[0]["execScriptTime"]);
             Assert.Equal("procedures", rows.Rows[1]["actionAdmin"]);
         }
@@ -160,7 +161,7 @@ namespace Pridavex.Tests
             HermesScheduler.ScheduleScript(id, Agent, "{\"start\":\"2030-01-02T03:04:05\"}");
             DataTable schedule = Db.Table("SELECT o.agentGuid, o.rowDesc, o.adminId, o.scheduleData, e.EventEndPoint, e.Data FROM orgCalendarSchedule o JOIN Hermes.Event e ON e.orgCalendarScheduleId = o.id WHERE o.scriptId = @id", "id", id);
             Assert.Equal(1, schedule.Rows.Count);
-            Assert.Equal(Agent, schedule.Rows[0]["agentGuid"]);
+            Assert.Equal(Agent, Convert.ToString(schedule.Rows[0]["agentGuid"]));
             Assert.Equal("Calendar", schedule.Rows[0]["rowDesc"]);
             Assert.Equal(AdminId, Convert.ToInt32(schedule.Rows[0]["adminId"]));
             Assert.Contains("<scriptPromptVars />", (string)schedule.Rows[0]["Data"]);
@@ -240,7 +241,27 @@ namespace Pridavex.Tests
             script.ScheduleOn(Agent);
 
             Assert.Equal(3, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM scriptThenElse WHERE scriptId = @id", "id", script.Id)));
-            Assert.Equal(Agent, Assignments(script.Id).Rows[0]["agentGuid"]);
+            Assert.Equal(Agent, Convert.ToString(Assignments(script.Id).Rows[0]["agentGuid"]));
+        }
+
+        [Fact]
+        public void CreatesTheLiveConnectStartProcedureOnlyWithAllItsProperties()
+        {
+            StartKLCScript script = new StartKLCScript();
+            script.AgentGuid = Agent;
+            script.IPAddress = "10.0.0.1";
+            script.SessionId = "42";
+            script.PortRange = "5721-5730";
+            script.AgentOperatingSystem = OperatingSystemType.Windows;
+            Exception ex = Assert.Throws<ArgumentException>(() => script.CreateScript());
+            Assert.Equal("Must specify all properties before creating the Start KLC Script", ex.Message);
+            Assert.Equal(0, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM scriptIdTab")));
+
+            script.SessionKey = "key";
+            script.CreateScript();
+            DataTable steps = Db.Table("SELECT teFunc, teFuncParam1, teFuncParam2, teFuncParam3 FROM scriptThenElse WHERE scriptId = @id", "id", script.Id);
+            Assert.Equal(new object[] { 40, "DllLiveConnectHost.dll", "-s 10.0.0.1 -p 5721-5730 -k key -i 42", "3" },
+                new object[] { Convert.ToInt32(steps.Rows[0][0]), steps.Rows[0][1], steps.Rows[0][2], steps.Rows[0][3] });
         }
 
         [Fact]

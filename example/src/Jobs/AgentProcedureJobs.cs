@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Web;
 using Pridavex.SB.VSAInterop.Admin;
+using Pridavex.SB.VSAInterop.Agent;
 using Pridavex.SB.VSAInterop.AgentProcedure;
 using Pridavex.SB.VSAInterop.AgentProcedure.Action;
 using Pridavex.SB.VSAInterop.LiveConnectAPI;
@@ -38,6 +39,25 @@ namespace Example
                 script.CreateScript();
                 script.ScheduleOn(context.Request["agentGuid"]);
                 return "scriptId=" + script.Id + " name=" + script.Name;
+            };
+            // agentGuid, ip, sessionId, sessionKey, portRange, os (Windows or MacOSX), relay (true/false),
+            // relayIps, agentPort: the procedure that starts a Live Connect session on the agent.
+            jobs["procedureStartKLC"] = context =>
+            {
+                HttpRequest request = context.Request;
+                StartKLCScript script = new StartKLCScript();
+                script.AgentGuid = request["agentGuid"];
+                script.IPAddress = request["ip"];
+                script.SessionId = request["sessionId"];
+                script.SessionKey = request["sessionKey"];
+                script.PortRange = request["portRange"];
+                script.AgentOperatingSystem = (OperatingSystemType)Enum.Parse(typeof(OperatingSystemType), request["os"] ?? "Unknown");
+                script.UseRelay = request["relay"] == "true";
+                script.ServiceIPAddressList = request["relayIps"];
+                script.AgentPort = request["agentPort"] == null ? 0 : int.Parse(request["agentPort"], CultureInfo.InvariantCulture);
+                script.CreateScript();
+                script.ScheduleOn(script.AgentGuid);
+                return "scriptId=" + script.Id + " name=" + script.Name + " actions=" + script.Actions.Count;
             };
             jobs["procedureSchedule"] = context =>
                 "scriptAssignmentId=" + ClassicScheduler.ScheduleScript(ProcedureScriptId(context), context.Request["agentGuid"], ProcedureTime(context));
