@@ -1,7 +1,9 @@
 // Stand-in for the commercial ChartDirector charting library: the legend of a pie, one swatch and
 // text per slice.
+using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -36,10 +38,45 @@ namespace ChartDirector
 			m_edgeColor = edgeColor;
 		}
 
-		/// <summary>The text of each entry, with {label}, {value}, {percent}, {sector}; style marks like &lt;*size=8*&gt; are dropped.</summary>
+		/// <summary>The text of each entry, with {label}, {value}, {percent}, {sector}; a mark &lt;*font=NAME*&gt; or &lt;*size=N*&gt; sets the font of the text after it.</summary>
 		public void setText(string format)
 		{
-			m_format = Regex.Replace(format, @"<\*.*?\*>", "");
+			m_format = format;
+		}
+
+		/// <summary>Draws an entry's text, or with draw false only measures it; returns its width.</summary>
+		private float DrawText(Graphics graphics, string text, float x, float y, bool draw)
+		{
+			string fontName = m_font;
+			double fontSize = m_size;
+			float width = 0;
+			foreach (string part in Regex.Split(text, @"(<\*.*?\*>)"))
+			{
+				if (part.StartsWith("<*"))
+				{
+					Match mark = Regex.Match(part, @"^<\*(font|size)=(.*)\*>$");
+					if (mark.Groups[1].Value == "font")
+					{
+						fontName = mark.Groups[2].Value;
+					}
+					else if (mark.Groups[1].Value == "size")
+					{
+						double.TryParse(mark.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out fontSize);
+					}
+				}
+				else if (part.Length > 0)
+				{
+					using (Font font = Chart.ToFont(fontName, fontSize))
+					{
+						if (draw)
+						{
+							graphics.DrawString(part, font, Brushes.Black, x + width, y);
+						}
+						width += graphics.MeasureString(part, font, PointF.Empty, new StringFormat(StringFormatFlags.MeasureTrailingSpaces)).Width;
+					}
+				}
+			}
+			return width;
 		}
 
 		internal void Draw(Graphics graphics)
@@ -55,8 +92,7 @@ namespace ChartDirector
 				for (int sector = 0; sector < m_chart.SectorCount; sector++)
 				{
 					string text = m_chart.FormatText(m_format, sector, null);
-					Size size = Size.Ceiling(graphics.MeasureString(text, font));
-					Rectangle entry = new Rectangle(x, y, swatch + 4 + size.Width, font.Height);
+					Rectangle entry = new Rectangle(x, y, swatch + 4 + (int) Math.Ceiling(DrawText(graphics, text, 0, 0, false)), font.Height);
 					m_entries.Add(entry);
 					texts.Add(text);
 					outline = Rectangle.Union(outline, entry);
@@ -92,7 +128,7 @@ namespace ChartDirector
 					{
 						graphics.FillRectangle(brush, entry.X, entry.Y + 2, swatch, swatch);
 					}
-					graphics.DrawString(texts[sector], font, Brushes.Black, entry.X + swatch + 4, entry.Y);
+					DrawText(graphics, texts[sector], entry.X + swatch + 4, entry.Y, true);
 				}
 			}
 		}
