@@ -57,6 +57,7 @@ namespace Pridavex.Tests
                 }
                 byte[] body = Encoding.ASCII.GetBytes(answer);
                 context.Response.ContentLength64 = body.Length;
+                context.Response.KeepAlive = false;
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();
                 listener.Stop();
