@@ -116,6 +116,12 @@ namespace Pridavex.Tests
             Assert.Equal(When.AddDays(1), Assignments(id).Rows[0]["execScriptTime"]);
             Assert.Equal(0, ClassicScheduler.RescheduleScript(id + 100, Agent, When));
 
+            // Without duplicate: an existing row only gets the new time.
+            ClassicScheduler.ScheduleScriptWithoutDuplicate(id, Agent, When.AddDays(2), 5, null, null);
+            Assert.Equal(1, Assignments(id).Rows.Count);
+            Assert.Equal(When.AddDays(2), Assignments(id).Rows[0]["execScriptTime"]);
+            Assert.Equal(1, Convert.ToInt32(Assignments(id).Rows[0]["runcount"]));
+
             ClassicScheduler.CancelScript(id, Agent);
             Assert.Equal(0, Assignments(id).Rows.Count);
         }
