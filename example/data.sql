@@ -12,3 +12,21 @@ INSERT INTO funcAccess (id, adminGroupId) VALUES (170100, 2);
 -- One machine with the KUSM client installed and one KUSM action scheduled.
 INSERT INTO kusmParams (agentGuid, migrationInstall, policyInstall) VALUES (123456789012345678, 0, 1);
 INSERT INTO kusmScriptAssignment (agentGuid, scriptId) VALUES (123456789012345678, 1);
+-- Two agents: one online with its address, credential and check-in servers, one offline with no address row.
+INSERT INTO machNameTab (agentGuid, agentGuidStr, displayName, groupName) VALUES (555000000000000001, '555000000000000001', 'desk01.office', 'office');
+INSERT INTO machNameTab (agentGuid, agentGuidStr, displayName, groupName) VALUES (555000000000000002, '555000000000000002', 'laptop02.office', 'office');
+INSERT INTO users (agentGuid, agentFlags, remoteControl, suspendAgent, adminContact) VALUES (555000000000000001, 1, 5, 0, 'help@office.example');
+INSERT INTO users (agentGuid, agentFlags, remoteControl, suspendAgent, adminContact) VALUES (555000000000000002, 0, 1, 1, NULL);
+INSERT INTO agentState (agentGuid, online, checkinIpAddress, primaryKServer, secondaryKServer) VALUES (555000000000000001, 1, '127.0.0.1', '127.0.0.1', '127.0.0.2');
+INSERT INTO agentState (agentGuid, online) VALUES (555000000000000002, 0);
+INSERT INTO userIpInfo (agentGuid, osType, ipAddress, macAddr, subnetMask, defaultGateway) VALUES (555000000000000001, 'XP', '127.0.0.11', '00-11-22-33-44-55', '255.0.0.0', '127.0.0.1');
+INSERT INTO credential (agentGuid, userName) VALUES (555000000000000001, 'OFFICE\backup');
+-- The administrators' preferences, a capability by name (denied to group 2) and a server parameter.
+INSERT INTO adminDefaults (adminName, tzMinOffset, tzClientMinOffset, adminTimePref, vncFlags, kVncFlags) VALUES ('master', 60, -60, 1, 1, 1);
+INSERT INTO funcList (id, label) VALUES (170100, 'Remote Control');
+INSERT INTO partnerPref (partitionId, colorPalate) VALUES (1, '6');
+-- One object shared per object: master (1001) has chosen to share it with the operator (1002) and group 1.
+INSERT INTO sharedObject (ID, name, ShareAll, ReadWrite) VALUES (1, 'Nightly backup report', 0, 0);
+INSERT INTO sharedObjectSecurityTemp (ID, AdminID, ObjectType, ShareAll, ReadWrite, TempRowIsShareValues) VALUES (1001, 0, 7, 0, 1, 1);
+INSERT INTO sharedObjectSecurityTemp (ID, AdminID, ObjectType, ShareAll, ReadWrite, TempRowIsShareValues) VALUES (1001, 1002, 7, 0, 0, 0);
+INSERT INTO sharedObjectSecurityTemp (ID, AdminID, ObjectType, ShareAll, ReadWrite, TempRowIsShareValues) VALUES (1001, 1, 7, 0, 0, 0);
