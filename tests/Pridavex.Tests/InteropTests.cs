@@ -71,13 +71,13 @@ namespace Pridavex.Tests
         {
             Thread page = AnswerOnce("groupName IN ('root.kserver')");
 
-            Assert.Equal("groupName IN ('root.kserver')", ASPInterop.GetUserListWhereFromASP("/tmpscu/userListWhere.aspx"));
+            Assert.Equal("groupName IN ('root.kserver')", ASPInterop.GetUserListWhereFromASP("/tmpscu/userListWhere.ashx"));
             Assert.True(page.Join(5000));
             Assert.Equal("POST application/x-www-form-urlencoded cookieSession=12345678", m_postedBody);
 
             page = AnswerOnce("1=1");
             Exception caught = null;
-            Assert.Equal("1=1", DatabaseUtilities.GetUserListWhereFromASP("/tmpscu/userListWhere.aspx", ref caught));
+            Assert.Equal("1=1", DatabaseUtilities.GetUserListWhereFromASP("/tmpscu/userListWhere.ashx", ref caught));
             Assert.Null(caught);
             Assert.True(page.Join(5000));
         }
@@ -87,9 +87,9 @@ namespace Pridavex.Tests
         {
             Exception caught = null;
 
-            Assert.Null(ASPInterop.GetString("/tmpscu/userListWhere.aspx", ref caught));
+            Assert.Null(ASPInterop.GetString("/tmpscu/userListWhere.ashx", ref caught));
             Assert.IsType<WebException>(caught);
-            Assert.Throws<WebException>(() => ASPInterop.GetUserListWhereFromASP("/tmpscu/userListWhere.aspx"));
+            Assert.Throws<WebException>(() => ASPInterop.GetUserListWhereFromASP("/tmpscu/userListWhere.ashx"));
         }
     }
 }

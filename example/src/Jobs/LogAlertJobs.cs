@@ -176,7 +176,7 @@ namespace Example
                     + " row(s), value of " + values[0].Length + " characters";
             };
             jobs["aspUserListWhere"] = context =>
-                "userListWhere: " + ASPInterop.GetUserListWhereFromASP(context.Request["path"] ?? "/tmpscu/userListWhere.aspx");
+                "userListWhere: " + ASPInterop.GetUserListWhereFromASP(context.Request["path"] ?? "/tmpscu/userListWhere.ashx");
             jobs["atomicJson"] = SerializeAtomically;
             jobs["threadSafe"] = context => RunOneAtATime(Convert.ToInt32(context.Request["count"] ?? "4"));
         }

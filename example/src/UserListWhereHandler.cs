@@ -1,25 +1,30 @@
 // Stand-in for the hosting server's classic ASP "userListWhere" page (under tmpscu), which ASPInterop posts
 // the session to (cookieSession=<sessionId>) and which answers a WHERE fragment on machNameTab: all machines
-// for an open session, none otherwise.
+// for an open session, none otherwise. A handler rather than a page, since the classic ASP page stands outside
+// the application's .aspx session check.
 using System;
 using System.Data.SqlClient;
-using System.Web.UI;
+using System.Web;
 using Pridavex.SB.VSAInterop.DB;
 
 namespace Example
 {
-    public class UserListWherePage : Page
+    public class UserListWhereHandler : IHttpHandler
     {
-        protected void Page_Load(object sender, EventArgs e)
+        public void ProcessRequest(HttpContext context)
         {
             SqlCommand cmd = new SqlCommand(
                 "SELECT COUNT(*) FROM appSession WHERE CAST(appSessionId AS nvarchar(20)) = @sessionId AND sessionexpiration > CURRENT_TIMESTAMP");
-            cmd.Parameters.Add(new SqlParameter("sessionId", Request.Form["cookieSession"] ?? ""));
+            cmd.Parameters.Add(new SqlParameter("sessionId", context.Request.Form["cookieSession"] ?? ""));
             bool open = Convert.ToInt32(GenericClient.ExecuteScalar(cmd)) > 0;
 
-            Response.ContentType = "text/plain";
-            Response.Write(open ? "1=1" : "1=0");
-            Response.End();
+            context.Response.ContentType = "text/plain";
+            context.Response.Write(open ? "1=1" : "1=0");
+        }
+
+        public bool IsReusable
+        {
+            get { return true; }
         }
     }
 }
