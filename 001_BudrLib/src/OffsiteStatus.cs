@@ -141,7 +141,7 @@ namespace BudrLib
 											AND
 										((fileName NOT LIKE '%volBackup.tib'
 											AND
-										fileName NOT LIKE '%fldrBackup.tib')
+										fileName NOT LIKE '%folderBackup.tib')
 											OR
 										bytesRemainingToUpload IS NOT NULL)";
 					sqlobj = new SqlCommand(sqlCode, sqlconn, txn);
@@ -1212,7 +1212,7 @@ namespace BudrLib
 							WHERE
 								oc.offsiteMachGuid = @offsiteMachGuid 
 									AND
-								oc.agentGuid IN ("+viewName+@")
+								oc.agentGuid IN "+viewName+@"
 							ORDER BY aLbl.displayName";
 			SqlCommand sqlobj = new SqlCommand(sqlCode);
 			sqlobj.Parameters.Add(new SqlParameter("offsiteMachGuid", offsiteServerGuid));

@@ -476,7 +476,7 @@ namespace BudrLib
                         cmd.Parameters.Add(new SqlParameter("clientAgentGuid", offsiteClientAgentGuid));
                         cmd.Parameters.Add(new SqlParameter("backupClientAgentGuid", backupClientAgentGuid));
                         cmd.Parameters.Add(new SqlParameter("nextBackupAfterFailed", nextBackupAfterFailed.Value));
-                        cmd.Parameters.Add(new SqlParameter("newSetNameToRemove ", newSetNameToRemove));
+                        cmd.Parameters.Add(new SqlParameter("newSetNameToRemove", newSetNameToRemove));
                         cmd.ExecuteNonQuery();
 
                         // Every queued row from the next one onward is held back by clearing
