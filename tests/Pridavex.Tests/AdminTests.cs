@@ -51,7 +51,7 @@ namespace Pridavex.Tests
         }
     }
 
-    public class AdminTests
+    public class AdminTests : IDisposable
     {
         public AdminTests()
         {
@@ -59,6 +59,11 @@ namespace Pridavex.Tests
             Db.Execute("DELETE FROM adminDefaults WHERE adminName IN ('master', 'operator')");
             Db.Execute("INSERT INTO adminDefaults (adminName, tzMinOffset, tzClientMinOffset, adminTimePref, vncFlags, kVncFlags) VALUES ('master', 60, -120, 2, 3, 8)");
             Db.Execute("DELETE FROM adminGroupAcl WHERE adminId IN (7001, 7002, 7003)");
+        }
+
+        public void Dispose()
+        {
+            Site.Reset(9050312);
         }
 
         [Fact]

@@ -6,13 +6,21 @@ using Xunit;
 
 namespace Pridavex.Tests
 {
-    public class ServerSettingsTests
+    public class ServerSettingsTests : IDisposable
     {
         public ServerSettingsTests()
         {
             Site.Reset(5090123);
             Db.Execute("DELETE FROM kserverParams WHERE paramName IN ('vncPort', 'p2pUseRelay')");
             Params.ClearCache();
+        }
+
+        /// <summary>
+        /// Leaves the site at the version the other tests expect.
+        /// </summary>
+        public void Dispose()
+        {
+            Site.Reset(9050312);
         }
 
         [Fact]
