@@ -50,7 +50,7 @@ namespace Example
             {
                 context.Response.Write(job(context) + "\n");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is System.Threading.ThreadAbortException))
             {
                 context.Response.StatusCode = 500;
                 context.Response.Write(ex.GetType().Name + ": " + ex.Message + "\n");
