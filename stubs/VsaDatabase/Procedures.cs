@@ -13,10 +13,10 @@ namespace VsaDatabase
 			+ " WHERE s.appSessionId = {0} AND (g.groupId = '*' OR g.groupId = m.groupName OR m.groupName LIKE g.groupId || '.%'))";
 
 		/// <summary>fn_GetFuncAccess(@sessionId, @tabId, @functionId): 0 when a funcAccess row denies the
-		/// function to the session's administrator group, else 1.</summary>
+		/// tab or the function to the session's administrator group, else 1.</summary>
 		public const string GetFuncAccess =
 			"SELECT CASE WHEN EXISTS (SELECT 1 FROM appSession s JOIN funcAccess f ON f.adminGroupId = s.adminGroupId"
-			+ " WHERE s.appSessionId = {0} AND f.id = {2}) THEN 0 ELSE 1 END AS accessFlag";
+			+ " WHERE s.appSessionId = {0} AND f.id IN ({1}, {2})) THEN 0 ELSE 1 END AS accessFlag";
 
 		const string FilteredMachines = @"
 			INSERT INTO {0} (agentGuid) SELECT m.agentGuid FROM machNameTab m
