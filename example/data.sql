@@ -30,7 +30,7 @@ INSERT INTO sharedObject (ID, name, ShareAll, ReadWrite) VALUES (1, 'Nightly bac
 INSERT INTO sharedObjectSecurityTemp (ID, AdminID, ObjectType, ShareAll, ReadWrite, TempRowIsShareValues) VALUES (1001, 0, 7, 0, 1, 1);
 INSERT INTO sharedObjectSecurityTemp (ID, AdminID, ObjectType, ShareAll, ReadWrite, TempRowIsShareValues) VALUES (1001, 1002, 7, 0, 0, 0);
 INSERT INTO sharedObjectSecurityTemp (ID, AdminID, ObjectType, ShareAll, ReadWrite, TempRowIsShareValues) VALUES (1001, 1, 7, 0, 0, 0);
--- Machines in two groups; the master's groups are all ('*'), the operator's only example.office.
+-- Machines in two groups; the master's groups (and scope Master) are all ('*'), the operator's (scope Office) only example.office.
 INSERT INTO machNameTab (agentGuid, agentGuidStr, displayName, groupName) VALUES (100000000000000001, '100000000000000001', 'pc1.office', 'example.office');
 INSERT INTO machNameTab (agentGuid, agentGuidStr, displayName, groupName) VALUES (100000000000000002, '100000000000000002', 'pc2.office', 'example.office');
 INSERT INTO machNameTab (agentGuid, agentGuidStr, displayName, groupName) VALUES (100000000000000003, '100000000000000003', 'pc3.office', 'example.office');
@@ -38,5 +38,10 @@ INSERT INTO machNameTab (agentGuid, agentGuidStr, displayName, groupName) VALUES
 INSERT INTO machNameTab (agentGuid, agentGuidStr, displayName, groupName) VALUES (100000000000000005, '100000000000000005', 'srv2.servers', 'example.servers');
 INSERT INTO users (agentGuid) SELECT agentGuid FROM machNameTab WHERE groupName LIKE 'example.%';
 INSERT INTO agentState (agentGuid, online) SELECT agentGuid, 1 FROM machNameTab WHERE groupName LIKE 'example.%';
-INSERT INTO groupIdMap (groupId, adminName) VALUES ('*', 'master');
-INSERT INTO groupIdMap (groupId, adminName) VALUES ('example.office', 'operator');
+INSERT INTO machGroup (groupName, partitionId) VALUES ('office', 1);
+INSERT INTO machGroup (groupName, partitionId) VALUES ('example.office', 1);
+INSERT INTO machGroup (groupName, partitionId) VALUES ('example.servers', 1);
+UPDATE administrators SET lastAdminScopeStr = 'Master' WHERE adminName = 'master';
+UPDATE administrators SET lastAdminScopeStr = 'Office' WHERE adminName = 'operator';
+INSERT INTO groupIdMap (groupId, adminName, adminScopeFK) VALUES ('*', 'master', 'Master');
+INSERT INTO groupIdMap (groupId, adminName, adminScopeFK) VALUES ('example.office', 'operator', 'Office');
