@@ -261,9 +261,9 @@ namespace Pridavex.SB.ServerInclude {
                         // version of IE is OK
                         unlicensedError = true;
                     }
-                } else if ( Request.UserAgent.IndexOf( "Gecko" ) >= 0 ||
+                } else if ( Request.UserAgent != null && ( Request.UserAgent.IndexOf( "Gecko" ) >= 0 ||
                     Request.UserAgent.IndexOf( "KHTML" ) >= 0 ||
-                    Request.UserAgent.IndexOf( "Opera" ) >= 0 ) {
+                    Request.UserAgent.IndexOf( "Opera" ) >= 0 ) ) {
 
                     // browser is OK
                     unlicensedError = true;
