@@ -8,7 +8,7 @@ namespace Example
 {
     /// <summary>
     /// The site as a LiveConnect application: plugins.json and services.json are loaded at start, the
-    /// plugins again when their file changes; .aspx requests other than the sign-in and tmpscu need a valid session.
+    /// plugins again when their file changes; .aspx requests other than the sign-in need a valid session.
     /// </summary>
     public class Global : LiveConnectApplication
     {
@@ -24,8 +24,7 @@ namespace Example
 
         protected override bool PageRequiresSession(string filePath)
         {
-            // tmpscu holds the stand-ins of the server's classic ASP pages, which read the session from the post.
-            return !filePath.EndsWith("SignIn.aspx", StringComparison.OrdinalIgnoreCase) && !filePath.StartsWith("/tmpscu/", StringComparison.OrdinalIgnoreCase);
+            return !filePath.EndsWith("SignIn.aspx", StringComparison.OrdinalIgnoreCase);
         }
 
         protected void Application_BeginRequest(object sender, EventArgs e)

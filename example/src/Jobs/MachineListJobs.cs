@@ -103,6 +103,11 @@ namespace Example
                 + " valid=" + String.Join(",", GroupFilter.GetValidGroupIdFilterListForAdmin().Cast<string>())
                 + " older=" + String.Join(",", Pridavex.SB.ServerInclude.DatabaseUtilities.GetValidGroupIdFilterListForAdmin(context.Request.Cookies["sessionId"].Value).Cast<string>());
             jobs["agentAccess"] = context => "access=" + AgentGuidAccess.UserCanAccess(context.Request["agentGuid"]);
+            jobs["agentAccessOrEnd"] = context =>
+            {
+                AgentGuidAccess.EndCurrentResponseIfUserCannotAccess(context.Request["agentGuid"], context.Request["allowEmpty"] == "true");
+                return "allowed";
+            };
         }
     }
 }
