@@ -12,10 +12,11 @@ namespace VsaDatabase
 			+ " JOIN adminIdTab ai ON ai.adminId = s.adminId JOIN groupIdMap g ON g.adminName = ai.adminName"
 			+ " WHERE s.appSessionId = {0} AND (g.groupId = '*' OR g.groupId = m.groupName OR m.groupName LIKE g.groupId || '.%'))";
 
-		/// <summary>fn_GetFuncAccess(@sessionId, @tabId, @functionId): 0 when a funcAccess row denies the
-		/// tab or the function to the session's administrator group, else 1.</summary>
+		/// <summary>fn_GetFuncAccess(@sessionId, @tabId, @functionId): 0 when there is no such session or a funcAccess
+		/// row denies the tab or the function to the session's administrator group, else 1.</summary>
 		public const string GetFuncAccess =
-			"SELECT CASE WHEN EXISTS (SELECT 1 FROM appSession s JOIN funcAccess f ON f.adminGroupId = s.adminGroupId"
+			"SELECT CASE WHEN NOT EXISTS (SELECT 1 FROM appSession WHERE appSessionId = {0})"
+			+ " OR EXISTS (SELECT 1 FROM appSession s JOIN funcAccess f ON f.adminGroupId = s.adminGroupId"
 			+ " WHERE s.appSessionId = {0} AND f.id IN ({1}, {2})) THEN 0 ELSE 1 END AS accessFlag";
 
 		const string FilteredMachines = @"
