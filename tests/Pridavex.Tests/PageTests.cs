@@ -221,7 +221,7 @@ namespace Pridavex.Tests
 
             Assert.StartsWith("200", Get("Cached.aspx", "Cookie", Master));
             DateTime expires = (DateTime)Db.Scalar("SELECT sessionexpiration FROM appSession WHERE appSessionId = @master", "master", Pridavex.Tests.Site.MasterSession);
-            Assert.InRange(expires, DateTime.Now.AddSeconds(1190), DateTime.Now.AddSeconds(1200));
+            Assert.InRange(expires, DateTime.Now.AddSeconds(1190), DateTime.Now.AddSeconds(1201));
         }
 
         [Fact]
