@@ -24,9 +24,8 @@ namespace Pridavex.SB.VSAInterop.EventReceiver
 			)
 		{
 			List<string> typeNames = new List<string>();
-			using( SqlConnection conn = new SqlConnection( ConnectionFactory.ConnectionString ) )
+			using( SqlConnection conn = (SqlConnection)ConnectionFactory.OpenDbConnection() )
 			{
-				conn.Open();
 				SqlCommand command = new SqlCommand( "SELECT handlerType FROM applicationEventHandlers WHERE eventType = @eventType", conn );
 				command.Parameters.AddWithValue( "@eventType", eventType );
 				using( SqlDataReader reader = command.ExecuteReader() )

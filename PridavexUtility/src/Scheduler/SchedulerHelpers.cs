@@ -1,8 +1,8 @@
 using System;
-using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
 using System.Xml;
-using Pridavex.Utility.ConnectionString;
+using Pridavex.SB.VSAInterop.DB;
 
 namespace Pridavex.Utility.Scheduler
 {
@@ -59,23 +59,11 @@ namespace Pridavex.Utility.Scheduler
                 return NoProcedureStatus(scriptId);
             }
 
-            List<string> agentGuids = new List<string>();
-            using (SqlConnection conn = (SqlConnection)ConnectionFactory.OpenDbConnection())
+            SqlCommand cmd = new SqlCommand("SELECT agentGuid FROM machChecks WHERE sessionAdminId = @adminId");
+            cmd.Parameters.Add(new SqlParameter("adminId", adminId));
+            foreach (DataRow row in GenericClient.ExecuteDataTable(cmd).Rows)
             {
-                SqlCommand cmd = new SqlCommand("SELECT agentGuid FROM machChecks WHERE sessionAdminId = @adminId", conn);
-                cmd.Parameters.Add(new SqlParameter("adminId", adminId));
-                using (SqlDataReader reader = cmd.ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        agentGuids.Add(Convert.ToString(reader["agentGuid"]));
-                    }
-                }
-            }
-
-            foreach (string agentGuid in agentGuids)
-            {
-                createScheduleForAgent(schedData, scriptId, title, agentGuid, adminId, sessionId);
+                createScheduleForAgent(schedData, scriptId, title, Convert.ToString(row["agentGuid"]), adminId, sessionId);
             }
             return "Success";
         }
@@ -87,27 +75,24 @@ namespace Pridavex.Utility.Scheduler
 
         private static void AddSchedule(string schedData, string agentGuid, long? scriptId, string description, int adminId, string endPoint, string endPointData)
         {
-            using (SqlConnection conn = (SqlConnection)ConnectionFactory.OpenDbConnection())
-            {
-                SqlCommand schedule = new SqlCommand(
-                    @"INSERT INTO orgCalendarSchedule (agentGuid, scriptId, rowDesc, adminId, scheduleData)
-                        VALUES (@agentGuid, @scriptId, @rowDesc, @adminId, @scheduleData);
-                      SELECT SCOPE_IDENTITY()", conn);
-                schedule.Parameters.Add(new SqlParameter("agentGuid", agentGuid));
-                schedule.Parameters.Add(new SqlParameter("scriptId", (object)scriptId ?? DBNull.Value));
-                schedule.Parameters.Add(new SqlParameter("rowDesc", description));
-                schedule.Parameters.Add(new SqlParameter("adminId", adminId));
-                schedule.Parameters.Add(new SqlParameter("scheduleData", (object)schedData ?? DBNull.Value));
-                long scheduleId = Convert.ToInt64(schedule.ExecuteScalar());
+            SqlCommand schedule = new SqlCommand(
+                @"INSERT INTO orgCalendarSchedule (agentGuid, scriptId, rowDesc, adminId, scheduleData)
+                    VALUES (@agentGuid, @scriptId, @rowDesc, @adminId, @scheduleData);
+                  SELECT SCOPE_IDENTITY()");
+            schedule.Parameters.Add(new SqlParameter("agentGuid", agentGuid));
+            schedule.Parameters.Add(new SqlParameter("scriptId", (object)scriptId ?? DBNull.Value));
+            schedule.Parameters.Add(new SqlParameter("rowDesc", description));
+            schedule.Parameters.Add(new SqlParameter("adminId", adminId));
+            schedule.Parameters.Add(new SqlParameter("scheduleData", (object)schedData ?? DBNull.Value));
+            long scheduleId = Convert.ToInt64(GenericClient.ExecuteScalar(schedule));
 
-                SqlCommand hermesEvent = new SqlCommand(
-                    @"INSERT INTO Hermes.Event (orgCalendarScheduleId, EventEndPoint, Data)
-                        VALUES (@orgCalendarScheduleId, @eventEndPoint, @data)", conn);
-                hermesEvent.Parameters.Add(new SqlParameter("orgCalendarScheduleId", scheduleId));
-                hermesEvent.Parameters.Add(new SqlParameter("eventEndPoint", endPoint));
-                hermesEvent.Parameters.Add(new SqlParameter("data", endPointData));
-                hermesEvent.ExecuteNonQuery();
-            }
+            SqlCommand hermesEvent = new SqlCommand(
+                @"INSERT INTO Hermes.Event (orgCalendarScheduleId, EventEndPoint, Data)
+                    VALUES (@orgCalendarScheduleId, @eventEndPoint, @data)");
+            hermesEvent.Parameters.Add(new SqlParameter("orgCalendarScheduleId", scheduleId));
+            hermesEvent.Parameters.Add(new SqlParameter("eventEndPoint", endPoint));
+            hermesEvent.Parameters.Add(new SqlParameter("data", endPointData));
+            GenericClient.ExecuteNonQuery(hermesEvent);
         }
     }
 }
