@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Web;
 using Pridavex.SB.ServerInclude;
 using Pridavex.SB.VSAInterop.Agent;
@@ -75,6 +76,24 @@ namespace Pridavex.Tests
             values[0] = Convert.ToInt32(values[0]);
             values[2] = Convert.ToInt32(values[2]);
             return values;
+        }
+
+        [Fact]
+        public void TheCreateJobAddsAStepForEachActionGivenInTheRequest()
+        {
+            string answer = PageHost.Current.Request("GET", "Jobs.ashx?job=procedureCreate&name=Tidy&prompt=Folder&variable=folder&message=Backup+now"
+                + "&getFile=C:%5Cb.log&saveAs=b.log&registryKey=HKLM%5COld&registryValue=HKLM%5CX%5CY&run=tidy&args=-q&removeFile=tidy&audit=1", null);
+
+            long id = long.Parse(Regex.Match(answer, "scriptId=(\\d+) actions=8").Groups[1].Value);
+            DataTable steps = Db.Table("SELECT stepNumber, teType, teFunc, teFuncParam1, teFuncParam2, teFuncParam3, contOnFail FROM scriptThenElse WHERE scriptId = @id ORDER BY stepNumber", "id", id);
+            Assert.Equal(new object[] { 1, "0", 26, "0", "Folder", "folder", "0" }, Values(steps.Rows[0]));
+            Assert.Equal(new object[] { 2, "0", 12, "Backup now", "1", "", "0" }, Values(steps.Rows[1]));
+            Assert.Equal(new object[] { 3, "0", 22, "C:\\b.log", "b.log", "1", "0" }, Values(steps.Rows[2]));
+            Assert.Equal(new object[] { 4, "0", 10, "HKLM\\Old", "", "", "0" }, Values(steps.Rows[3]));
+            Assert.Equal(new object[] { 5, "0", 9, "HKLM\\X\\Y", "", "", "0" }, Values(steps.Rows[4]));
+            Assert.Equal(new object[] { 6, "0", 50, "tidy", "-q", "0", "0" }, Values(steps.Rows[5]));
+            Assert.Equal(new object[] { 7, "0", 49, "tidy", "", "", "0" }, Values(steps.Rows[6]));
+            Assert.Equal(new object[] { 8, "0", 19, "", "", "", "0" }, Values(steps.Rows[7]));
         }
 
         [Fact]
@@ -268,6 +287,26 @@ namespace Pridavex.Tests
             DataTable steps = Db.Table("SELECT teFunc, teFuncParam1, teFuncParam2, teFuncParam3 FROM scriptThenElse WHERE scriptId = @id", "id", script.Id);
             Assert.Equal(new object[] { 40, "DllLiveConnectHost.dll", "-s 10.0.0.1 -p 5721-5730 -k key -i 42", "3" },
                 new object[] { Convert.ToInt32(steps.Rows[0][0]), steps.Rows[0][1], steps.Rows[0][2], steps.Rows[0][3] });
+        }
+
+        [Fact]
+        public void TheStartJobTakesTheConnectionOfTheAgentAndRefusesAnAgentWithoutAnAddress()
+        {
+            Db.Execute("DELETE FROM kserverParams WHERE paramName = 'agentPort' OR paramName LIKE 'p2p%' OR paramName LIKE '%Stun%'");
+            Db.Execute("DELETE FROM serverInfo; INSERT INTO serverInfo (serverName, serverIp) SELECT serverName, '127.0.0.1' FROM siteParams");
+            Db.Execute("DELETE FROM userIpInfo; INSERT INTO userIpInfo (agentGuid, ipAddress) VALUES (@agent, '10.1.2.3')", "agent", Agent);
+            Db.Execute("DELETE FROM agentState; INSERT INTO agentState (agentGuid, checkinIpAddress, primaryKServer, secondaryKServer) VALUES (@agent, '10.9.9.2', '10.9.9.1', '10.9.9.2')", "agent", Agent);
+
+            string answer = PageHost.Current.Request("GET", "Jobs.ashx?job=procedureStartKLC&os=Windows&agentGuid=" + Agent, null);
+
+            long id = long.Parse(Regex.Match(answer, "scriptId=(\\d+) ").Groups[1].Value);
+            DataTable steps = Db.Table("SELECT teFuncParam1, teFuncParam2 FROM scriptThenElse WHERE scriptId = @id AND teFunc = 40 ORDER BY stepNumber", "id", id);
+            Match host = Regex.Match((string)steps.Rows[0][1], "^-s localhost -p 5250-5266 -k ([0-9a-f]{32}) -i (\\d{9})$");
+            Assert.True(host.Success, (string)steps.Rows[0][1]);
+            Assert.Equal("-s 10.9.9.1:5721,10.9.9.2:5721,127.0.0.1:5721 -p 5721 -l " + host.Groups[2] + " -d 5250-5266 -k " + host.Groups[1] + " -m stun.relay.example", steps.Rows[1][1]);
+            Assert.Equal(Agent, Convert.ToString(Assignments(id).Rows[0]["agentGuid"]));
+
+            Assert.Contains("GetAgentIPAddressFailed failed for AgentGUID = " + Other, PageHost.Current.Request("GET", "Jobs.ashx?job=procedureStartKLC&os=Windows&agentGuid=" + Other, null));
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using Pridavex.SB.VSAInterop.Admin;
 using Pridavex.SB.VSAInterop.Agent;
 using Pridavex.SB.VSAInterop.AgentProcedure;
 using Pridavex.SB.VSAInterop.AgentProcedure.Action;
+using Pridavex.SB.VSAInterop.KServer;
 using Pridavex.SB.VSAInterop.LiveConnectAPI;
 using Pridavex.SB.VSAInterop.Scheduler;
 
@@ -18,18 +19,45 @@ namespace Example
     {
         static partial void AddAgentProcedureJobs(Dictionary<string, Func<HttpContext, string>> jobs)
         {
-            // name, command, file, prompt, variable: a procedure that asks for a value, logs on, runs a
-            // shell command, writes a file and runs it.
+            // name and, each step only when its value is given: prompt (with variable), message, getFile (with
+            // saveAs), registryKey, registryValue, run (a Mac proc, with args), removeFile (a Mac proc), audit.
             jobs["procedureCreate"] = context =>
             {
                 HttpRequest request = context.Request;
                 Script script = new Script();
                 script.Name = request["name"];
-                script.AddAction(new DefineVariableBase(DefineVariableBase.VariableTypeEnum.ScriptPrompt, request["prompt"], request["variable"]));
-                script.AddAction(new UseCredentials(), true);
-                script.AddAction(new ExecuteShellCommand(request["command"], RunAs.User), true);
-                script.AddAction(new WriteFile(request["file"], "#agentTempDir#\\" + request["file"]));
-                script.AddAction(new ExecuteFile("#agentTempDir#\\" + request["file"], "", RunAs.System, Continue.WithoutWaiting));
+                if (request["prompt"] != null)
+                {
+                    script.AddAction(new DefineVariableBase(DefineVariableBase.VariableTypeEnum.ScriptPrompt, request["prompt"], request["variable"]));
+                }
+                if (request["message"] != null)
+                {
+                    script.AddAction(new SendMessage(request["message"], SendMessage.MessageType.SendNow));
+                }
+                if (request["getFile"] != null)
+                {
+                    script.AddAction(new GetFile(request["getFile"], request["saveAs"], GetFile.SaveFlagType.OverwriteExistingFileWithoutAlert));
+                }
+                if (request["registryKey"] != null)
+                {
+                    script.AddAction(new DeleteRegistryKey(request["registryKey"]));
+                }
+                if (request["registryValue"] != null)
+                {
+                    script.AddAction(new DeleteRegistryValue(request["registryValue"]));
+                }
+                if (request["run"] != null)
+                {
+                    script.AddAction(new RunProcCommand(request["run"], request["args"] ?? "", RunProcCommand.RunFlagType.RunOnce));
+                }
+                if (request["removeFile"] != null)
+                {
+                    script.AddAction(new RemoveProcFile(request["removeFile"]));
+                }
+                if (request["audit"] != null)
+                {
+                    script.AddAction(new CollectAuditInfo());
+                }
                 script.CreateScript();
                 return "scriptId=" + script.Id + " actions=" + script.Actions.Count;
             };
@@ -40,21 +68,22 @@ namespace Example
                 script.ScheduleOn(context.Request["agentGuid"]);
                 return "scriptId=" + script.Id + " name=" + script.Name;
             };
-            // agentGuid, ip, sessionId, sessionKey, portRange, os (Windows or MacOSX), relay (true/false),
-            // relayIps, agentPort: the procedure that starts a Live Connect session on the agent.
+            // agentGuid, os (Windows or MacOSX): the procedure that starts a Live Connect session on the agent,
+            // with the session, addresses and ports that P2PConnectionInformation gives for the agent.
             jobs["procedureStartKLC"] = context =>
             {
                 HttpRequest request = context.Request;
+                P2PConnectionInformation connection = new P2PConnectionInformation(request["agentGuid"]);
                 StartKLCScript script = new StartKLCScript();
-                script.AgentGuid = request["agentGuid"];
-                script.IPAddress = request["ip"];
-                script.SessionId = request["sessionId"];
-                script.SessionKey = request["sessionKey"];
-                script.PortRange = request["portRange"];
+                script.AgentGuid = connection.AgentGuid;
+                script.IPAddress = connection.AgentConnectionIP;
+                script.SessionId = connection.SessionId.ToString(CultureInfo.InvariantCulture);
+                script.SessionKey = connection.SessionKey;
+                script.PortRange = connection.PortRange;
                 script.AgentOperatingSystem = (OperatingSystemType)Enum.Parse(typeof(OperatingSystemType), request["os"] ?? "Unknown");
-                script.UseRelay = request["relay"] == "true";
-                script.ServiceIPAddressList = request["relayIps"];
-                script.AgentPort = request["agentPort"] == null ? 0 : int.Parse(request["agentPort"], CultureInfo.InvariantCulture);
+                script.UseRelay = Params.P2PUseRelay;
+                script.ServiceIPAddressList = connection.ServiceIPAddressList;
+                script.AgentPort = connection.AgentPort;
                 script.CreateScript();
                 script.ScheduleOn(script.AgentGuid);
                 return "scriptId=" + script.Id + " name=" + script.Name + " actions=" + script.Actions.Count;
