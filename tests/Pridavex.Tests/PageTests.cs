@@ -208,6 +208,20 @@ namespace Pridavex.Tests
         }
 
         [Fact]
+        public void ScriptPageWritesTheRequestedIncludesInitCodeAndPluginTagAndTheLoadedServices()
+        {
+            string page = Get("ScriptPage.aspx?script=a.js&script=b.js&script=a.js&init=start()&plugin=remoteControlPlugin", "Cookie", Master);
+            Assert.Contains("<head><script language='javascript' type='text/javascript' src='a.js'></script>\n"
+                + "<script language='javascript' type='text/javascript' src='b.js'></script>\n<script type=\"text/javascript\">start()</script></head>", page);
+            Assert.Contains("<body>\t  <object id='remoteControlPluginNP'\n", page);
+            Assert.Contains("<pre>{\"WindowsRelay\":[{\"Name\":\"relay.exe\",\"Path\":\"Relay/\"}],", page);
+
+            string unknown = Get("ScriptPage.aspx?plugin=chat", "Cookie", Master);
+            Assert.StartsWith("500", unknown);
+            Assert.Contains("The given plugin, chat, was not found", unknown);
+        }
+
+        [Fact]
         public void AspxRequestsNeedAValidSessionWhichEachRequestExtends()
         {
             string none = Get("Cached.aspx");
