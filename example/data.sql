@@ -45,3 +45,11 @@ UPDATE administrators SET lastAdminScopeStr = 'Master' WHERE adminName = 'master
 UPDATE administrators SET lastAdminScopeStr = 'Office' WHERE adminName = 'operator';
 INSERT INTO groupIdMap (groupId, adminName, adminScopeFK) VALUES ('*', 'master', 'Master');
 INSERT INTO groupIdMap (groupId, adminName, adminScopeFK) VALUES ('example.office', 'operator', 'Office');
+-- Backup: desk01 has backup installed; its newest backup is a full that started and is waiting for its log
+-- (job=backupDone, then job=verifyDone, read the files in example/App_Data/UserProfiles/555000000000000001/Audit).
+INSERT INTO backupParams (agentGuid, imageLoc, autoVerifyVol, fullBackupCnt, postCondition) VALUES (555000000000000001, '\\nas\images', 1, 0, 1);
+INSERT INTO backupStatus (backupParamsId, statusType, backupType, startTime, completeTime, fullBakIndex) VALUES (1, 0, 'ful', '2024-01-01 01:00:00.000', '2024-01-01 01:30:00.000', 1);
+-- Offsite: srv1.servers is an offsite server; srv2.servers is its client (a local server) uploading its status from 127.0.0.1.
+INSERT INTO offsiteSrvr (agentGuid, dirPath) VALUES (100000000000000004, 'E:\Offsite');
+INSERT INTO offsiteClient (agentGuid, offsiteMachGuid, dirPath) VALUES (100000000000000005, 100000000000000004, 'D:\LocalServer');
+INSERT INTO userIpInfo (agentGuid, ipAddress) VALUES (100000000000000005, '127.0.0.1');
