@@ -11,7 +11,7 @@ export VSA_CONNECTION_STRING="Data Source=127.0.0.1,$VSA_DB_PORT;Initial Catalog
 EXAMPLE_PORT=${EXAMPLE_PORT:-8080}
 FASTCGI_PORT=${FASTCGI_PORT:-9000}
 for tool in dotnet fastcgi-mono-server4 nginx; do
-    command -v $tool > /dev/null || { echo "$tool is missing: install the .NET 10 SDK and apt-get install mono-complete mono-fastcgi-server4 nginx" >&2; exit 1; }
+    command -v $tool > /dev/null || { echo "$tool is missing (the site needs the .NET 10 SDK and: apt-get install mono-complete mono-fastcgi-server4 nginx)" >&2; exit 1; }
 done
 RUN=$(mktemp -d)
 mkdir -p "$(dirname "$VSA_DB_FILE")"
