@@ -53,3 +53,5 @@ INSERT INTO backupStatus (backupParamsId, statusType, backupType, startTime, com
 INSERT INTO offsiteSrvr (agentGuid, dirPath) VALUES (100000000000000004, 'E:\Offsite');
 INSERT INTO offsiteClient (agentGuid, offsiteMachGuid, dirPath) VALUES (100000000000000005, 100000000000000004, 'D:\LocalServer');
 INSERT INTO userIpInfo (agentGuid, ipAddress) VALUES (100000000000000005, '127.0.0.1');
+-- The example's event type: AgentLogEventHandler writes each event of it to its agent's log (errorLog).
+INSERT INTO applicationEventHandlers (eventType, handlerType) VALUES ('5d3c7f0e-8a41-4b6e-9c2d-1f0a7b3e6d54', 'Example.AgentLogEventHandler, Example');

@@ -105,5 +105,21 @@ namespace Pridavex.Tests
             Assert.IsType<RecordingHandler>(Assert.Single(table.GetEventHandlerList(registered)));
             Assert.Empty(table.GetEventHandlerList(Guid.NewGuid()));
         }
+
+        [Fact]
+        public void ExampleHandlerWritesAnEventOfItsTypeToTheAgentsLog()
+        {
+            Event posted = NewEvent("123456789012", Pair("disk", "C:"), Pair("free", "12"));
+            Db.Execute("INSERT INTO applicationEventHandlers (eventType, handlerType) VALUES (@eventType, 'Example.AgentLogEventHandler, Example')", "@eventType", posted.EventType);
+
+            Assert.Equal("Success", new EventReceiverWebService().ReceiveEvent(posted));
+
+            string sql = "SELECT eventTime FROM errorLog WHERE agentGuid = 123456789012 AND description = @entry";
+            for (int i = 0; i < 100 && Db.Scalar(sql, "@entry", posted.EventSummary + " disk=C: free=12") == null; i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal(posted.EventDate, Db.Scalar(sql, "@entry", posted.EventSummary + " disk=C: free=12"));
+        }
     }
 }
