@@ -53,5 +53,8 @@ INSERT INTO backupStatus (backupParamsId, statusType, backupType, startTime, com
 INSERT INTO offsiteSrvr (agentGuid, dirPath) VALUES (100000000000000004, 'E:\Offsite');
 INSERT INTO offsiteClient (agentGuid, offsiteMachGuid, dirPath) VALUES (100000000000000005, 100000000000000004, 'D:\LocalServer');
 INSERT INTO userIpInfo (agentGuid, ipAddress) VALUES (100000000000000005, '127.0.0.1');
+-- Backup passwords: two logged for desk01 (job=backupFacts answers the newer).
+INSERT INTO backupPassLog (agentGuidProtected, backupPass, eventTime) VALUES (555000000000000001, 'first-pass', '2024-01-01');
+INSERT INTO backupPassLog (agentGuidProtected, backupPass, eventTime) VALUES (555000000000000001, 'second-pass', '2024-06-01');
 -- The example's event type: AgentLogEventHandler writes each event of it to its agent's log (errorLog).
 INSERT INTO applicationEventHandlers (eventType, handlerType) VALUES ('5d3c7f0e-8a41-4b6e-9c2d-1f0a7b3e6d54', 'Example.AgentLogEventHandler, Example');

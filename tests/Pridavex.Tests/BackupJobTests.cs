@@ -178,5 +178,22 @@ namespace Pridavex.Tests
         {
             Assert.Equal(expected, BackupUtilities.DetermineLogType(type, kind, status));
         }
+
+        [Fact]
+        public void BackupFactsJobAnswersFromTheAgentsRows()
+        {
+            const string bare = "600000002";
+            foreach (string table in new[] { "backupParams", "offsiteSrvr", "offsiteClient" })
+            {
+                Db.Execute("DELETE FROM " + table + " WHERE agentGuid IN (@a, @b)", "a", Agent, "b", bare);
+                Db.Execute("INSERT INTO " + table + " (agentGuid) VALUES (@a)", "a", Agent);
+            }
+            Db.Execute("DELETE FROM backupPassLog WHERE agentGuidProtected IN (@a, @b)", "a", Agent, "b", bare);
+            Db.Execute("INSERT INTO backupPassLog (agentGuidProtected, backupPass, eventTime) VALUES (@a, 'new', '2024-06-01')", "a", Agent);
+            Db.Execute("INSERT INTO backupPassLog (agentGuidProtected, backupPass, eventTime) VALUES (@a, 'old', '2024-01-01')", "a", Agent);
+
+            Assert.EndsWith("\nlicensed=True offsiteServer=True localServer=True password=new\n", PageHost.Current.Request("GET", "Jobs.ashx?job=backupFacts&agentGuid=" + Agent, null));
+            Assert.EndsWith("\nlicensed=False offsiteServer=False localServer=False password=\n", PageHost.Current.Request("GET", "Jobs.ashx?job=backupFacts&agentGuid=" + bare, null));
+        }
     }
 }
