@@ -56,5 +56,8 @@ INSERT INTO userIpInfo (agentGuid, ipAddress) VALUES (100000000000000005, '127.0
 -- Backup passwords: two logged for desk01 (job=backupFacts answers the newer).
 INSERT INTO backupPassLog (agentGuidProtected, backupPass, eventTime) VALUES (555000000000000001, 'first-pass', '2024-01-01');
 INSERT INTO backupPassLog (agentGuidProtected, backupPass, eventTime) VALUES (555000000000000001, 'second-pass', '2024-06-01');
+-- Countries: one address range (192.0.2.0-192.0.2.255), and the site's own country for addresses outside it.
+INSERT INTO dlMaint (lowIp, highIp, fullN) VALUES (3221225984, 3221226239, 'United Kingdom');
+UPDATE siteParams SET vsaCountry = 'United States';
 -- The example's event type: AgentLogEventHandler writes each event of it to its agent's log (errorLog).
 INSERT INTO applicationEventHandlers (eventType, handlerType) VALUES ('5d3c7f0e-8a41-4b6e-9c2d-1f0a7b3e6d54', 'Example.AgentLogEventHandler, Example');

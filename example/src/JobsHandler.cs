@@ -53,7 +53,7 @@ namespace Example
             catch (Exception ex) when (!(ex is System.Threading.ThreadAbortException))
             {
                 context.Response.StatusCode = 500;
-                context.Response.Write(ex.GetType().Name + ": " + ex.Message + "\n");
+                context.Response.Write(ex.GetType().Name + ": " + Pridavex.SB.ServerInclude.KException.GetNestedMessages(ex));
             }
         }
 

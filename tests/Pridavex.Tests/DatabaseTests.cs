@@ -103,5 +103,18 @@ namespace Pridavex.Tests
 
             Assert.Equal(0, (int)Db.Scalar("SELECT COUNT(*) FROM tempdb.dbo.sysobjects WHERE id = object_id('" + name + "')"));
         }
+
+        [Theory]
+        [InlineData("203.0.113.9", "Testland")]
+        [InlineData("198.51.100.1", "Siteland")]
+        [InlineData("fe80::1", "")]
+        public void CountryJobFindsTheAddressRangeOrTheSitesCountry(string ip, string country)
+        {
+            Db.Execute("DELETE FROM dlMaint; DELETE FROM siteParams");
+            Db.Execute("INSERT INTO siteParams (serverName, VSAVersion, vsaCountry) VALUES ('SITE', 9050312, 'Siteland')");
+            Db.Execute("INSERT INTO dlMaint (lowIp, highIp, fullN) VALUES (3405803776, 3405804031, 'Testland')");
+
+            Assert.EndsWith("\ncountry=" + country + "\n", PageHost.Current.Request("GET", "Jobs.ashx?job=country&ip=" + ip, null));
+        }
     }
 }

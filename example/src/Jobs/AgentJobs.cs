@@ -12,7 +12,7 @@ using AdminInfo = Pridavex.SB.VSAInterop.Admin.AdminInfo;
 namespace Example
 {
     /// <summary>
-    /// Sessions, administrators and their rights, server settings and agent facts.
+    /// Sessions, administrators and their rights, server settings, the chart palette, an address's country and agent facts.
     /// </summary>
     public partial class JobsHandler
     {
@@ -53,6 +53,8 @@ namespace Example
                 + " help=" + VSAVersion.GetVSAHelpVersionAsInt() + " older=" + DatabaseUtilities.GetVsaVersion();
             jobs["theme"] = context => "theme=" + VSATheming.GetSelectedThemeName();
             jobs["scheme"] = context => "scheme=" + KServerScheme.GetSchemeString(KServerScheme.GetScheme());
+            jobs["palette"] = context => "palette=" + String.Join(" ", Array.ConvertAll(KColors.GetPridavexColors(), color => "#" + ((int)color).ToString("X6")));
+            jobs["country"] = context => "country=" + DatabaseUtilities.GetCountryFromIp(context.Request["ip"]);
             jobs["server"] = context => "serverIp=" + new KServerIPAddress().IPAddress + " serverGuid=" + KServerGuid.Value + " kesInstalled=" + KESHelper.IsInstalled;
             jobs["agent"] = context =>
             {
