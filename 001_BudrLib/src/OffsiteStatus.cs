@@ -66,7 +66,7 @@ namespace BudrLib
 
 			// CURL 7.15.0 sends "curl" in it's header generically - have to accept anything that starts with that
 			// rather than an exact match, which would normally be a better action.
-			if (request.UserAgent.IndexOf("curl") < 0)
+			if (request.UserAgent == null || request.UserAgent.IndexOf("curl") < 0)
 			{
 				// This should never happen under normal circumstances.
 				return "Status not updated due to invalid access";

@@ -158,6 +158,12 @@ namespace Pridavex.Tests
         }
 
         [Fact]
+        public void UploadWithoutAUserAgentIsRefused()
+        {
+            Assert.Equal("Status not updated due to invalid access", Upload(@"<files/>", null));
+        }
+
+        [Fact]
         public void ReadinessMarksAnItemWhoseLastTibIsUploadedAndSchedulesTheOffsiteSyntheticFull()
         {
             Queue("S1", "volBackup2.tib", "S2", false, false, 8);
