@@ -85,9 +85,9 @@ namespace BudrLib
 			}
 
 			string serverAgentGuidStr = BackupUtilities.GetOffsiteServerGuidFromOffsiteClientGuid(clientAgentGuidStr);
-			// Null means this client has no offsite server on record, so there is nowhere to file
-			// its contents.
-			if (serverAgentGuidStr == null)
+			// Empty (no offsiteClient row) means this client has no offsite server on record, so there
+			// is nowhere to file its contents.
+			if (String.IsNullOrEmpty(serverAgentGuidStr))
 			{
 				return "Status not updated since client has no associated server";
 			}

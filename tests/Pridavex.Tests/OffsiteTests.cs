@@ -158,6 +158,15 @@ namespace Pridavex.Tests
         }
 
         [Fact]
+        public void UploadFromAClientWithoutAnOffsiteServerIsRefused()
+        {
+            Db.Execute("DELETE FROM offsiteClient");
+
+            Assert.Equal("Status not updated since client has no associated server", Upload(@"<files><completed><file name=""710000001\notes.doc""/></completed></files>"));
+            Assert.Equal(0, Count("SELECT COUNT(*) FROM offsiteContents"));
+        }
+
+        [Fact]
         public void UploadWithoutAUserAgentIsRefused()
         {
             Assert.Equal("Status not updated due to invalid access", Upload(@"<files/>", null));
