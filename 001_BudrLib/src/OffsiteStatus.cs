@@ -185,7 +185,8 @@ namespace BudrLib
 
 					// Runs after the inserts so that it compares against the new listing. Any
 					// invalidated name this client no longer reports is dropped.
-					sqlCode = @"DELETE FROM invalidatedOffsiteContents WHERE fileName NOT IN
+					sqlCode = @"DELETE FROM invalidatedOffsiteContents WHERE serverAgentGuid = @serverAgentGuid
+								  AND clientAgentGuid = @clientAgentGuid AND fileName NOT IN
 								  (SELECT oc.fileName FROM offsiteContents oc
 									WHERE oc.serverAgentGuid = @serverAgentGuid
 									AND   oc.clientAgentGuid = @clientAgentGuid)";

@@ -173,6 +173,19 @@ namespace Pridavex.Tests
         }
 
         [Fact]
+        public void UploadDropsOnlyItsOwnInvalidatedNamesThatItNoLongerReports()
+        {
+            foreach (string[] row in new[] { new[] { Client, "notes.doc" }, new[] { Client, "gone.doc" }, new[] { "710000003", "other.doc" } })
+            {
+                Db.Execute("INSERT INTO invalidatedOffsiteContents (serverAgentGuid, clientAgentGuid, fileName) VALUES (@s, @c, @f)", "s", Server, "c", row[0], "f", row[1]);
+            }
+
+            Upload(@"<files><completed><file name=""710000001\notes.doc""/></completed></files>");
+
+            Assert.Equal(Client + "=notes.doc; 710000003=other.doc", Column("SELECT clientAgentGuid, fileName FROM invalidatedOffsiteContents ORDER BY clientAgentGuid"));
+        }
+
+        [Fact]
         public void ReadinessMarksAnItemWhoseLastTibIsUploadedAndSchedulesTheOffsiteSyntheticFull()
         {
             Queue("S1", "volBackup2.tib", "S2", false, false, 8);
