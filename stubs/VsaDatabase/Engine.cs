@@ -339,7 +339,8 @@ namespace VsaDatabase
 		{
 			string msg = raw.sqlite3_errmsg(m_db).utf8_to_string();
 			int number = msg.StartsWith("no such table") ? 208 : msg.StartsWith("no such column") ? 207
-				: msg.Contains("syntax error") ? 102 : msg.Contains("UNIQUE") ? 2627 : msg.Contains("already exists") ? 2714 : 50000;
+				: msg.Contains("syntax error") ? 102 : msg.Contains("UNIQUE") ? 2627 : msg.Contains("already exists") ? 2714
+				: msg.StartsWith("The datediff function") ? 535 : 50000;
 			Console.Error.WriteLine("error: " + msg + " in: " + sql);
 			return new SqlError(number, msg);
 		}
@@ -543,8 +544,17 @@ namespace VsaDatabase
 			}
 		}
 
-		/// <summary>Number of datepart boundaries crossed from a to b, as SQL Server counts them.</summary>
+		/// <summary>DATEDIFF: its int result, or SQL Server's error 535 when the count leaves the int range.</summary>
 		public static long? DateDiff(object part, object a, object b)
+		{
+			long? d = Boundaries(part, a, b);
+			if (d < int.MinValue || d > int.MaxValue)
+				throw new SqlError(535, "The datediff function resulted in an overflow. The number of dateparts separating two date/time instances is too large. Try to use datediff with a less precise datepart.");
+			return d;
+		}
+
+		/// <summary>Number of datepart boundaries crossed from a to b, as SQL Server counts them.</summary>
+		static long? Boundaries(object part, object a, object b)
 		{
 			var x = ParseDate(a);
 			var y = ParseDate(b);
