@@ -175,16 +175,22 @@ namespace VsaDatabase
 			string proc = nameLen == 0xFFFF ? (r.UShort() == 10 ? "sp_executesql" : "?") : r.Chars(nameLen);
 			r.UShort();   // option flags
 			var values = new List<KeyValuePair<string, Var>>();
+			string notSupplied = null;
 			while (r.Pos < msg.Length && msg[r.Pos] != 0xFF && msg[r.Pos] != 0x80)
 			{
 				string name = r.Chars(r.Byte());
-				r.Byte();   // status flags
+				// Status flags: 0x02 asks for the parameter's default value (SqlClient's C# null); an
+				// sp_executesql parameter has none.
+				if ((r.Byte() & 0x02) != 0 && values.Count >= 2 && notSupplied == null) notSupplied = name;
 				values.Add(new KeyValuePair<string, Var>(name, r.Value()));
 			}
-			if (!proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || values.Count == 0)
+			if (!proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || values.Count == 0 || notSupplied != null)
 			{
 				var w = new TokenWriter();
-				w.Error(2812, "Could not find stored procedure '" + proc + "'.");
+				if (notSupplied != null)
+					w.Error(8178, "The parameterized query '(" + values[1].Value.Value + ")" + values[0].Value.Value + "' expects the parameter '" + notSupplied + "', which was not supplied.");
+				else
+					w.Error(2812, "Could not find stored procedure '" + proc + "'.");
 				w.Done(0xFE, 0x02, 0, 0);
 				return w.ToArray();
 			}

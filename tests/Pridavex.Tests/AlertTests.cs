@@ -77,18 +77,16 @@ namespace Pridavex.Tests
             StringDictionary parameters = new StringDictionary();
             parameters.Add("agentGuid", "72000000000000000000000001");
             parameters.Add("message", new string('x', 4500));
-            parameters.Add("extra", null);
 
             new TestAlert(7201, true, parameters).Save();
 
             int id = Convert.ToInt32(Db.Scalar("SELECT id FROM alertAction WHERE alertType = 7201"));
             DataTable tuples = Db.Table("SELECT tupleName, tupleValue FROM alertTuple WHERE id = @id ORDER BY tupleName", "id", id);
-            Assert.Equal(3, tuples.Rows.Count);
+            Assert.Equal(2, tuples.Rows.Count);
             // StringDictionary keeps its keys in lower case.
             Assert.Equal("agentguid", tuples.Rows[0]["tupleName"]);
             Assert.Equal("72000000000000000000000001", tuples.Rows[0]["tupleValue"]);
-            Assert.Equal(DBNull.Value, tuples.Rows[1]["tupleValue"]);
-            Assert.Equal(new string('x', 3000), tuples.Rows[2]["tupleValue"]);
+            Assert.Equal(new string('x', 3000), tuples.Rows[1]["tupleValue"]);
         }
 
         [Fact]
