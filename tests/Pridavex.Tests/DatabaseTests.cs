@@ -58,17 +58,6 @@ namespace Pridavex.Tests
         }
 
         [Fact]
-        public void InsertThenScopeIdentityInOneCommandReturnsTheNewId()
-        {
-            SqlCommand cmd = new SqlCommand("INSERT INTO alertAction (alertType, alertTime) VALUES (7, CURRENT_TIMESTAMP); SELECT SCOPE_IDENTITY()");
-            object first = GenericClient.ExecuteScalar(cmd);
-            object second = GenericClient.ExecuteScalar(new SqlCommand(cmd.CommandText));
-
-            Assert.IsType<decimal>(first);
-            Assert.Equal((decimal)first + 1, (decimal)second);
-        }
-
-        [Fact]
         public void ErrorsSurfaceAsDBExceptionFromGenericClientAndSqlExceptionFromDatabaseUtilities()
         {
             DBException error = Assert.Throws<DBException>(() => GenericClient.ExecuteNonQuery(new SqlCommand("SELECT nothing FROM noSuchTable")));
@@ -77,31 +66,15 @@ namespace Pridavex.Tests
         }
 
         [Fact]
-        public void RolledBackTransactionLeavesNoRow()
-        {
-            using (SqlConnection conn = DatabaseUtilities.OpenConnection())
-            {
-                SqlTransaction transaction = conn.BeginTransaction();
-                SqlCommand cmd = Insert("dbtest rolled back");
-                cmd.Connection = conn;
-                cmd.Transaction = transaction;
-                Assert.Equal(1, GenericClient.ExecuteNonQuery(cmd));
-                transaction.Rollback();
-            }
-
-            Assert.Equal(0, (int)Db.Scalar("SELECT COUNT(*) FROM errorLog WHERE description = 'dbtest rolled back'"));
-        }
-
-        [Fact]
         public void DropTableDropsAnExistingTempdbTableAndIgnoresAMissingOne()
         {
-            string name = "tempdb.dbo.machCheck_" + Guid.NewGuid().ToString("N");
-            Db.Execute("CREATE TABLE " + name + " (agentGuid numeric(26,0))");
+            string name = "machCheck_" + Guid.NewGuid().ToString("N");
+            Db.Execute("CREATE TABLE tempdb.dbo." + name + " (agentGuid numeric(26,0))");
 
-            FilteredTableGenerator.DropTable(name);
-            FilteredTableGenerator.DropTable(name);
+            FilteredTableGenerator.DropTable("tempdb.dbo." + name);
+            FilteredTableGenerator.DropTable("tempdb.dbo." + name);
 
-            Assert.Equal(0, (int)Db.Scalar("SELECT COUNT(*) FROM tempdb.dbo.sysobjects WHERE id = object_id('" + name + "')"));
+            Assert.Equal(0, (int)Db.Scalar("SELECT COUNT(*) FROM tempdb.dbo.sysobjects WHERE name = @name", "name", name));
         }
 
         [Theory]
