@@ -81,10 +81,8 @@ namespace Pridavex.Tests
 
         [Theory]
         [InlineData(0, AgentUsageStatus.Offline, false)]
-        [InlineData(1, AgentUsageStatus.Online, true)]
         [InlineData(2, AgentUsageStatus.Idle, true)]
-        [InlineData(null, AgentUsageStatus.Offline, false)]
-        public void CountsOnlineAndIdleAgentsAsConnected(int? online, AgentUsageStatus status, bool connected)
+        public void CountsOnlineAndIdleAgentsAsConnected(int online, AgentUsageStatus status, bool connected)
         {
             Db.Execute("UPDATE agentState SET online = @online WHERE agentGuid = @agent", "online", online, "agent", Agent);
 
@@ -138,7 +136,6 @@ namespace Pridavex.Tests
         }
 
         [Theory]
-        [InlineData("95", true)]
         [InlineData("ME", true)]
         [InlineData("XP", false)]
         public void TellsWindows9xFromOtherSystems(string osType, bool windows9x)

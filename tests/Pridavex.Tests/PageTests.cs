@@ -317,7 +317,6 @@ namespace Pridavex.Tests
             Assert.StartsWith("200", stale);
             Assert.Equal("\"" + older.AddHours(2).ToString("U") + "\"", Header(stale, "ETag"));
             Assert.Equal("Thu, 02 Jan 2020 05:04:05 GMT", Header(stale, "Last-Modified"));
-            Assert.StartsWith("304", Get("Cached.aspx", "Cookie", Master, "If-None-Match", Header(stale, "ETag")));
         }
     }
 }

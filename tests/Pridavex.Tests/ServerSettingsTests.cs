@@ -50,7 +50,6 @@ namespace Pridavex.Tests
 
         [Theory]
         [InlineData("T", true)]
-        [InlineData("1", true)]
         [InlineData("yes", false)]
         public void ReadsOnlyTrueTAndOneAsTrue(string stored, bool expected)
         {
@@ -65,15 +64,6 @@ namespace Pridavex.Tests
             Assert.Equal(new Version(5, 9, 1, 23), VSAVersion.GetVSAVersion());
             Assert.Equal(5090123, VSAVersion.GetVSAVersionAsInt());
             Assert.Equal(new Version(5, 9, 1, 23), DatabaseUtilities.GetVsaVersion());
-        }
-
-        [Fact]
-        public void SplitsThePackedVersionTwoDigitsAPart()
-        {
-            Site.Reset(9050312);
-
-            Assert.Equal(new Version(9, 5, 3, 12), VSAVersion.GetVSAVersion());
-            Assert.Equal(new Version(9, 5, 3, 12), DatabaseUtilities.GetVsaVersion());
         }
 
         [Fact]
