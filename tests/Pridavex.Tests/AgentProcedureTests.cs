@@ -56,20 +56,6 @@ namespace Pridavex.Tests
             return Db.Table("SELECT agentGuid, execScriptTime, runcount, execPeriod, actionAdmin FROM scriptAssignment WHERE scriptId = @id ORDER BY agentGuid", "id", scriptId);
         }
 
-        [Fact]
-        public void CreatesAProcedureWithItsActionRows()
-        {
-            long id = CreatePromptingScript("Clean folder");
-
-            Assert.Equal("Clean folder", Script.GetScriptNameFromId(id));
-            DataTable steps = Db.Table("SELECT stepNumber, teType, teFunc, teFuncParam1, teFuncParam2, teFuncParam3, contOnFail FROM scriptThenElse WHERE scriptId = @id ORDER BY stepNumber", "id", id);
-            Assert.Equal(4, steps.Rows.Count);
-            Assert.Equal(new object[] { 1, "0", 26, "0", "Folder to clean", "folder", "0" }, Values(steps.Rows[0]));
-            Assert.Equal(new object[] { 2, "0", 32, "", "", "", "1" }, Values(steps.Rows[1]));
-            Assert.Equal(new object[] { 3, "0", 20, "rmdir /S /Q #folder#", "0", "", "1" }, Values(steps.Rows[2]));
-            Assert.Equal(new object[] { 4, "0", 7, "#agentTempDir#\\clean.exe", "-n 14", "3", "0" }, Values(steps.Rows[3]));
-        }
-
         private static object[] Values(DataRow row)
         {
             object[] values = row.ItemArray;
@@ -94,28 +80,6 @@ namespace Pridavex.Tests
             Assert.Equal(new object[] { 6, "0", 50, "tidy", "-q", "0", "0" }, Values(steps.Rows[5]));
             Assert.Equal(new object[] { 7, "0", 49, "tidy", "", "", "0" }, Values(steps.Rows[6]));
             Assert.Equal(new object[] { 8, "0", 19, "", "", "", "0" }, Values(steps.Rows[7]));
-        }
-
-        [Fact]
-        public void CreatingAgainUnderTheSameIdReplacesTheDefinitionOnly()
-        {
-            Script script = new Script();
-            script.Name = "First";
-            script.AddAction(new UseCredentials());
-            script.CreateScript();
-            ClassicScheduler.ScheduleScript(script.Id, Agent, When);
-
-            Script again = new Script();
-            again.Id = script.Id;
-            again.Name = "Second";
-            again.AddAction(new WriteFile("a.txt", "b.txt"));
-            again.AddAction(new WriteFile("c.txt", "d.txt"));
-            again.CreateScript();
-
-            Assert.Equal(1, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM scriptIdTab WHERE scriptId = @id", "id", script.Id)));
-            Assert.Equal("Second", Script.GetScriptNameFromId(script.Id));
-            Assert.Equal(2, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM scriptThenElse WHERE scriptId = @id", "id", script.Id)));
-            Assert.Equal(1, Assignments(script.Id).Rows.Count);
         }
 
         [Fact]

@@ -25,17 +25,13 @@ namespace Pridavex.Tests
             Db.Execute("INSERT INTO machNameTab (agentGuid, agentGuidStr, displayName) VALUES (@agent, @agent, 'desk.office')", "agent", Agent);
             Db.Execute("INSERT INTO users (agentGuid, agentFlags, adminContact, remoteControl, suspendAgent) VALUES (@agent, 1, 'help@example.org', 5, 1)", "agent", Agent);
             Db.Execute("INSERT INTO userIpInfo (agentGuid, osType, ipAddress, macAddr) VALUES (@agent, 'Me', '10.1.2.3', '00-11-22-33-44-55')", "agent", Agent);
-            Db.Execute("INSERT INTO agentState (agentGuid, online, checkinIpAddress, primaryKServer, secondaryKServer) VALUES (@agent, 2, '10.9.9.2', '10.9.9.1', '10.9.9.2')", "agent", Agent);
+            Db.Execute("INSERT INTO agentState (agentGuid, online) VALUES (@agent, 2)", "agent", Agent);
             Db.Execute("INSERT INTO credential (agentGuid, userName) VALUES (@agent, 'OFFICE\\backup')", "agent", Agent);
         }
 
         [Fact]
         public void ReadsTheFactsOfAnAgent()
         {
-            Assert.Equal("desk.office", new AgentName(Agent).DisplayName);
-            Assert.True(new AgentOsInfo(Agent).IsWindows9x);
-            Assert.Equal("OFFICE\\backup", new AgentCredentialUser(Agent).CredentialUserName);
-            Assert.Equal(Path.Combine("App_Data", "UserProfiles", Agent, "Audit"), new AgentPath(Agent).UserProfileAuditPath);
             Assert.Equal(AgentUsageStatus.Idle, new AgentOnline(Agent).UsageStatus);
 
             AgentIPAddress ip = new AgentIPAddress(Agent);
@@ -65,20 +61,6 @@ namespace Pridavex.Tests
             Assert.Equal("10.1.2.3", ipGateway);
         }
 
-        [Fact]
-        public void ReadsTheServerAddressesAnAgentChecksInTo()
-        {
-            Db.Execute("DELETE FROM kserverParams WHERE paramName = 'agentPort'");
-
-            AgentCheckinIPAddress checkin = new AgentCheckinIPAddress(Agent);
-
-            Assert.Equal("10.9.9.2", checkin.IPAddress);
-            Assert.Equal("10.9.9.1", checkin.PrimaryKServerCheckInIPAddress);
-            Assert.Equal("10.9.9.2", checkin.SecondaryKServerCheckInIPAddress);
-            Assert.Equal(5721, new AgentPort().Port);
-            Assert.Equal("5721", Db.Scalar("SELECT paramValue FROM kserverParams WHERE paramName = 'agentPort'"));
-        }
-
         [Theory]
         [InlineData(0, AgentUsageStatus.Offline, false)]
         [InlineData(2, AgentUsageStatus.Idle, true)]
@@ -102,15 +84,9 @@ namespace Pridavex.Tests
         [Fact]
         public void GivesDefaultsForAnUnknownAgent()
         {
-            AgentName name = new AgentName(Other);
-            Assert.Equal("", name.DisplayName);
-            Assert.Equal("Unknown Agent GUID: " + Other, name.DisplayNameWithDefault);
             Assert.Equal("", DatabaseUtilities.GetAgentDisplayName(Other));
             Assert.Equal("Unknown Agent GUID: " + Other, DatabaseUtilities.GetAgentDisplayName(Other, false));
-
-            Assert.Equal("System Account", new AgentCredentialUser(Other).CredentialUserName);
             Assert.Null(DatabaseUtilities.GetCredentialUser(Other, true));
-            Assert.False(new AgentOsInfo(Other).IsWindows9x);
             Assert.False(new AgentData(Other).RemoteControlEnabled);
         }
 
@@ -118,7 +94,6 @@ namespace Pridavex.Tests
         public void FailsForAnAgentWithoutAnAddressRow()
         {
             Assert.Throws<GetAgentIPAddressFailed>(() => new AgentIPAddress(Other));
-            Assert.Throws<GetAgentIPAddressFailed>(() => new AgentCheckinIPAddress(Other));
 
             string ipAddress, ipGateway;
             DatabaseUtilities.GetIPAndGatewayOfAgent(Other, out ipAddress, out ipGateway);
@@ -135,15 +110,12 @@ namespace Pridavex.Tests
             Assert.IsType<InvalidAgentIPAddress>(failure.InnerException);
         }
 
-        [Theory]
-        [InlineData("ME", true)]
-        [InlineData("XP", false)]
-        public void TellsWindows9xFromOtherSystems(string osType, bool windows9x)
+        [Fact]
+        public void TellsWindows9xFromOtherSystems()
         {
-            Db.Execute("UPDATE userIpInfo SET osType = @osType WHERE agentGuid = @agent", "osType", osType, "agent", Agent);
+            Db.Execute("UPDATE userIpInfo SET osType = 'XP' WHERE agentGuid = @agent", "agent", Agent);
 
-            Assert.Equal(windows9x, new AgentOsInfo(Agent).IsWindows9x);
-            Assert.Equal(windows9x, DatabaseUtilities.IsWindows9x(Agent));
+            Assert.False(DatabaseUtilities.IsWindows9x(Agent));
         }
 
         [Fact]

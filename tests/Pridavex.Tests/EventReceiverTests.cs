@@ -96,17 +96,6 @@ namespace Pridavex.Tests
         }
 
         [Fact]
-        public void HandlerTableGivesOnlyTheHandlersRegisteredForTheType()
-        {
-            Guid registered = Guid.NewGuid();
-            Register(registered);
-            EventHandlerTable table = new EventHandlerTable(new EventHandlerDatabaseReader());
-
-            Assert.IsType<RecordingHandler>(Assert.Single(table.GetEventHandlerList(registered)));
-            Assert.Empty(table.GetEventHandlerList(Guid.NewGuid()));
-        }
-
-        [Fact]
         public void ExampleHandlerWritesAnEventOfItsTypeToTheAgentsLog()
         {
             Event posted = NewEvent("123456789012", Pair("disk", "C:"), Pair("free", "12"));

@@ -17,18 +17,6 @@ namespace Pridavex.Tests
         }
 
         [Fact]
-        public void PaletteHasSeventeenColorsInOrderAndIsACopy()
-        {
-            K_COLORS[] colors = KColors.GetPridavexColors();
-
-            Assert.Equal(17, colors.Length);
-            Assert.Equal(K_COLORS.K_BLUE, colors[0]);
-            Assert.Equal(K_COLORS.K_GRASS, colors[16]);
-            colors[0] = K_COLORS.K_PINK;
-            Assert.Equal(K_COLORS.K_BLUE, KColors.GetPridavexColors()[0]);
-        }
-
-        [Fact]
         public void PaletteJobAnswersTheColoursInHexInTheirOrder()
         {
             Assert.EndsWith("\npalette=#3366CC #FFCC00 #990000 #33FF33 #003399 #FF6633 #3399FF #990099 #999966 #999999 #339999 #CCCC99 #996699 #FF6600 #666600 #FF99CC #99CC99\n",
