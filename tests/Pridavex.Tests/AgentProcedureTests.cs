@@ -143,6 +143,20 @@ namespace Pridavex.Tests
         }
 
         [Fact]
+        public void DeletesByIdOnlyTheProcedureOfThatId()
+        {
+            long id = CreatePromptingScript("Same name");
+            long other = CreatePromptingScript("Same name");
+            ClassicScheduler.ScheduleScript(id, Agent, When);
+
+            ScriptUtilities.DeleteScriptById(id);
+
+            Assert.Equal("", DatabaseUtilities.GetScriptNameFromId(id));
+            Assert.Equal(0, Assignments(id).Rows.Count);
+            Assert.Equal("Same name", DatabaseUtilities.GetScriptNameFromId(other));
+        }
+
+        [Fact]
         public void WritesAndCancelsACalendarSchedule()
         {
             long id = CreatePromptingScript("Calendar");

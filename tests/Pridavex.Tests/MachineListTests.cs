@@ -188,6 +188,26 @@ namespace Pridavex.Tests
         }
 
         [Fact]
+        public void GroupsAreTheSelectedFilterAndTheGroupsOfTheSessionsScope()
+        {
+            Seed(10, 0);
+            Db.Execute("UPDATE administrators SET lastAdminScopeStr = adminName");
+            Db.Execute("UPDATE groupIdMap SET adminScopeFK = adminName");
+            Db.Execute("DELETE FROM machGroup");
+            Db.Execute("INSERT INTO machGroup (groupName, partitionId) VALUES ('ml.b', 1), ('ml.a', 1), ('other', 2)");
+            Db.Execute("DELETE FROM adminMachFil");
+            Db.Execute("INSERT INTO adminMachFil (adminId, groupIdFil) VALUES (@id, 'ml.a')", "id", OperatorId);
+
+            Request(OperatorSession);
+            Assert.Equal("ml.a", GroupFilter.GetSelectedGroupIdFilter());
+            Assert.Equal(new[] { "ml.a" }, GroupFilter.GetValidGroupIdFilterListForAdmin().Cast<string>().ToArray());
+
+            Request(MasterSession);
+            Assert.Equal("", GroupFilter.GetSelectedGroupIdFilter());
+            Assert.Equal(new[] { "ml.a", "ml.b" }, GroupFilter.GetValidGroupIdFilterListForAdmin().Cast<string>().ToArray());
+        }
+
+        [Fact]
         public void AdministratorsReachOnlyTheAgentsAndFunctionsOfTheirScope()
         {
             Seed(10, 0);

@@ -95,8 +95,8 @@ namespace Pridavex.Tests
 
     /// <summary>
     /// The page bases through the example site's pages: the module page's licence notice, the resource editor,
-    /// the secured page, the caching wrapper and the site as a LiveConnect application; then the rules of
-    /// translation and of the ETag.
+    /// the secured page, the caching wrapper, the site as a LiveConnect application and the jobs that read the
+    /// site's files or cookies (server, sessionPeriod); then the rules of translation and of the ETag.
     /// </summary>
     public class PageTests
     {
@@ -219,6 +219,22 @@ namespace Pridavex.Tests
             string unknown = Get("ScriptPage.aspx?plugin=chat", "Cookie", Master);
             Assert.StartsWith("500", unknown);
             Assert.Contains("The given plugin, chat, was not found", unknown);
+        }
+
+        [Fact]
+        public void ServerJobGivesTheServersAddressAndGuidAndFindsTheInstalledAddOn()
+        {
+            Db.Execute("DELETE FROM serverInfo");
+            Db.Execute("INSERT INTO serverInfo (serverName, userProfiles, serverIp) VALUES ('SITE', 'profiles', '10.0.0.5')");
+
+            Assert.EndsWith("\nserverIp=10.0.0.5 serverGuid=123456789 kesInstalled=True\n", Get("Jobs.ashx?job=server"));
+        }
+
+        [Fact]
+        public void SessionPeriodJobGivesTheSitesPeriodAndTheSessionCookieOrNone()
+        {
+            Assert.EndsWith("\nseconds=1200 cookie=" + Pridavex.Tests.Site.MasterSession + "\n", Get("Jobs.ashx?job=sessionPeriod", "Cookie", Master));
+            Assert.EndsWith("\nseconds=1200 cookie=none\n", Get("Jobs.ashx?job=sessionPeriod"));
         }
 
         [Fact]
