@@ -8,10 +8,10 @@ namespace Pridavex.Utility
     /// Values kept for the current HTTP request only (HttpContext.Items); outside a request, for
     /// the current thread.
     /// </summary>
-    public static class RequestStorage
+    public class RequestStorage
     {
         [ThreadStatic]
-        private static Hashtable t_threadItems;
+        private static Hashtable s_threadItems;
 
         private static IDictionary Items
         {
@@ -21,11 +21,11 @@ namespace Pridavex.Utility
                 {
                     return HttpContext.Current.Items;
                 }
-                if (t_threadItems == null)
+                if (s_threadItems == null)
                 {
-                    t_threadItems = new Hashtable();
+                    s_threadItems = new Hashtable();
                 }
-                return t_threadItems;
+                return s_threadItems;
             }
         }
 

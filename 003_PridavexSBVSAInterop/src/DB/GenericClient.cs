@@ -11,7 +11,7 @@ namespace Pridavex.SB.VSAInterop.DB
     /// runs on it. The parameters are detached afterwards, so the same SqlParameter objects can be
     /// handed to another command. A database error is thrown as a DBException.
     /// </summary>
-    public static class GenericClient
+    public class GenericClient
     {
         public static DataTable ExecuteDataTable(SqlCommand cmd)
         {

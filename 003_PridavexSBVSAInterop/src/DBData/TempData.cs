@@ -7,7 +7,7 @@ namespace Pridavex.SB.VSAInterop.DBData
     /// <summary>
     /// Named values kept in the tempData table until they expire.
     /// </summary>
-    public static class TempData
+    public class TempData
     {
         public const int MaxValueLength = 4000;
 

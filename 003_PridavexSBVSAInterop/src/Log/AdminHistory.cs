@@ -9,7 +9,7 @@ namespace Pridavex.SB.VSAInterop.Log
 	/// <summary>
 	/// The pages that the signed-in administrator has visited (adminHistory), newest last.
 	/// </summary>
-	public static class AdminHistory
+	public class AdminHistory
 	{
 		public static void AddEntry
 			(

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Pridavex.SB.VSAInterop.Utilities
 {
-    public static class ListUtilities
+    public class ListUtilities
     {
         public static string Join(string separator, IEnumerable<string> items)
         {

@@ -7,7 +7,7 @@ namespace Pridavex.SB.VSAInterop.Utilities
     /// Reaches types of the hosting server that this library does not reference, by their full names
     /// among the assemblies loaded in the application. A missing type gives null instead of an error.
     /// </summary>
-    public static class ReflectionUtilities
+    public class ReflectionUtilities
     {
         public static Type FindType(string typeName)
         {

@@ -10,7 +10,7 @@ namespace Pridavex.Utility.ConnectionString
     /// application's configuration (connectionStrings); the environment variable
     /// VSA_CONNECTION_STRING, when set, takes its place.
     /// </summary>
-    public static class ConnectionFactory
+    public class ConnectionFactory
     {
         public const string SettingName = "VSA";
 

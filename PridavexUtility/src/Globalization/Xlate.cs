@@ -9,7 +9,7 @@ namespace Pridavex.Utility.Globalization
     /// of the code are its English texts; no other language pack is installed on this server, so
     /// a text translates to itself.
     /// </summary>
-    public static class Xlate
+    public class Xlate
     {
         public static string Translate(string text)
         {

@@ -9,7 +9,7 @@ namespace Pridavex.Utility.Session
     /// <summary>
     /// Checks and extends the server session (the appSession row) of the current request.
     /// </summary>
-    public static class SessionValidator
+    public class SessionValidator
     {
         /// <summary>
         /// A session started through the API is named by the last 8 characters of its logon guid, as
