@@ -6,7 +6,8 @@ using Xunit;
 namespace Pridavex.Tests
 {
     /// <summary>
-    /// 002's DatabaseUtilities (temp data) and the machine list's temporary tables against the database stand-in.
+    /// 002's DatabaseUtilities (temp data, the country of an address) and the machine list's temporary tables
+    /// against the database stand-in.
     /// </summary>
     public class DatabaseTests
     {
