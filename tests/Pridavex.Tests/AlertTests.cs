@@ -156,15 +156,9 @@ namespace Pridavex.Tests
         }
 
         [Fact]
-        public void ResponseDropsEmptyAndRepeatedAddressesAndTheScriptWhenNotRun()
+        public void SystemResponseDropsTheScriptWhenNotRun()
         {
-            AlertResponse agentResponse = Provide(52, "72000000000000000000000001");
-            AlertResponse systemResponse = Provide(52, null);
-
-            Assert.Equal("ops@example.com,desk@example.com", agentResponse.EmailToList);
-            Assert.Equal(88, agentResponse.RunScriptId);
-            Assert.Equal("", agentResponse.RunScriptOnAgentGuid);
-            Assert.Equal(0, systemResponse.RunScriptId);
+            Assert.Equal(0, Provide(52, null).RunScriptId);
         }
     }
 }

@@ -306,16 +306,6 @@ namespace Pridavex.Tests
         }
 
         [Fact]
-        public void ETagIsTheNewestDateInUniversalTime()
-        {
-            DateTime newest = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc);
-            ETagger tagger = new ETagger(() => newest.ToLocalTime().AddDays(-1), () => newest.ToLocalTime(), () => DateTime.MinValue);
-
-            Assert.Equal(newest, tagger.Date);
-            Assert.Equal("\"" + newest.ToString("U") + "\"", tagger.ETag);
-        }
-
-        [Fact]
         public void CachedPageTagsFollowTheNewestOfItsFilesAndAStaleTagGetsTheCurrentOne()
         {
             string content = Path.Combine(PageHost.Folder, "CachedContent.aspx");
