@@ -104,11 +104,12 @@ namespace Pridavex.Tests
             Assert.Equal("Success", new EventReceiverWebService().ReceiveEvent(posted));
 
             string sql = "SELECT eventTime FROM errorLog WHERE agentGuid = 123456789012 AND description = @entry";
-            for (int i = 0; i < 100 && Db.Scalar(sql, "@entry", posted.EventSummary + " disk=C: free=12") == null; i++)
+            string entry = posted.EventSummary + " disk=C: free=12";
+            for (int i = 0; i < 100 && Db.Scalar(sql, "@entry", entry) == null; i++)
             {
                 Thread.Sleep(100);
             }
-            Assert.Equal(posted.EventDate, Db.Scalar(sql, "@entry", posted.EventSummary + " disk=C: free=12"));
+            Assert.Equal(posted.EventDate, Db.Scalar(sql, "@entry", entry));
         }
     }
 }
