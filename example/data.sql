@@ -25,6 +25,7 @@ INSERT INTO credential (agentGuid, userName) VALUES (555000000000000001, 'OFFICE
 INSERT INTO adminDefaults (adminName, tzMinOffset, tzClientMinOffset, adminTimePref, vncFlags, kVncFlags) VALUES ('master', 60, -60, 1, 1, 1);
 INSERT INTO funcList (id, label) VALUES (170100, 'Remote Control');
 INSERT INTO partnerPref (partitionId, colorPalate) VALUES (1, '6');
+INSERT INTO kserverParams (paramName, paramValue) VALUES ('vncPort', '5900');
 -- One object shared per object: master (1001) has chosen to share it with the operator (1002) and group 1.
 INSERT INTO sharedObject (ID, name, ShareAll, ReadWrite) VALUES (1, 'Nightly backup report', 0, 0);
 INSERT INTO sharedObjectSecurityTemp (ID, AdminID, ObjectType, ShareAll, ReadWrite, TempRowIsShareValues) VALUES (1001, 0, 7, 0, 1, 1);
@@ -51,7 +52,11 @@ INSERT INTO backupParams (agentGuid, imageLoc, autoVerifyVol, fullBackupCnt, pos
 INSERT INTO backupStatus (backupParamsId, statusType, backupType, startTime, completeTime, fullBakIndex) VALUES (1, 0, 'ful', '2024-01-01 01:00:00.000', '2024-01-01 01:30:00.000', 1);
 -- Offsite: srv1.servers is an offsite server; srv2.servers is its client (a local server) uploading its status from 127.0.0.1.
 INSERT INTO offsiteSrvr (agentGuid, dirPath) VALUES (100000000000000004, 'E:\Offsite');
-INSERT INTO offsiteClient (agentGuid, offsiteMachGuid, dirPath) VALUES (100000000000000005, 100000000000000004, 'D:\LocalServer');
+-- Its replication window is the whole day, every day (minute 0 to 1440), and nothing is left to upload until its first status.
+INSERT INTO offsiteClient (agentGuid, offsiteMachGuid, dirPath, bytesRemaining,
+	sunStartMin, monStartMin, tueStartMin, wedStartMin, thuStartMin, friStartMin, satStartMin,
+	sunEndMin, monEndMin, tueEndMin, wedEndMin, thuEndMin, friEndMin, satEndMin)
+	VALUES (100000000000000005, 100000000000000004, 'D:\LocalServer', 0, 0, 0, 0, 0, 0, 0, 0, 1440, 1440, 1440, 1440, 1440, 1440, 1440);
 INSERT INTO userIpInfo (agentGuid, ipAddress) VALUES (100000000000000005, '127.0.0.1');
 -- Backup passwords: two logged for desk01 (job=backupFacts answers the newer).
 INSERT INTO backupPassLog (agentGuidProtected, backupPass, eventTime) VALUES (555000000000000001, 'first-pass', '2024-01-01');
