@@ -209,7 +209,7 @@ namespace Pridavex.SB.VSAInterop.Alert
             this.requestPayload = requestPayload;
             this.responseStrings = responseStrings;
 
-            if (this.responseStrings.Length == 0)
+            if (this.responseStrings == null || this.responseStrings.Length == 0)
                 this.responseStrings = new string[] { "NO RESPONSE" };
         }
 

@@ -18,6 +18,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
         public static DateTime PluginsLoaded { get; private set; }
         public static PluginList Plugins { get; private set; }
         public static ServiceResourceList Services { get; private set; }
+        private static readonly object s_pluginsLock = new object();
 
         protected abstract string PluginsJSONFile { get; }
 
@@ -130,12 +131,13 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
             }
 
             // Load into plugins collection
-            lock ( LiveConnectApplication.Plugins )
+            lock ( s_pluginsLock )
             {
-                // A new list is built and assigned, and PluginsLoaded is set only after a
-                // successful Load.
-                LiveConnectApplication.Plugins = new PluginList();
-                LiveConnectApplication.Plugins.Load( plugins );
+                // A new list is built, and it is assigned and PluginsLoaded is set only after a
+                // successful Load, so readers never see a partly loaded list.
+                PluginList loadedPlugins = new PluginList();
+                loadedPlugins.Load( plugins );
+                LiveConnectApplication.Plugins = loadedPlugins;
 
                 // Store plugins file version
                 PluginsLoaded = pluginsList.LastWriteTimeUtc;

@@ -29,10 +29,9 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 			AgentIPAddress agentIP = new AgentIPAddress( AgentGuid );
 			AgentIP = agentIP.IPAddress;
 			
-			System.Random r = new Random();
-			// Random.Next excludes its upper bound, so SESSION_MAX_VALUE itself is never chosen. A
-			// new unseeded Random is made each time, so two objects built close together can get
-			// the same id.
+			// Seeded from a new GUID, so two objects built close together do not share a seed.
+			System.Random r = new Random( Guid.NewGuid().GetHashCode() );
+			// Random.Next excludes its upper bound, so SESSION_MAX_VALUE itself is never chosen.
 			SessionId = Convert.ToUInt32( r.Next( SESSION_MIN_VALUE, SESSION_MAX_VALUE ) );
 		}
 		
@@ -222,7 +221,8 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 						//	Add the VSA's local IP address, if available, to the list as the third address if it is
 						//	unique.
 						//
-						if( agentIP.PrimaryKServerCheckInIPAddress != KServerIPAddress )
+						if( agentIP.PrimaryKServerCheckInIPAddress != KServerIPAddress
+							&& agentIP.SecondaryKServerCheckInIPAddress != KServerIPAddress )
 						{
 							list.Append( "," + KServerIPAddress + ":" + AgentPort );
 						}

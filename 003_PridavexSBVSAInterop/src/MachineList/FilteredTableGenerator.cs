@@ -118,8 +118,8 @@ namespace Pridavex.SB.VSAInterop.MachineList
 			if (!s_guidList.IsMatch(exceptionList)) 
 				throw new ArgumentException(String.Format("Invalid characters in list of guids: {0}", exceptionList));
 
-			//Make sure list doesn't end in a comma
-			exceptionList = exceptionList.Trim(new char[] { ',' });
+			//Make sure the ids are joined by single commas, with none at either end
+			exceptionList = Regex.Replace(exceptionList, "[\\s,]+", ",").Trim(new char[] { ',' });
 
 			// An empty list after trimming means "everything" under select all, but "nothing
 			// chosen" otherwise, which is rejected rather than producing an empty table.

@@ -53,10 +53,9 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure.Action
 
         public override string ToString()
         {
-            // ActionType is inserted directly after CommandLine with no separator.
             return string.Format(
-                "Run Proc File (Mac) '{0}' {1}{2}{3}",
-                ProcName, CommandLine, ActionType, ContinueOnFailureString);
+                "Run Proc File (Mac) '{0}' {1}{2}",
+                ProcName, CommandLine, ContinueOnFailureString);
         }
     }
 }
