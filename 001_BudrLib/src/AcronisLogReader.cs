@@ -61,16 +61,16 @@ namespace BudrLib
 
         /// <summary>
         /// Needs a loaded log, because m_logXml is dereferenced without a null check. GetAttribute
-        /// returns an empty string, not null, for a missing attribute, so the null checks here
-        /// always pass.
+        /// returns an empty string, not null, for a missing attribute, so the build is added only
+        /// when both attributes have a value.
         /// </summary>
         public string GetVersion(bool includeBuildNumber)
         {
             string version = m_logXml.DocumentElement.GetAttribute("version");
-            if (includeBuildNumber && (version != null))
+            if (includeBuildNumber && !String.IsNullOrEmpty(version))
             {
                 string build = m_logXml.DocumentElement.GetAttribute("build");
-                if (build != null)
+                if (!String.IsNullOrEmpty(build))
                 {
                     version = version + "-" + build;
                 }
@@ -167,16 +167,16 @@ namespace BudrLib
                 else if (lowerInvariantLine.IndexOf("archive index") >= 0 || lowerInvariantLine.IndexOf("pit number") >= 0)
                 {
                     // Parses the text after the last colon, so "Archive index: 3" gives 3. If the
-                    // parse fails, TryParse writes 0 to archiveIndex, overwriting any earlier
-                    // value.
-                    Int32.TryParse(line.Substring(line.LastIndexOf(":") + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out archiveIndex);
+                    // parse fails, archiveIndex keeps its earlier value.
+                    int index;
+                    if (Int32.TryParse(line.Substring(line.LastIndexOf(":") + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out index))
+                        archiveIndex = index;
                 }
                 else if (lowerInvariantLine.IndexOf("not found") >= 0)
                 {
                     AgentCredentialUser ac = new AgentCredentialUser(m_agentGuid);
-                    // Skips as many characters as "not found" has, counted from the start of the
-                    // line, not from where the phrase occurs.
-                    string path = line.Substring("not found".Length);
+                    // The path is the text after the phrase, wherever it occurs in the line.
+                    string path = line.Substring(lowerInvariantLine.IndexOf("not found") + "not found".Length);
                     entry.AddDetailsText(Pridavex.Utility.Globalization.Xlate.Format("Path not found or {0} does not have rights to the path - {1}", ac.CredentialUserName, path));
                 }
                 else if (lowerInvariantLine.IndexOf("user name or password for the remote resource") >= 0 &&
@@ -289,9 +289,8 @@ namespace BudrLib
 
                 if (lowerInvariantLine.IndexOf("verification failed") >= 0)
                 {
-                    // The lower-cased form is stored, so a failure EntryText is all lower case,
-                    // while the lastLine fallback keeps its original case.
-                    lastFailureLine = lowerInvariantLine;
+                    // The line is stored in its original case, like the lastLine fallback.
+                    lastFailureLine = line;
                 }
 
                 lastLine = line;

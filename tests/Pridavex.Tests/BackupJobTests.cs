@@ -99,7 +99,7 @@ namespace Pridavex.Tests
         public void BackupLogSuccessStopsAtTheSuccessLineWithTheIndexReadBeforeIt()
         {
             int index;
-            BackupLogEntry entry = ReadBackup(Log("Pit number: 3", "12:00 === Backup operation succeeded", "Archive index: 7", "Operation failed"), out index);
+            BackupLogEntry entry = ReadBackup(Log("Pit number: 3", "Archive index: none", "12:00 === Backup operation succeeded", "Archive index: 7", "Operation failed"), out index);
 
             Assert.Equal(BackupStatus.Succeeded, entry.Status);
             Assert.Equal(3, index);
@@ -122,10 +122,11 @@ namespace Pridavex.Tests
         public void BackupLogFailureNamesTheLastFailedLineAfterTheLastWriteError()
         {
             int index;
-            BackupLogEntry entry = ReadBackup(Log("Write error on sector 5", "Connect failed at attempt 1", "x === Operation failed: access denied", "Cleaning up"), out index);
+            BackupLogEntry entry = ReadBackup(Log("Write error on sector 5", "Source folder not found: D:\\Data", "Connect failed at attempt 1", "x === Operation failed: access denied", "Cleaning up"), out index);
 
             Assert.Equal(BackupStatus.Failed, entry.Status);
             Assert.Equal("Write error on sector 5 - Operation failed: access denied", entry.EntryText);
+            Assert.EndsWith("rights to the path - : D:\\Data", entry.DetailsText);
         }
 
         [Fact]
@@ -163,7 +164,7 @@ namespace Pridavex.Tests
 
             new AcronisLogReader(Agent, Write(Log("Verification FAILED: CRC", "Done"))).ReadVerifyLog(out entry);
             Assert.Equal(BackupStatus.Failed, entry.Status);
-            Assert.Equal("verification failed: crc", entry.EntryText);
+            Assert.Equal("Verification FAILED: CRC", entry.EntryText);
         }
 
         [Theory]
