@@ -162,14 +162,15 @@ namespace BudrLib
         {
             DateTime time = DateTime.MinValue;
 
-            string cmd = "SELECT MIN(completeTime) AS minCompleteTime FROM backupStatus WHERE backupParamsId = @backupParamsId";
+            string cmd = "SELECT MIN(completeTime) AS minCompleteTime FROM backupStatus WHERE backupParamsId = @backupParamsId AND statusType = @statusType";
 
             time = Convert.ToDateTime(GenericClient.ExecuteScalar(
                 new SqlCommand(cmd)
                 {
                     Parameters = 
                     {
-                        new SqlParameter("backupParamsId", backupParamsId)
+                        new SqlParameter("backupParamsId", backupParamsId),
+                        new SqlParameter("statusType", type == BackupType.Volume ? 0 : 2)
                     }
                 }));
 
@@ -1137,6 +1138,13 @@ namespace BudrLib
                 }
                 catch
                 {
+                    // A prep log that cannot be read, e.g. one cut short, is taken as an
+                    // interrupted process.
+                    failedInAWayThatNeedsRetry = true;
+                    logEntry.Status = BackupStatus.Failed;
+                    logEntry.EntryText = offsiteBackup ?
+                        Xlate.Format("The synthetic full process was interrupted on the offsite server (perhaps the machine was rebooted).") :
+                        Xlate.Format("The synthetic full process was interrupted (perhaps the machine was rebooted or the user killed the process).");
                 }
             }
         }

@@ -62,11 +62,15 @@ namespace Pridavex.Tests
         public void BackupJobRecordsAFinishedFullBackupOnceAndSchedulesItsVerify()
         {
             string audit = SeedFinishedFullBackup();
+            // An older folder backup does not keep the volume logs from before the oldest volume tib.
+            Db.Execute("INSERT INTO backupStatus (backupParamsId, statusType, backupType, startTime, completeTime, fullBakIndex) VALUES (601, 2, 'ful', '2023-06-01 01:00', '2023-06-01 01:30', 1)");
+            File.WriteAllText(Path.Combine(audit, "volBackupLog2023.12.01_01.30.00.xml"), Log("Backup succeeded"));
 
             BackupJob job = BackupJob.CreateFromBackupLog(Agent);
 
             Assert.True(job.Succeeded, job.LogDetails);
-            System.Data.DataRow status = Db.Table("SELECT result, backupIndex, archiveIndex, imageSize FROM backupStatus WHERE backupParamsId = 601").Rows[0];
+            Assert.False(File.Exists(Path.Combine(audit, "volBackupLog2023.12.01_01.30.00.xml")));
+            System.Data.DataRow status = Db.Table("SELECT result, backupIndex, archiveIndex, imageSize FROM backupStatus WHERE backupParamsId = 601 AND statusType = 0").Rows[0];
             Assert.Equal(new object[] { 1, 1, 1, 1073741824L }, new object[] { Convert.ToInt32(status[0]), Convert.ToInt32(status[1]), Convert.ToInt32(status[2]), Convert.ToInt64(status[3]) });
             System.Data.DataRow log = Db.Table("SELECT statusType, result, durationSec FROM backupLog WHERE agentGuid = @a", "a", Agent).Rows[0];
             Assert.Equal(new[] { 0, 1, 1800 }, new[] { Convert.ToInt32(log[0]), Convert.ToInt32(log[1]), Convert.ToInt32(log[2]) });

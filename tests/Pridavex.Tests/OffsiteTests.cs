@@ -266,6 +266,16 @@ namespace Pridavex.Tests
         }
 
         [Fact]
+        public void FinishWithAPrepLogCutShortFailsAsInterrupted()
+        {
+            Queue("S1", "volBackup2.tib", "S2", true, true, 8);
+            string managed = FinishedRun(123);
+            File.WriteAllText(Path.Combine(Path.Combine(Path.Combine(m_profiles, Server), "Audit"), "SyntheticPrepLog.js"), "{\"LocalCopyFailed\": tr");
+
+            Assert.Equal("The synthetic full process was interrupted on the offsite server (perhaps the machine was rebooted).", OffsiteSyntheticFullDone.Finish(Server, managed, true));
+        }
+
+        [Fact]
         public void FinishOfAFullOfTheWrongSizeFailsAndTheNextItemNeedsAFull()
         {
             Queue("S1", "volBackup2.tib", "S2", true, true, 8);
