@@ -991,10 +991,13 @@ namespace BudrLib
                 cmd.Parameters.Add(new SqlParameter("agentGuid", m_agentGuid));
 
                 // Loops until the lowest successful set index is 1, or 0 when no successful rows
-                // remain (ISNULL). Each call must remove rows, or the loop never ends.
+                // remain (ISNULL). Each call must remove rows, or the loop never ends. GenericClient
+                // detaches the parameters after each call, so they are added again for the next one.
                 while (Convert.ToInt32(GenericClient.ExecuteScalar(cmd)) > 1)
                 {
                     CleanupLastBackupVolumeStatus();
+                    cmd.Parameters.Add(new SqlParameter("statusType", m_type == BackupType.Volume ? 0 : 2));
+                    cmd.Parameters.Add(new SqlParameter("agentGuid", m_agentGuid));
                 }
 
 

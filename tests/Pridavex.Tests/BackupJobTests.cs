@@ -97,6 +97,26 @@ namespace Pridavex.Tests
             Assert.Equal(1, Convert.ToInt32(Db.Scalar("SELECT verifyResult FROM backupStatus WHERE backupParamsId = 601")));
             Assert.Equal(10, Convert.ToInt32(Db.Scalar("SELECT statusType FROM backupLog WHERE agentGuid = @a", "a", Agent)));
             Assert.True(File.Exists(Path.Combine(audit, "volVerifyLog2024.01.01_01.30.00.xml")));
+
+            // The completion script reported twice: the second call neither reads the log again nor crashes.
+            Db.Execute("INSERT INTO scriptStatus (agentGuid, scriptId, lastExecTime) VALUES (@a, 212, '2024-01-01 01:31')", "a", Agent);
+            Db.Execute("INSERT INTO scriptStatus (agentGuid, scriptId, lastExecTime) VALUES (@a, 212, '2024-01-01 01:32')", "a", Agent);
+            Assert.False(VerifyJob.CreateFromVerifyLog(Agent).Succeeded);
+            Assert.Equal(1, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM backupLog WHERE agentGuid = @a", "a", Agent)));
+        }
+
+        [Fact]
+        public void FailedFolderSyntheticFullDropsItsSetsUntilTheLastGoodOneIsFirst()
+        {
+            string audit = SeedFinishedFullBackup();
+            Db.Execute("UPDATE backupParams SET fullFldrCnt = 0 WHERE agentGuid = @a", "a", Agent);
+            Db.Execute("INSERT INTO backupStatus (backupParamsId, statusType, backupType, startTime, completeTime, fullBakIndex, result) VALUES (601, 2, 'ful', '2024-01-02 01:00', '2024-01-02 01:30', 3, 1)");
+            Db.Execute("INSERT INTO backupStatus (backupParamsId, statusType, backupType, startTime, completeTime, fullBakIndex, result) VALUES (601, 2, 'ful', '2024-01-03 01:00', '2024-01-03 01:30', 2, 0)");
+            Db.Execute("INSERT INTO backupStatus (backupParamsId, statusType, backupType, startTime, completeTime, fullBakIndex) VALUES (601, 2, 'syn', '2024-01-04 01:00', '2024-01-04 01:30', 1)");
+            File.WriteAllText(Path.Combine(audit, "SyntheticPrepLog.js"), "{\"CaughtException\": \"disk error\"}");
+
+            Assert.False(BackupJob.CreateFromBackupLog(Agent).Succeeded);
+            Assert.Equal(1, Convert.ToInt32(Db.Scalar("SELECT fullBakIndex FROM backupStatus WHERE backupParamsId = 601 AND statusType = 2 AND result = 1")));
         }
 
         [Fact]
