@@ -47,7 +47,8 @@ namespace BudrLib.Scripts
                 // folder is used to filter old lines.
                 newFullTibDirectory = Path.GetDirectoryName(newFullTibs[0]);
                 // A trailing backslash lets the filter below match the folder line exactly or as a
-                // path suffix, e.g. "C:\sets\A" becomes "C:\sets\A\".
+                // path suffix, and the tibs listed in it as a path prefix, e.g. "C:\sets\A"
+                // becomes "C:\sets\A\".
                 if (!newFullTibDirectory.EndsWith("\\"))
                 {
                     newFullTibDirectory = newFullTibDirectory + "\\";
@@ -74,7 +75,7 @@ namespace BudrLib.Scripts
                         // determine whether to NOT exclude the line...
                         bool keepLine = false;
                         // not one of the tibs we're trying to add
-                        if (newFullTibDirectory == null || (line != newFullTibDirectory && !line.EndsWith(newFullTibDirectory)))
+                        if (newFullTibDirectory == null || (line != newFullTibDirectory && !line.EndsWith(newFullTibDirectory) && !line.StartsWith(newFullTibDirectory)))
                         {
                             // the line is not an exclusion for the agent that was backed up
                             // or it's for the agent that was backed up but its backup
