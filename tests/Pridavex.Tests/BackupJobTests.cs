@@ -62,11 +62,15 @@ namespace Pridavex.Tests
         public void BackupJobRecordsAFinishedFullBackupOnceAndSchedulesItsVerify()
         {
             string audit = SeedFinishedFullBackup();
+            // An older folder backup does not keep the volume logs from before the oldest volume tib.
+            Db.Execute("INSERT INTO backupStatus (backupParamsId, statusType, backupType, startTime, completeTime, fullBakIndex) VALUES (601, 2, 'ful', '2023-06-01 01:00', '2023-06-01 01:30', 1)");
+            File.WriteAllText(Path.Combine(audit, "volBackupLog2023.12.01_01.30.00.xml"), Log("Backup succeeded"));
 
             BackupJob job = BackupJob.CreateFromBackupLog(Agent);
 
             Assert.True(job.Succeeded, job.LogDetails);
-            System.Data.DataRow status = Db.Table("SELECT result, backupIndex, archiveIndex, imageSize FROM backupStatus WHERE backupParamsId = 601").Rows[0];
+            Assert.False(File.Exists(Path.Combine(audit, "volBackupLog2023.12.01_01.30.00.xml")));
+            System.Data.DataRow status = Db.Table("SELECT result, backupIndex, archiveIndex, imageSize FROM backupStatus WHERE backupParamsId = 601 AND statusType = 0").Rows[0];
             Assert.Equal(new object[] { 1, 1, 1, 1073741824L }, new object[] { Convert.ToInt32(status[0]), Convert.ToInt32(status[1]), Convert.ToInt32(status[2]), Convert.ToInt64(status[3]) });
             System.Data.DataRow log = Db.Table("SELECT statusType, result, durationSec FROM backupLog WHERE agentGuid = @a", "a", Agent).Rows[0];
             Assert.Equal(new[] { 0, 1, 1800 }, new[] { Convert.ToInt32(log[0]), Convert.ToInt32(log[1]), Convert.ToInt32(log[2]) });
@@ -93,13 +97,33 @@ namespace Pridavex.Tests
             Assert.Equal(1, Convert.ToInt32(Db.Scalar("SELECT verifyResult FROM backupStatus WHERE backupParamsId = 601")));
             Assert.Equal(10, Convert.ToInt32(Db.Scalar("SELECT statusType FROM backupLog WHERE agentGuid = @a", "a", Agent)));
             Assert.True(File.Exists(Path.Combine(audit, "volVerifyLog2024.01.01_01.30.00.xml")));
+
+            // The completion script reported twice: the second call neither reads the log again nor crashes.
+            Db.Execute("INSERT INTO scriptStatus (agentGuid, scriptId, lastExecTime) VALUES (@a, 212, '2024-01-01 01:31')", "a", Agent);
+            Db.Execute("INSERT INTO scriptStatus (agentGuid, scriptId, lastExecTime) VALUES (@a, 212, '2024-01-01 01:32')", "a", Agent);
+            Assert.False(VerifyJob.CreateFromVerifyLog(Agent).Succeeded);
+            Assert.Equal(1, Convert.ToInt32(Db.Scalar("SELECT COUNT(*) FROM backupLog WHERE agentGuid = @a", "a", Agent)));
+        }
+
+        [Fact]
+        public void FailedFolderSyntheticFullDropsItsSetsUntilTheLastGoodOneIsFirst()
+        {
+            string audit = SeedFinishedFullBackup();
+            Db.Execute("UPDATE backupParams SET fullFldrCnt = 0 WHERE agentGuid = @a", "a", Agent);
+            Db.Execute("INSERT INTO backupStatus (backupParamsId, statusType, backupType, startTime, completeTime, fullBakIndex, result) VALUES (601, 2, 'ful', '2024-01-02 01:00', '2024-01-02 01:30', 3, 1)");
+            Db.Execute("INSERT INTO backupStatus (backupParamsId, statusType, backupType, startTime, completeTime, fullBakIndex, result) VALUES (601, 2, 'ful', '2024-01-03 01:00', '2024-01-03 01:30', 2, 0)");
+            Db.Execute("INSERT INTO backupStatus (backupParamsId, statusType, backupType, startTime, completeTime, fullBakIndex) VALUES (601, 2, 'syn', '2024-01-04 01:00', '2024-01-04 01:30', 1)");
+            File.WriteAllText(Path.Combine(audit, "SyntheticPrepLog.js"), "{\"CaughtException\": \"disk error\"}");
+
+            Assert.False(BackupJob.CreateFromBackupLog(Agent).Succeeded);
+            Assert.Equal(1, Convert.ToInt32(Db.Scalar("SELECT fullBakIndex FROM backupStatus WHERE backupParamsId = 601 AND statusType = 2 AND result = 1")));
         }
 
         [Fact]
         public void BackupLogSuccessStopsAtTheSuccessLineWithTheIndexReadBeforeIt()
         {
             int index;
-            BackupLogEntry entry = ReadBackup(Log("Pit number: 3", "12:00 === Backup operation succeeded", "Archive index: 7", "Operation failed"), out index);
+            BackupLogEntry entry = ReadBackup(Log("Pit number: 3", "Archive index: none", "12:00 === Backup operation succeeded", "Archive index: 7", "Operation failed"), out index);
 
             Assert.Equal(BackupStatus.Succeeded, entry.Status);
             Assert.Equal(3, index);
@@ -122,10 +146,11 @@ namespace Pridavex.Tests
         public void BackupLogFailureNamesTheLastFailedLineAfterTheLastWriteError()
         {
             int index;
-            BackupLogEntry entry = ReadBackup(Log("Write error on sector 5", "Connect failed at attempt 1", "x === Operation failed: access denied", "Cleaning up"), out index);
+            BackupLogEntry entry = ReadBackup(Log("Write error on sector 5", "Source folder not found: D:\\Data", "Connect failed at attempt 1", "x === Operation failed: access denied", "Cleaning up"), out index);
 
             Assert.Equal(BackupStatus.Failed, entry.Status);
             Assert.Equal("Write error on sector 5 - Operation failed: access denied", entry.EntryText);
+            Assert.EndsWith("rights to the path - : D:\\Data", entry.DetailsText);
         }
 
         [Fact]
@@ -163,7 +188,7 @@ namespace Pridavex.Tests
 
             new AcronisLogReader(Agent, Write(Log("Verification FAILED: CRC", "Done"))).ReadVerifyLog(out entry);
             Assert.Equal(BackupStatus.Failed, entry.Status);
-            Assert.Equal("verification failed: crc", entry.EntryText);
+            Assert.Equal("Verification FAILED: CRC", entry.EntryText);
         }
 
         [Theory]
