@@ -42,10 +42,10 @@ namespace Pridavex.SB.ServerInclude
 
         void EditResource(object sender, EventArgs e)
         {
-            // Accepts a real POST or a "_method" parameter of "POST"/"post". Any other casing or
-            // verb is rejected with 401.
+            // Accepts a real POST or a "_method" form field of "POST"/"post". Any other casing or
+            // verb, or a "_method" in the query string, is rejected with 401.
             if (this.Request.RequestType == "POST" ||
-                this.Request.Params["_method"] == "POST" || this.Request.Params["_method"] == "post")
+                this.Request.Form["_method"] == "POST" || this.Request.Form["_method"] == "post")
             {
 
                 // Resource is assigned before the permission check, so CheckPermissionsOnResource

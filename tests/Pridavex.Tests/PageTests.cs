@@ -158,6 +158,7 @@ namespace Pridavex.Tests
 
             Assert.StartsWith("404 ", PageHost.Current.Request("POST", "ResourceEditor.aspx", "name=pageTestUnknown&value=after", "Cookie", Master));
             Assert.EndsWith("\n401 Must use a POST to this URI", Get("ResourceEditor.aspx?name=pageTest&value=again", "Cookie", Master));
+            Assert.EndsWith("\n401 Must use a POST to this URI", Get("ResourceEditor.aspx?name=pageTest&value=again&_method=POST", "Cookie", Master));
             Assert.Equal("after", Db.Scalar("SELECT tempValue FROM tempData WHERE tempName = 'pageTest'"));
         }
 
