@@ -1001,6 +1001,25 @@ namespace Pridavex.SB.ServerInclude
             }
         }
 
+        // A WebClient whose requests take their own certificate check, so the check applies to
+        // them alone and not to every request of the process.
+        private class CertificateCheckWebClient : WebClient
+        {
+            private readonly RemoteCertificateValidationCallback m_check;
+
+            public CertificateCheckWebClient(RemoteCertificateValidationCallback check)
+            {
+                m_check = check;
+            }
+
+            protected override WebRequest GetWebRequest(Uri address)
+            {
+                HttpWebRequest request = (HttpWebRequest)base.GetWebRequest(address);
+                request.ServerCertificateValidationCallback = m_check;
+                return request;
+            }
+        }
+
 		[Obsolete("Use Pridavex.SB.VSAInterop.Browser.ASPInterop.GetUserListWhereFromASP instead")]
         // Calls an ASP page and returns the result - result can contain a string covered userListWhere to filter objects
 		public static string GetUserListWhereFromASP(string rootRelativePathToUserListWhereASP, ref Exception caughtException)
@@ -1020,12 +1039,6 @@ namespace Pridavex.SB.ServerInclude
 			};
 			try
 			{
-				// ServerCertificateValidationCallback is process-wide, so while this handler is
-				// attached it also applies to other requests running at the same time. The finally
-				// block detaches it whatever the outcome.
-				ServicePointManager.ServerCertificateValidationCallback += tmpSSLCheckCB;
-				//////////////////////////////////////////////////////////////////////
-
 				StringBuilder urlBuilder = new StringBuilder();
 
 				// The scheme is copied from the incoming request so the loopback call uses the
@@ -1049,7 +1062,7 @@ namespace Pridavex.SB.ServerInclude
 
 				urlBuilder.Append(rootRelativePathToUserListWhereASP);
 
-				WebClient webClient = new WebClient();
+				WebClient webClient = new CertificateCheckWebClient(tmpSSLCheckCB);
 				webClient.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
 				// This throws if the request has no sessionId cookie; the catch below then reports
 				// the failure through caughtException and returns null.
@@ -1067,14 +1080,6 @@ namespace Pridavex.SB.ServerInclude
 				caughtException = ex;
 				return null;
 			}
-            finally
-            {
-                //////////////////////////////////////////////////////////////////////
-                //Remove the allowance for domain mismatch in webserver certificates
-                //////////////////////////////////////////////////////////////////////
-                ServicePointManager.ServerCertificateValidationCallback -= tmpSSLCheckCB;
-                //////////////////////////////////////////////////////////////////////
-            }
 		}
 
         #endregion

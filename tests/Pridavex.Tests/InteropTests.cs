@@ -19,6 +19,7 @@ namespace Pridavex.Tests
     {
         private readonly int m_port;
         private string m_postedBody;
+        private System.Net.Security.RemoteCertificateValidationCallback m_processWideCheck;
 
         public InteropTests()
         {
@@ -51,6 +52,7 @@ namespace Pridavex.Tests
             Thread thread = new Thread(() =>
             {
                 HttpListenerContext context = listener.GetContext();
+                m_processWideCheck = ServicePointManager.ServerCertificateValidationCallback;
                 using (StreamReader reader = new StreamReader(context.Request.InputStream))
                 {
                     m_postedBody = context.Request.HttpMethod + " " + context.Request.ContentType + " " + reader.ReadToEnd();
@@ -80,6 +82,8 @@ namespace Pridavex.Tests
             Assert.Equal("1=1", DatabaseUtilities.GetUserListWhereFromASP("/tmpscu/userListWhere.ashx", ref caught));
             Assert.Null(caught);
             Assert.True(page.Join(5000));
+            // While the page answered, the call's certificate check was not set for the whole process.
+            Assert.Null(m_processWideCheck);
         }
 
         [Fact]
