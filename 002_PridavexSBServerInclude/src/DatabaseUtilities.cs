@@ -468,9 +468,9 @@ namespace Pridavex.SB.ServerInclude
             {
                 if (reader.Read())
                 {
-                    // The cast needs adminId to be a non-null int. With the LEFT JOIN an
-                    // administrator with no adminIdTab row yields NULL, and this cast then throws.
-                    int adminId = (int)reader["adminId"];
+                    // With the LEFT JOIN an administrator with no adminIdTab row yields a NULL
+                    // adminId, read as -1 (no ID, as in Empty).
+                    int adminId = reader["adminId"] == DBNull.Value ? -1 : (int)reader["adminId"];
                     string name = reader["adminName"].ToString();
                     // adminType 2 means master
                     bool isMaster= (reader["adminType"].ToString().Equals("2"));

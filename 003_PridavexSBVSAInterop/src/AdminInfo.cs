@@ -656,9 +656,8 @@ public class  AdminInfo {
 				string scope = (version59OrGreater ? "0" : Convert.ToString(row["lastAdminScopeStr"]));
 				partitionId =  (version59OrGreater ? "1" : Convert.ToString(row["partitionStr"]));
 
-				// A NULL adminId from the outer joins throws in Convert.ToInt32 rather than
-				// counting as 0.
-				int adminId = Convert.ToInt32(row["adminId"]);
+				// A NULL adminId from the outer joins counts as 0.
+				int adminId = row["adminId"] == DBNull.Value ? 0 : Convert.ToInt32(row["adminId"]);
 				if (adminId == 0)
 				{
 					return AdminInfo.Empty;

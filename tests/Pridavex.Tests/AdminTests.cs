@@ -98,6 +98,9 @@ namespace Pridavex.Tests
 
             Assert.Equal(7001, AdminInfo.GetAdminInfoByName("master").ID);
             Assert.Same(AdminInfo.Empty, AdminInfo.GetAdminInfoByName("nobody"));
+
+            Db.Execute("DELETE FROM adminIdTab WHERE adminName = 'operator'");
+            Assert.Same(AdminInfo.Empty, AdminInfo.GetAdminInfoByName("operator"));
         }
 
         [Fact]
@@ -113,6 +116,9 @@ namespace Pridavex.Tests
             Assert.Equal(7001, DatabaseUtilities.GetAdminInfo("master").ID);
             Assert.Equal(60, DatabaseUtilities.GetTimeZoneOffset(admin));
             Assert.Same(Pridavex.SB.ServerInclude.AdminInfo.Empty, DatabaseUtilities.GetLoggedInAdminInfo("1"));
+
+            Db.Execute("DELETE FROM adminIdTab WHERE adminName = 'operator'");
+            Assert.Equal("operator", DatabaseUtilities.GetAdminInfo("operator").Name);
         }
 
         [Fact]
