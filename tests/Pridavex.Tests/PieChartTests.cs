@@ -49,12 +49,13 @@ namespace Pridavex.Tests
         [Fact]
         public void ImageMapHasAnAreaPerSliceWithItsLabel()
         {
-            Pie pie = Request("output=map&label=a&count=1&label=b&count=2&label=c&count=3&onclick=pick");
+            Pie pie = Request("output=map&label=a&count=1&label=b&count=2&label=c&count=3&onclick=pick&onmousein=show");
             pie.ProcessRequest(HttpContext.Current);
 
             string map = output.ToString();
             Assert.Equal(3, Regex.Matches(map, "<area shape=\"poly\"").Count);
             Assert.Contains("title='b (2)' onclick='pick(event, \"b\", 1, 2, ", map);
+            Assert.Contains(" onmouseover='show(event, \"b\", 1, 2, ", map);
             Assert.Contains("title='c (3)'", map);
             Assert.Equal(3, Regex.Matches(map, "<area shape=\"rect\"").Count);
         }

@@ -57,7 +57,7 @@ namespace Pridavex.SB.VSAInterop.ChartDirector
 				string onMouseIn = OnMouseIn;
 				if (!string.IsNullOrEmpty(onMouseIn)) 
 				{
-					extraAttrFormat += " onmousein='" + onMouseIn + "(event, \"{label}\", {sector}, {value}, {percent})'";
+					extraAttrFormat += " onmouseover='" + onMouseIn + "(event, \"{label}\", {sector}, {value}, {percent})'";
 				}
 
 				string onMouseOut = OnMouseOut;
@@ -329,7 +329,8 @@ namespace Pridavex.SB.VSAInterop.ChartDirector
 			int explodeBy = ExplodeBy;
 			foreach (string exploded in explodes)
 			{
-				int index = Slice.IndexOf(exploded, slices);
+				// With ExplodeAll the entries are labels, so a numeric label is not read as an index.
+				int index = ExplodeAll ? labels.IndexOf(exploded) : Slice.IndexOf(exploded, slices);
 				if (index != -1)
 				{
 					pie.setExplode(index, ExplodeSliceBy(exploded));
@@ -345,8 +346,10 @@ namespace Pridavex.SB.VSAInterop.ChartDirector
 				{
 					int startIndex = Slice.IndexOf(subGroup[0], slices);
 					int endIndex = Slice.IndexOf(subGroup[subGroup.Length - 1], slices);
-				
-					pie.setExplodeGroup(startIndex, endIndex, explodeBy);
+					if (startIndex != -1 && endIndex != -1)
+					{
+						pie.setExplodeGroup(startIndex, endIndex, explodeBy);
+					}
 				}
 			}
 
