@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Pridavex.SB.VSAInterop;
 
 namespace Pridavex.SB.ServerInclude
@@ -10,10 +11,10 @@ namespace Pridavex.SB.ServerInclude
     public class KColors
     {
         private static List<K_COLORS> m_pridavexColors;
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static K_COLORS[] GetPridavexColors()
         {
-            // Built lazily on first call without a lock, so concurrent first calls may each build
-            // the list.
+            // Built lazily on first call; one call at a time, so no call sees the list half built.
             if (m_pridavexColors == null)
             {
                 m_pridavexColors = new List<K_COLORS>();
