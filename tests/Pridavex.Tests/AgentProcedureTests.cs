@@ -224,6 +224,12 @@ namespace Pridavex.Tests
 
             ScriptPrompt prompt = ScriptPrompt.GetPromptForScript(id);
             Assert.Equal("Folder to clean", prompt.Variables[0].PromptText);
+
+            // A child that executes its parent again: each script's prompts come once.
+            long child = CreatePromptingScript("Prompting child");
+            Db.Execute("INSERT INTO scriptThenElse (scriptId, teType, stepNumber, teFunc, teFuncParam1) VALUES (@id, '0', 9, 1, @child), (@child, '0', 9, 1, @id)", "id", id, "child", child);
+            Assert.Equal(2, ScriptPrompt.GetPromptForScript(id).Variables.Count);
+
             prompt.Variables[0] = new ScriptPrompt.Variable { Name = "folder", Value = "C:\\Old" };
 
             long assignmentId = ClassicScheduler.ScheduleScript(id, Agent, When);

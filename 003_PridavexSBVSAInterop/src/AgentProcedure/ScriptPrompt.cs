@@ -59,8 +59,9 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure
         /// The method to get the prompt details. It can also be used to check whethers script prompt is enabled for the script
         /// </summary>
         /// <param name="scriptId">The scriptId for which the prompt values are required</param>
+        /// <param name="scriptChain">The scripts whose prompts are being collected above this one; null at the top</param>
         /// <returns>A list containing the all the prompt user entries for the specified script</returns>
-        public static ScriptPrompt GetPromptForScript(long scriptId)
+        public static ScriptPrompt GetPromptForScript(long scriptId, HashSet<long> scriptChain = null)
         {
             // Collects this script's prompt variables first, then those of every script it
             // executes, in that order.
@@ -125,19 +126,22 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure
                 new SqlParameter("executeScript", ScriptAction.ActionTypeEnum.ExecuteScript),
             });
 
-            // Each child is loaded with a recursive call, so a script that executes itself,
-            // directly or through a chain, never terminates.
+            // Each child is loaded with a recursive call; a script that executes itself, directly
+            // or through a chain, is not loaded again inside its own chain.
             DataTable childScriptIds = DB.GenericClient.ExecuteDataTable(getChildScripts);
+            scriptChain = scriptChain ?? new HashSet<long>();
+            scriptChain.Add(scriptId);
             foreach (DataRow childScriptId in childScriptIds.Rows)
             {
                 long childScriptId64 = Convert.ToInt64(childScriptId["childScriptId"]);
-                // A child with no prompts comes back as null and adds nothing.
-                ScriptPrompt childScriptPrompt = GetPromptForScript(childScriptId64);
+                // A child with no prompts, or one already in the chain, gives null and adds nothing.
+                ScriptPrompt childScriptPrompt = scriptChain.Contains(childScriptId64) ? null : GetPromptForScript(childScriptId64, scriptChain);
                 if (childScriptPrompt != null && childScriptPrompt.Variables != null)
                 {
                     vars.AddRange(childScriptPrompt.Variables);
                 }
             }
+            scriptChain.Remove(scriptId);
 
             // Null rather than an empty object, so callers can use the result to tell whether the
             // script prompts at all.
