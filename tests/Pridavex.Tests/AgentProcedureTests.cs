@@ -107,6 +107,10 @@ namespace Pridavex.Tests
 
             ClassicScheduler.CancelScript(id, Agent);
             Assert.Equal(0, Assignments(id).Rows.Count);
+
+            // Without duplicate and without a period: a new row runs once, with the 24-hour period.
+            ClassicScheduler.ScheduleScriptWithoutDuplicate(id, Agent, When);
+            Assert.Equal(86400, Convert.ToInt32(Assignments(id).Rows[0]["execPeriod"]));
         }
 
         [Fact]

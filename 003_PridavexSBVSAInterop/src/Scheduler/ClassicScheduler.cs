@@ -253,7 +253,7 @@ namespace Pridavex.SB.VSAInterop.Scheduler
 
             SqlCommand command = new SqlCommand(sqlCommand);
 
-            // A null period is stored as 0 here, not the 24-hour default used by ScheduleScript.
+            // A null period is stored as the 24-hour one-off default, as in ScheduleScript.
             // There is no catch, so a period beyond the Int32 range of seconds throws.
             command.Parameters.AddRange(new SqlParameter[] {
                 new SqlParameter("scriptId", scriptId),
@@ -261,7 +261,7 @@ namespace Pridavex.SB.VSAInterop.Scheduler
                 new SqlParameter("execScriptTime", execScriptTime),
                 new SqlParameter("runCount", runCount ?? 1),
                 new SqlParameter("logLevel", logLevel ?? 0),
-				new SqlParameter("execPeriod", execPeriod.HasValue ? Convert.ToInt32(((TimeSpan)execPeriod).TotalSeconds) : 0),
+				new SqlParameter("execPeriod", execPeriod.HasValue ? Convert.ToInt32(((TimeSpan)execPeriod).TotalSeconds) : SECONDS_IN_A_DAY),
                 new SqlParameter("actionAdmin", actionAdmin ?? "*System*")
             });
 
