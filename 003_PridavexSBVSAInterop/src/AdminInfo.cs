@@ -331,9 +331,8 @@ public class  AdminInfo {
 							//should read <% time24 = true; %> or <% time24 = false; %>
 							//note use of other characters in clasess insures that it at least looks like what is expected
 							Regex expr = new Regex(@"\<\% time24 = (?<trueOrFalse>true|false)\; \%\>");
-							// A missing or empty file makes ReadLine return null, which
-							// Regex.Match rejects with an exception.
-							Match match = expr.Match(timeFmtLine);
+							// An empty file makes ReadLine return null, which counts as no match.
+							Match match = expr.Match(timeFmtLine ?? "");
 							if(match.Success && !String.IsNullOrEmpty(match.Groups["trueOrFalse"].Value))
 							{
 								m_timeFormat24  = (match.Groups["trueOrFalse"].Value == "true");
@@ -656,9 +655,8 @@ public class  AdminInfo {
 				string scope = (version59OrGreater ? "0" : Convert.ToString(row["lastAdminScopeStr"]));
 				partitionId =  (version59OrGreater ? "1" : Convert.ToString(row["partitionStr"]));
 
-				// A NULL adminId from the outer joins throws in Convert.ToInt32 rather than
-				// counting as 0.
-				int adminId = Convert.ToInt32(row["adminId"]);
+				// A NULL adminId from the outer joins counts as 0.
+				int adminId = (row["adminId"] == DBNull.Value ? 0 : Convert.ToInt32(row["adminId"]));
 				if (adminId == 0)
 				{
 					return AdminInfo.Empty;

@@ -157,6 +157,8 @@ namespace Pridavex.Tests
         public void IdentifiesAnAgentUserLoginWithAnIdMadeFromItsGuid()
         {
             Db.Execute("DELETE FROM userLogon WHERE sessionId IN (70011, 70012)");
+            // The local login's session row has no administrator, so the outer joins give a NULL admin id.
+            Db.Execute("DELETE FROM appSession WHERE appSessionId = 70011; INSERT INTO appSession (appSessionId, adminId, partitionStr) VALUES (70011, NULL, '1')");
             Db.Execute("INSERT INTO userLogon (agentGuid, loginName, logonId, tzMinOffset, sessionId) VALUES (12, 'kim', 'icon', 30, 70011)");
             Db.Execute("INSERT INTO userLogon (agentGuid, loginName, logonId, tzMinOffset, sessionId) VALUES (13, 'lee', NULL, 0, 70012)");
 
