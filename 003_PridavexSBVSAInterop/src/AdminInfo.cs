@@ -331,9 +331,8 @@ public class  AdminInfo {
 							//should read <% time24 = true; %> or <% time24 = false; %>
 							//note use of other characters in clasess insures that it at least looks like what is expected
 							Regex expr = new Regex(@"\<\% time24 = (?<trueOrFalse>true|false)\; \%\>");
-							// A missing or empty file makes ReadLine return null, which
-							// Regex.Match rejects with an exception.
-							Match match = expr.Match(timeFmtLine);
+							// An empty file makes ReadLine return null, which counts as no match.
+							Match match = expr.Match(timeFmtLine ?? "");
 							if(match.Success && !String.IsNullOrEmpty(match.Groups["trueOrFalse"].Value))
 							{
 								m_timeFormat24  = (match.Groups["trueOrFalse"].Value == "true");

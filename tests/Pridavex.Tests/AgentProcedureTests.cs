@@ -107,6 +107,10 @@ namespace Pridavex.Tests
 
             ClassicScheduler.CancelScript(id, Agent);
             Assert.Equal(0, Assignments(id).Rows.Count);
+
+            // Without duplicate and without a period: a new row runs once, with the 24-hour period.
+            ClassicScheduler.ScheduleScriptWithoutDuplicate(id, Agent, When);
+            Assert.Equal(86400, Convert.ToInt32(Assignments(id).Rows[0]["execPeriod"]));
         }
 
         [Fact]
@@ -224,6 +228,12 @@ namespace Pridavex.Tests
 
             ScriptPrompt prompt = ScriptPrompt.GetPromptForScript(id);
             Assert.Equal("Folder to clean", prompt.Variables[0].PromptText);
+
+            // A child that executes its parent again: each script's prompts come once.
+            long child = CreatePromptingScript("Prompting child");
+            Db.Execute("INSERT INTO scriptThenElse (scriptId, teType, stepNumber, teFunc, teFuncParam1) VALUES (@id, '0', 9, 1, @child), (@child, '0', 9, 1, @id)", "id", id, "child", child);
+            Assert.Equal(2, ScriptPrompt.GetPromptForScript(id).Variables.Count);
+
             prompt.Variables[0] = new ScriptPrompt.Variable { Name = "folder", Value = "C:\\Old" };
 
             long assignmentId = ClassicScheduler.ScheduleScript(id, Agent, When);
