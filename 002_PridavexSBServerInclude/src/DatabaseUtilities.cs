@@ -610,7 +610,8 @@ namespace Pridavex.SB.ServerInclude
 						new SqlParameter("execScriptTime", execScriptTime),
 						new SqlParameter("runCount", runCount ?? 1),
 						new SqlParameter("logLevel", logLevel ?? 0),
-						new SqlParameter("execPeriod", execPeriod.HasValue ? (int)execPeriod.Value.TotalSeconds: 0),
+						// No period: 24 hours, which makes the run a one-off.
+						new SqlParameter("execPeriod", execPeriod.HasValue ? (int)execPeriod.Value.TotalSeconds: 24 * 60 * 60),
                         new SqlParameter("actionAdmin", actionAdmin ?? "*System*")
 					});
                 return cmd;

@@ -304,8 +304,9 @@ namespace Pridavex.Tests
 
             DatabaseUtilities.ScheduleScriptOnKServer(null, (int)id, When);
             DatabaseUtilities.RescheduleScriptOnKServer((int)id, When.AddDays(2));
-            DataTable rows = Db.Table("SELECT scriptName, execScriptTime FROM scriptAssignment WHERE scriptId = @id AND agentGuid = '123456789'", "id", id);
+            DataTable rows = Db.Table("SELECT scriptName, execScriptTime, execPeriod FROM scriptAssignment WHERE scriptId = @id AND agentGuid = '123456789'", "id", id);
             Assert.Equal("Older", rows.Rows[0]["scriptName"]);
+            Assert.Equal(86400, Convert.ToInt32(rows.Rows[0]["execPeriod"]));
             Assert.Equal(When.AddDays(2), rows.Rows[0]["execScriptTime"]);
 
             DatabaseUtilities.DeleteScriptByName("Older");
