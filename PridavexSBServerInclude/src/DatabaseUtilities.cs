@@ -12,6 +12,7 @@ using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Web;
 using Pridavex.SB.VSAInterop;
+using Pridavex.SB.VSAInterop.DBData;
 using Pridavex.Utility.Globalization;
 using Pridavex.Utility.ConnectionString;
 
@@ -283,7 +284,7 @@ namespace Pridavex.SB.ServerInclude
                     		Parameters = 
                     		{
                         		new SqlParameter("tempName", name),
-                        		new SqlParameter("newValue", value.Substring(0, Math.Min(4000, value.Length))),
+                        		new SqlParameter("newValue", value.Substring(0, Math.Min(TempData.MaxValueLength, value.Length))),
                         		new SqlParameter("expireTemp", expires)
                     		}
                 		}
@@ -323,7 +324,7 @@ namespace Pridavex.SB.ServerInclude
                     		Parameters = 
                     		{
                         		new SqlParameter("tempName", name),
-                        		new SqlParameter("newValue", value.Substring(0, Math.Min(4000, value.Length))),
+                        		new SqlParameter("newValue", value.Substring(0, Math.Min(TempData.MaxValueLength, value.Length))),
 								new SqlParameter("expire", expires)
                     		}
                 		}
