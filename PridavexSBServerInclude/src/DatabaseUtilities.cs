@@ -13,6 +13,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Web;
 using Pridavex.SB.VSAInterop;
 using Pridavex.SB.VSAInterop.DBData;
+using Pridavex.SB.VSAInterop.KServer;
 using Pridavex.Utility.Globalization;
 using Pridavex.Utility.ConnectionString;
 
@@ -622,15 +623,15 @@ namespace Pridavex.SB.ServerInclude
         [Obsolete("Use Pridavex.SB.Scheduler.ClassicScheduler.ScheduleScriptOnKServer")]
         public static void ScheduleScriptOnKServer(string scriptName, int scriptId, DateTime execScriptTime)
         {
-            // "123456789" is the agentGuid used for server-side scheduling;
+            // KServerGuid.Value, "123456789", is the agentGuid used for server-side scheduling;
             // RescheduleScriptOnKServer matches the same value.
-            ScheduleScript(scriptName, scriptId, "123456789", execScriptTime);
+            ScheduleScript(scriptName, scriptId, KServerGuid.Value, execScriptTime);
         }
 
         [Obsolete("Use Pridavex.SB.Scheduler.ClassicScheduler.ScheduleScriptOnKServer")]
         public static void ScheduleScriptOnKServer(string scriptName, int scriptId, DateTime execScriptTime, int? runCount, int? logLevel, TimeSpan? execPeriod)
         {
-            ScheduleScript(scriptName, scriptId, "123456789", execScriptTime, runCount, logLevel, execPeriod);
+            ScheduleScript(scriptName, scriptId, KServerGuid.Value, execScriptTime, runCount, logLevel, execPeriod);
         }
 
         [Obsolete("Use Pridavex.SB.Scheduler.ClassicScheduler.RescheduleScriptOnKServer")]
