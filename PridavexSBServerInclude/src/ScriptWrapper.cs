@@ -87,9 +87,8 @@ namespace Pridavex.SB.ServerInclude {
         /// Schedules the wrapped script on the specified machine
         /// </summary>
         public void ScheduleOn(string agentGuid) {
-            // The cast picks the string actionAdmin overload, so the script is scheduled with no
-            // acting admin.
-            ScheduleOn(agentGuid, DateTime.Now, (string)null);
+            // The script is scheduled with no acting admin.
+            ScheduleOn(agentGuid, DateTime.Now, null);
         }
 
         /// <summary>
