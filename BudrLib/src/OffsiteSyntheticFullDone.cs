@@ -264,8 +264,8 @@ namespace BudrLib
 								scriptId = @scriptId";
                     cmd = new SqlCommand(sql);
                     cmd.Parameters.Add(new SqlParameter("offsiteServerAgentGuid", offsiteServerAgentGuid));
-                    cmd.Parameters.Add(new SqlParameter("scriptId", 283));
-                    // The duration is measured from the last run of script 283 on this server.
+                    cmd.Parameters.Add(new SqlParameter("scriptId", (int)BackupScriptIds.OffsiteSyntheticFullBackup));
+                    // The duration is measured from the last run of the offsite synthetic full script on this server.
                     // When no run exists, start falls back to now and the duration is about 0.
                     DateTime start = (GenericClient.ExecuteScalar(cmd) as DateTime?) ?? DateTime.Now;
 
