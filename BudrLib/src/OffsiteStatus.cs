@@ -119,7 +119,7 @@ namespace BudrLib
 					// If the status update checkin had an error code (other than locked files that still came with a listing),
 					// it's an error - so record it directly and bail out.
 					if (errorCode != null
-						&& (errorCode != -111 || (completedFiles.Count == 0 && incompleteFiles.Count == 0)))
+						&& (errorCode != (int)OffsiteReplicationErrors.LockedFile || (completedFiles.Count == 0 && incompleteFiles.Count == 0)))
 					{
 						// Error trying to determine the remaining bytes; set bytes remaining to that error code.
 						sqlCode = "UPDATE offsiteClient SET bytesRemaining = @errorCode, lastRemainingCheck = CURRENT_TIMESTAMP WHERE agentGuid = @clientAgentGuid";
@@ -1354,7 +1354,7 @@ namespace BudrLib
                     case -106:
                         status = "<i>" + Xlate.Translate("Local server directory not found") + "</i>";
                         break;
-                    case -111:
+                    case (int)OffsiteReplicationErrors.LockedFile:
                         status = "<i>" + Xlate.Translate("Unable to check files status as files were locked") + "</i>";
                         break;
                     case 0:
