@@ -910,22 +910,22 @@ namespace BudrLib
                 }
                 else
                 {
-                    string dontCareLocalServerPath1;
-                    string dontCareLocalServerPath2;
+                    string otherLocalServerPath;
+                    string otherLocalServerAgentGuid;
 
-                    OffsiteStatus.GetOtherLocalServerPath(offsiteClientAgentGuid, backupClientAgentGuid, out dontCareLocalServerPath1, out dontCareLocalServerPath2);
+                    OffsiteStatus.GetOtherLocalServerPath(offsiteClientAgentGuid, backupClientAgentGuid, out otherLocalServerPath, out otherLocalServerAgentGuid);
                     
-                    if(dontCareLocalServerPath1 == "")
+                    if(otherLocalServerPath == "")
                     {
                         relativeLocation = Path.Combine(backupClientAgentGuid, backupSetSubDirectory);
                     }
-                    else if (localPath.EndsWith(dontCareLocalServerPath2 + "\\" + backupSetSubDirectory))
+                    else if (localPath.EndsWith(otherLocalServerAgentGuid + "\\" + backupSetSubDirectory))
                     {
                         relativeLocation = String.Empty;
                     }
-                    else if(localPath.EndsWith(dontCareLocalServerPath2))
+                    else if(localPath.EndsWith(otherLocalServerAgentGuid))
                     {
-                        if (dontCareLocalServerPath1.EndsWith(backupClientAgentGuid + "\\" + backupSetSubDirectory))
+                        if (otherLocalServerPath.EndsWith(backupClientAgentGuid + "\\" + backupSetSubDirectory))
                         {
                             relativeLocation = string.Empty;
                         }
@@ -936,17 +936,17 @@ namespace BudrLib
                     }
                     else
                     {
-                        if(dontCareLocalServerPath1.EndsWith(backupClientAgentGuid + "\\" + backupSetSubDirectory))
+                        if(otherLocalServerPath.EndsWith(backupClientAgentGuid + "\\" + backupSetSubDirectory))
                         {
-                            relativeLocation = dontCareLocalServerPath2;
+                            relativeLocation = otherLocalServerAgentGuid;
                         }
-                        else if(dontCareLocalServerPath1.EndsWith(backupClientAgentGuid))
+                        else if(otherLocalServerPath.EndsWith(backupClientAgentGuid))
                         {
-                            relativeLocation = Path.Combine(dontCareLocalServerPath2, backupSetSubDirectory);
+                            relativeLocation = Path.Combine(otherLocalServerAgentGuid, backupSetSubDirectory);
                         }
                         else
                         {
-                            relativeLocation = Path.Combine(dontCareLocalServerPath2, 
+                            relativeLocation = Path.Combine(otherLocalServerAgentGuid, 
                                 Path.Combine(backupClientAgentGuid, backupSetSubDirectory));
                         }
                     }
@@ -977,24 +977,24 @@ namespace BudrLib
                 }
                 else
                 {
-                    string dontCareLocalServerPath1;
-                    string dontCareLocalServerPath2;
+                    string otherLocalServerPath;
+                    string otherLocalServerAgentGuid;
 
-                    OffsiteStatus.GetOtherLocalServerPath(offsiteClientAgentGuid, backupClientAgentGuid, out dontCareLocalServerPath1, out dontCareLocalServerPath2);
+                    OffsiteStatus.GetOtherLocalServerPath(offsiteClientAgentGuid, backupClientAgentGuid, out otherLocalServerPath, out otherLocalServerAgentGuid);
 
-                    if (dontCareLocalServerPath1 == "")
+                    if (otherLocalServerPath == "")
                     {
                         relativeLocation = string.Empty;
                     }
-                    else if (localPath.EndsWith(dontCareLocalServerPath2 + "\\" + volumeSubDirectory) ||
-                             localPath.EndsWith(dontCareLocalServerPath2 + "\\" + folderSubDirectory))
+                    else if (localPath.EndsWith(otherLocalServerAgentGuid + "\\" + volumeSubDirectory) ||
+                             localPath.EndsWith(otherLocalServerAgentGuid + "\\" + folderSubDirectory))
                     {
-                        relativeLocation = Path.Combine(dontCareLocalServerPath2, Path.GetFileName(localPath));
+                        relativeLocation = Path.Combine(otherLocalServerAgentGuid, Path.GetFileName(localPath));
                     }
-                    else if (localPath.EndsWith(dontCareLocalServerPath2))
+                    else if (localPath.EndsWith(otherLocalServerAgentGuid))
                     {
-                        if(dontCareLocalServerPath1.EndsWith(backupClientAgentGuid + "\\" + volumeSubDirectory) ||
-                           dontCareLocalServerPath1.EndsWith(backupClientAgentGuid + "\\" + folderSubDirectory))
+                        if(otherLocalServerPath.EndsWith(backupClientAgentGuid + "\\" + volumeSubDirectory) ||
+                           otherLocalServerPath.EndsWith(backupClientAgentGuid + "\\" + folderSubDirectory))
                         {
                             relativeLocation = Path.Combine(backupClientAgentGuid, Path.GetFileName(localPath));
                         }
@@ -1005,12 +1005,12 @@ namespace BudrLib
                     }
                     else
                     {
-                        if(dontCareLocalServerPath1.EndsWith(backupClientAgentGuid + "\\" + volumeSubDirectory) ||
-                           dontCareLocalServerPath1.EndsWith(backupClientAgentGuid + "\\" + folderSubDirectory))
+                        if(otherLocalServerPath.EndsWith(backupClientAgentGuid + "\\" + volumeSubDirectory) ||
+                           otherLocalServerPath.EndsWith(backupClientAgentGuid + "\\" + folderSubDirectory))
                         {
-                            relativeLocation = Path.Combine(backupClientAgentGuid, Path.GetFileName(dontCareLocalServerPath1));
+                            relativeLocation = Path.Combine(backupClientAgentGuid, Path.GetFileName(otherLocalServerPath));
                         }
-                        else if (dontCareLocalServerPath1.EndsWith(backupClientAgentGuid))
+                        else if (otherLocalServerPath.EndsWith(backupClientAgentGuid))
                         {
                             relativeLocation = backupClientAgentGuid;
                         }
