@@ -1043,8 +1043,8 @@ namespace BudrLib
                     JObject json = (JObject)JsonConvert.DeserializeObject(File.ReadAllText(path));
                     BackupLogType logType = (type == BackupType.Volume) ? BackupLogType.VolumeSyntheticFullBackup : BackupLogType.FolderSyntheticFullBackup;
 
-                    JToken json2;
-                    if (json.TryGetValue("LocalPathNamedRemote", out json2) && json2.Value<bool>())
+                    JToken localPathNamedRemote;
+                    if (json.TryGetValue("LocalPathNamedRemote", out localPathNamedRemote) && localPathNamedRemote.Value<bool>())
                     {
                         InsertBackupLog(agentGuid, logType, BackupLogResult.Warning,
                             Xlate.Format("{0} is configured to backup to a network location, however the " +
@@ -1052,11 +1052,11 @@ namespace BudrLib
                             "the local path to the backup location.", machineInDialog));
                     }
 
-                    JToken json3;
-                    JToken json4;
-                    if (json.TryGetValue("NoSpaceForNewSet", out json3) && json3.Value<bool>())
+                    JToken noSpaceForNewSet;
+                    JToken noSpaceForOldSet;
+                    if (json.TryGetValue("NoSpaceForNewSet", out noSpaceForNewSet) && noSpaceForNewSet.Value<bool>())
                     {
-                        if (json.TryGetValue("NoSpaceForOldSet", out json4) && json4.Value<bool>())
+                        if (json.TryGetValue("NoSpaceForOldSet", out noSpaceForOldSet) && noSpaceForOldSet.Value<bool>())
                         {
                             InsertBackupLog(agentGuid, logType, BackupLogResult.Warning,
                                 Xlate.Format("{0} does not have enough local hard drive space to " +
@@ -1073,23 +1073,23 @@ namespace BudrLib
                         }
                     }
 
-                    JToken json5;
-                    if (json.TryGetValue("LocalCopyFailed", out json5))
+                    JToken localCopyFailed;
+                    if (json.TryGetValue("LocalCopyFailed", out localCopyFailed))
                     {
                         InsertBackupLog(agentGuid, logType, BackupLogResult.Warning,
                             Xlate.Format("{0} failed to copy the old backup set to the local disk for synthetic backup. " +
                             "As such, synthetic full backups will be performed over the network, which may decrease reliability.", machineInDialog));
                     }
 
-                    JToken json6;
-                    if (json.TryGetValue("MightRunOutOfSpaceForStitch", out json6))
+                    JToken mightRunOutOfSpace;
+                    if (json.TryGetValue("MightRunOutOfSpaceForStitch", out mightRunOutOfSpace))
                     {
                         InsertBackupLog(agentGuid, logType, BackupLogResult.Warning,
                             Xlate.Format("{0} may run out of disk space during a synthetic backup as the image location is nearly full.", machineInDialog));
                     }
 
-                    JToken json7;
-                    if (json.TryGetValue("RemoteCopyFailed", out json7))
+                    JToken remoteCopyFailed;
+                    if (json.TryGetValue("RemoteCopyFailed", out remoteCopyFailed))
                     {
                         failedInAWayThatNeedsRetry = true;
                         logEntry.Status = BackupStatus.Failed;
@@ -1097,8 +1097,8 @@ namespace BudrLib
                         return;
                     }
 
-                    JToken json8;
-                    if (json.TryGetValue("FailedDueToNoSpaceForStitch", out json8))
+                    JToken failedDueToNoSpace;
+                    if (json.TryGetValue("FailedDueToNoSpaceForStitch", out failedDueToNoSpace))
                     {
                         failedInAWayThatNeedsRetry = false;
                         logEntry.Status = BackupStatus.Failed;
@@ -1106,26 +1106,26 @@ namespace BudrLib
                         return;
                     }
 
-                    JToken json9;
-                    if (json.TryGetValue("CaughtWin32Error", out json9))
+                    JToken win32Error;
+                    if (json.TryGetValue("CaughtWin32Error", out win32Error))
                     {
                         failedInAWayThatNeedsRetry = true;
                         logEntry.Status = BackupStatus.Failed;
-                        logEntry.EntryText = Xlate.Format("{0} failed during the synthetic backup with the following error: {1}", machineInDialog, json9.Value<string>());
+                        logEntry.EntryText = Xlate.Format("{0} failed during the synthetic backup with the following error: {1}", machineInDialog, win32Error.Value<string>());
                         return;
                     }
 
-                    JToken json10;
-                    if (json.TryGetValue("CaughtException", out json10))
+                    JToken caughtException;
+                    if (json.TryGetValue("CaughtException", out caughtException))
                     {
                         failedInAWayThatNeedsRetry = true;
                         logEntry.Status = BackupStatus.Failed;
-                        logEntry.EntryText = Xlate.Format("{0} failed during the synthetic backup with the following error: {1}", machineInDialog, json10.Value<string>());
+                        logEntry.EntryText = Xlate.Format("{0} failed during the synthetic backup with the following error: {1}", machineInDialog, caughtException.Value<string>());
                         return;
                     }
 
-                    JToken json11;
-                    if (!json.TryGetValue("ProcessComplete", out json11))
+                    JToken processComplete;
+                    if (!json.TryGetValue("ProcessComplete", out processComplete))
                     {
                         failedInAWayThatNeedsRetry = true;
                         logEntry.Status = BackupStatus.Failed;
