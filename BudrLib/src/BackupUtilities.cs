@@ -99,7 +99,7 @@ namespace BudrLib
 								  AND startTime >= (SELECT MAX(startTime) FROM backupStatus WHERE backupParamsId = @backupParamsId AND backupIndex = 1 
 												AND fullBakIndex=1 AND ISNULL(result, 0) = 1 AND archiveIndex IS NOT NULL AND statusType = @statusType)";
 
-            object obj = GenericClient.ExecuteScalar(
+            object archiveIndex = GenericClient.ExecuteScalar(
                 new SqlCommand(cmd)
                 {
                     Parameters = 
@@ -110,11 +110,11 @@ namespace BudrLib
                 });
             try
             {
-                result = Convert.ToInt32(obj);
+                result = Convert.ToInt32(archiveIndex);
             }
             catch(Exception)
             {
-                throw new BackupException(String.Format("Failed to parse archive index: {0}", obj));
+                throw new BackupException(String.Format("Failed to parse archive index: {0}", archiveIndex));
             }
 
             return result;
