@@ -772,35 +772,35 @@ namespace BudrLib
 
         public static String GetFileSizeString(Int64 bytes)
         {
-            double megs;
+            double size;
             string suffix;
             if (bytes >= 1000000000000)
             {
-                megs = bytes / 1000000000000.0;
+                size = bytes / 1000000000000.0;
                 suffix = "T";
             }
             else if (bytes >= 1000000000)
             {
-                megs = bytes / 1000000000.0;
+                size = bytes / 1000000000.0;
                 suffix = "G";
             }
             else if (bytes >= 1000000)
             {
-                megs = bytes / 1000000.0;
+                size = bytes / 1000000.0;
                 suffix = "M";
             }
             else if (bytes >= 1000)
             {
-                megs = bytes / 1000.0;
+                size = bytes / 1000.0;
                 suffix = "k";
             }
             else
             {
-                megs = bytes;
+                size = bytes;
                 suffix = "";
             }
 
-            return String.Format("{0:G3} {1}B", megs, suffix);
+            return String.Format("{0:G3} {1}B", size, suffix);
         }
 
         public static void ScheduleNextAgentBackupAsFull(string agentGuid, BackupType type)
