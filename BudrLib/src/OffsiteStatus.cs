@@ -794,13 +794,13 @@ namespace BudrLib
 			Dictionary<string, string> localServers = new Dictionary<string, string>();
 
 			// get the clients:
-			string sqlCode2 = @"SELECT DISTINCT m.agentGuidStr, m.displayName FROM offsiteContents oc 
+			string clientsSqlCode = @"SELECT DISTINCT m.agentGuidStr, m.displayName FROM offsiteContents oc 
                                 INNER JOIN machNameTab m ON oc.clientAgentGuid = m.agentGuid 
                                 WHERE oc.serverAgentGuid = @agentGuid 
                                 ORDER BY m.displayName";
-			SqlCommand sqlobj2 = new SqlCommand(sqlCode2);
-			sqlobj2.Parameters.Add(new SqlParameter("agentGuid", agentGuid));
-			DataTable dt = GenericClient.ExecuteDataTable(sqlobj2);
+			SqlCommand clientsQuery = new SqlCommand(clientsSqlCode);
+			clientsQuery.Parameters.Add(new SqlParameter("agentGuid", agentGuid));
+			DataTable dt = GenericClient.ExecuteDataTable(clientsQuery);
 			foreach (DataRow row in dt.Rows)
 			{
 				string clientGuid = Convert.ToString(row["agentGuidStr"]);
@@ -1046,12 +1046,12 @@ namespace BudrLib
 			}
 
 			// Check for synthetic fulls:
-			string sqlCode2 = @"SELECT backupClientAgentGuid, relativePathToBackups, newSetName, newBackupTibBaseName, inProcess FROM offsiteSyntheticFullQueue 
+			string queueSqlCode = @"SELECT backupClientAgentGuid, relativePathToBackups, newSetName, newBackupTibBaseName, inProcess FROM offsiteSyntheticFullQueue 
 					 WHERE clientAgentGuid = @agentGuid";
-			SqlCommand sqlobj2 = new SqlCommand(sqlCode2);
-			sqlobj2.Parameters.Add(new SqlParameter("agentGuid", agentGuid));
-			DataTable dta = GenericClient.ExecuteDataTable(sqlobj2);
-			foreach (DataRow row in dta.Rows)
+			SqlCommand queueQuery = new SqlCommand(queueSqlCode);
+			queueQuery.Parameters.Add(new SqlParameter("agentGuid", agentGuid));
+			DataTable queueTable = GenericClient.ExecuteDataTable(queueQuery);
+			foreach (DataRow row in queueTable.Rows)
 			{
 				string backupClientAgentGuid = Convert.ToString(row["backupClientAgentGuid"]);
 				string relativePath = Convert.ToString(row["relativePathToBackups"]);
