@@ -410,7 +410,7 @@ namespace BudrLib
             List<string> ignoreList = BackupUtilities.GetValidBackupSets(backupClientAgentGuid);
             ignoreList.Remove(newSetNameToRemove);
 
-            string offsiteIgnoreList = BackupUtilities.getMissingOffsiteContentsPathFromDirectoryPath(offsiteClientAgentGuid, backupClientAgentGuid);
+            string missingContentsPath = BackupUtilities.getMissingOffsiteContentsPathFromDirectoryPath(offsiteClientAgentGuid, backupClientAgentGuid);
 
             string offsiteMessage = Xlate.Format("Synthetic Full Backup failed during set {0} on the offsite server {1}. The full file will be transferred to the offsite server.", newSetNameToRemove, new AgentName(offsiteServerAgentGuid).DisplayName);
             string clientMessage = Xlate.Format("Synthetic Full Backup failed during set {0} for machine {1}. The full file will be transferred.", newSetNameToRemove, new AgentName(backupClientAgentGuid).DisplayName);
@@ -440,7 +440,7 @@ namespace BudrLib
                 Scripts.AddToIgnoreListScript script = new BudrLib.Scripts.AddToIgnoreListScript(agentGuid,
                     agentGuid == offsiteServerAgentGuid, null, null,
                     backupClientAgentGuid,
-                    ignoreList, offsiteIgnoreList);
+                    ignoreList, missingContentsPath);
                 script.CreateScript();
                 script.ScheduleOn(agentGuid);
             }
