@@ -127,7 +127,6 @@ namespace BudrLib
                 newSetName = Convert.ToString(resultsTable.Rows[0]["newSetName"]);
                 tibIdRelativePath = Convert.ToString(resultsTable.Rows[0]["tibIdPath"]);
                 newBackupTibName = Convert.ToString(resultsTable.Rows[0]["newBackupTibBaseName"]);
-                string backupsPath = Convert.ToString(resultsTable.Rows[0]["dirPath"]);
                 originalImageSize = Convert.ToInt64(resultsTable.Rows[0]["imageSize"]);
                 retryCount = Convert.ToInt32(resultsTable.Rows[0]["retryCount"]);
                 // Any name other than the volume name is treated as a folder backup, and that
