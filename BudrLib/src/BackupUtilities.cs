@@ -99,7 +99,7 @@ namespace BudrLib
 								  AND startTime >= (SELECT MAX(startTime) FROM backupStatus WHERE backupParamsId = @backupParamsId AND backupIndex = 1 
 												AND fullBakIndex=1 AND ISNULL(result, 0) = 1 AND archiveIndex IS NOT NULL AND statusType = @statusType)";
 
-            object obj = GenericClient.ExecuteScalar(
+            object archiveIndex = GenericClient.ExecuteScalar(
                 new SqlCommand(cmd)
                 {
                     Parameters = 
@@ -110,11 +110,11 @@ namespace BudrLib
                 });
             try
             {
-                result = Convert.ToInt32(obj);
+                result = Convert.ToInt32(archiveIndex);
             }
             catch(Exception)
             {
-                throw new BackupException(String.Format("Failed to parse archive index: {0}", obj));
+                throw new BackupException(String.Format("Failed to parse archive index: {0}", archiveIndex));
             }
 
             return result;
@@ -772,35 +772,35 @@ namespace BudrLib
 
         public static String GetFileSizeString(Int64 bytes)
         {
-            double megs;
+            double size;
             string suffix;
             if (bytes >= 1000000000000)
             {
-                megs = bytes / 1000000000000.0;
+                size = bytes / 1000000000000.0;
                 suffix = "T";
             }
             else if (bytes >= 1000000000)
             {
-                megs = bytes / 1000000000.0;
+                size = bytes / 1000000000.0;
                 suffix = "G";
             }
             else if (bytes >= 1000000)
             {
-                megs = bytes / 1000000.0;
+                size = bytes / 1000000.0;
                 suffix = "M";
             }
             else if (bytes >= 1000)
             {
-                megs = bytes / 1000.0;
+                size = bytes / 1000.0;
                 suffix = "k";
             }
             else
             {
-                megs = bytes;
+                size = bytes;
                 suffix = "";
             }
 
-            return String.Format("{0:G3} {1}B", megs, suffix);
+            return String.Format("{0:G3} {1}B", size, suffix);
         }
 
         public static void ScheduleNextAgentBackupAsFull(string agentGuid, BackupType type)
@@ -910,22 +910,22 @@ namespace BudrLib
                 }
                 else
                 {
-                    string dontCareLocalServerPath1;
-                    string dontCareLocalServerPath2;
+                    string otherLocalServerPath;
+                    string otherLocalServerAgentGuid;
 
-                    OffsiteStatus.GetOtherLocalServerPath(offsiteClientAgentGuid, backupClientAgentGuid, out dontCareLocalServerPath1, out dontCareLocalServerPath2);
+                    OffsiteStatus.GetOtherLocalServerPath(offsiteClientAgentGuid, backupClientAgentGuid, out otherLocalServerPath, out otherLocalServerAgentGuid);
                     
-                    if(dontCareLocalServerPath1 == "")
+                    if(otherLocalServerPath == "")
                     {
                         relativeLocation = Path.Combine(backupClientAgentGuid, backupSetSubDirectory);
                     }
-                    else if (localPath.EndsWith(dontCareLocalServerPath2 + "\\" + backupSetSubDirectory))
+                    else if (localPath.EndsWith(otherLocalServerAgentGuid + "\\" + backupSetSubDirectory))
                     {
                         relativeLocation = String.Empty;
                     }
-                    else if(localPath.EndsWith(dontCareLocalServerPath2))
+                    else if(localPath.EndsWith(otherLocalServerAgentGuid))
                     {
-                        if (dontCareLocalServerPath1.EndsWith(backupClientAgentGuid + "\\" + backupSetSubDirectory))
+                        if (otherLocalServerPath.EndsWith(backupClientAgentGuid + "\\" + backupSetSubDirectory))
                         {
                             relativeLocation = string.Empty;
                         }
@@ -936,17 +936,17 @@ namespace BudrLib
                     }
                     else
                     {
-                        if(dontCareLocalServerPath1.EndsWith(backupClientAgentGuid + "\\" + backupSetSubDirectory))
+                        if(otherLocalServerPath.EndsWith(backupClientAgentGuid + "\\" + backupSetSubDirectory))
                         {
-                            relativeLocation = dontCareLocalServerPath2;
+                            relativeLocation = otherLocalServerAgentGuid;
                         }
-                        else if(dontCareLocalServerPath1.EndsWith(backupClientAgentGuid))
+                        else if(otherLocalServerPath.EndsWith(backupClientAgentGuid))
                         {
-                            relativeLocation = Path.Combine(dontCareLocalServerPath2, backupSetSubDirectory);
+                            relativeLocation = Path.Combine(otherLocalServerAgentGuid, backupSetSubDirectory);
                         }
                         else
                         {
-                            relativeLocation = Path.Combine(dontCareLocalServerPath2, 
+                            relativeLocation = Path.Combine(otherLocalServerAgentGuid, 
                                 Path.Combine(backupClientAgentGuid, backupSetSubDirectory));
                         }
                     }
@@ -977,24 +977,24 @@ namespace BudrLib
                 }
                 else
                 {
-                    string dontCareLocalServerPath1;
-                    string dontCareLocalServerPath2;
+                    string otherLocalServerPath;
+                    string otherLocalServerAgentGuid;
 
-                    OffsiteStatus.GetOtherLocalServerPath(offsiteClientAgentGuid, backupClientAgentGuid, out dontCareLocalServerPath1, out dontCareLocalServerPath2);
+                    OffsiteStatus.GetOtherLocalServerPath(offsiteClientAgentGuid, backupClientAgentGuid, out otherLocalServerPath, out otherLocalServerAgentGuid);
 
-                    if (dontCareLocalServerPath1 == "")
+                    if (otherLocalServerPath == "")
                     {
                         relativeLocation = string.Empty;
                     }
-                    else if (localPath.EndsWith(dontCareLocalServerPath2 + "\\" + volumeSubDirectory) ||
-                             localPath.EndsWith(dontCareLocalServerPath2 + "\\" + folderSubDirectory))
+                    else if (localPath.EndsWith(otherLocalServerAgentGuid + "\\" + volumeSubDirectory) ||
+                             localPath.EndsWith(otherLocalServerAgentGuid + "\\" + folderSubDirectory))
                     {
-                        relativeLocation = Path.Combine(dontCareLocalServerPath2, Path.GetFileName(localPath));
+                        relativeLocation = Path.Combine(otherLocalServerAgentGuid, Path.GetFileName(localPath));
                     }
-                    else if (localPath.EndsWith(dontCareLocalServerPath2))
+                    else if (localPath.EndsWith(otherLocalServerAgentGuid))
                     {
-                        if(dontCareLocalServerPath1.EndsWith(backupClientAgentGuid + "\\" + volumeSubDirectory) ||
-                           dontCareLocalServerPath1.EndsWith(backupClientAgentGuid + "\\" + folderSubDirectory))
+                        if(otherLocalServerPath.EndsWith(backupClientAgentGuid + "\\" + volumeSubDirectory) ||
+                           otherLocalServerPath.EndsWith(backupClientAgentGuid + "\\" + folderSubDirectory))
                         {
                             relativeLocation = Path.Combine(backupClientAgentGuid, Path.GetFileName(localPath));
                         }
@@ -1005,12 +1005,12 @@ namespace BudrLib
                     }
                     else
                     {
-                        if(dontCareLocalServerPath1.EndsWith(backupClientAgentGuid + "\\" + volumeSubDirectory) ||
-                           dontCareLocalServerPath1.EndsWith(backupClientAgentGuid + "\\" + folderSubDirectory))
+                        if(otherLocalServerPath.EndsWith(backupClientAgentGuid + "\\" + volumeSubDirectory) ||
+                           otherLocalServerPath.EndsWith(backupClientAgentGuid + "\\" + folderSubDirectory))
                         {
-                            relativeLocation = Path.Combine(backupClientAgentGuid, Path.GetFileName(dontCareLocalServerPath1));
+                            relativeLocation = Path.Combine(backupClientAgentGuid, Path.GetFileName(otherLocalServerPath));
                         }
-                        else if (dontCareLocalServerPath1.EndsWith(backupClientAgentGuid))
+                        else if (otherLocalServerPath.EndsWith(backupClientAgentGuid))
                         {
                             relativeLocation = backupClientAgentGuid;
                         }
@@ -1043,8 +1043,8 @@ namespace BudrLib
                     JObject json = (JObject)JsonConvert.DeserializeObject(File.ReadAllText(path));
                     BackupLogType logType = (type == BackupType.Volume) ? BackupLogType.VolumeSyntheticFullBackup : BackupLogType.FolderSyntheticFullBackup;
 
-                    JToken json2;
-                    if (json.TryGetValue("LocalPathNamedRemote", out json2) && json2.Value<bool>())
+                    JToken localPathNamedRemote;
+                    if (json.TryGetValue("LocalPathNamedRemote", out localPathNamedRemote) && localPathNamedRemote.Value<bool>())
                     {
                         InsertBackupLog(agentGuid, logType, BackupLogResult.Warning,
                             Xlate.Format("{0} is configured to backup to a network location, however the " +
@@ -1052,11 +1052,11 @@ namespace BudrLib
                             "the local path to the backup location.", machineInDialog));
                     }
 
-                    JToken json3;
-                    JToken json4;
-                    if (json.TryGetValue("NoSpaceForNewSet", out json3) && json3.Value<bool>())
+                    JToken noSpaceForNewSet;
+                    JToken noSpaceForOldSet;
+                    if (json.TryGetValue("NoSpaceForNewSet", out noSpaceForNewSet) && noSpaceForNewSet.Value<bool>())
                     {
-                        if (json.TryGetValue("NoSpaceForOldSet", out json4) && json4.Value<bool>())
+                        if (json.TryGetValue("NoSpaceForOldSet", out noSpaceForOldSet) && noSpaceForOldSet.Value<bool>())
                         {
                             InsertBackupLog(agentGuid, logType, BackupLogResult.Warning,
                                 Xlate.Format("{0} does not have enough local hard drive space to " +
@@ -1073,23 +1073,23 @@ namespace BudrLib
                         }
                     }
 
-                    JToken json5;
-                    if (json.TryGetValue("LocalCopyFailed", out json5))
+                    JToken localCopyFailed;
+                    if (json.TryGetValue("LocalCopyFailed", out localCopyFailed))
                     {
                         InsertBackupLog(agentGuid, logType, BackupLogResult.Warning,
                             Xlate.Format("{0} failed to copy the old backup set to the local disk for synthetic backup. " +
                             "As such, synthetic full backups will be performed over the network, which may decrease reliability.", machineInDialog));
                     }
 
-                    JToken json6;
-                    if (json.TryGetValue("MightRunOutOfSpaceForStitch", out json6))
+                    JToken mightRunOutOfSpace;
+                    if (json.TryGetValue("MightRunOutOfSpaceForStitch", out mightRunOutOfSpace))
                     {
                         InsertBackupLog(agentGuid, logType, BackupLogResult.Warning,
                             Xlate.Format("{0} may run out of disk space during a synthetic backup as the image location is nearly full.", machineInDialog));
                     }
 
-                    JToken json7;
-                    if (json.TryGetValue("RemoteCopyFailed", out json7))
+                    JToken remoteCopyFailed;
+                    if (json.TryGetValue("RemoteCopyFailed", out remoteCopyFailed))
                     {
                         failedInAWayThatNeedsRetry = true;
                         logEntry.Status = BackupStatus.Failed;
@@ -1097,8 +1097,8 @@ namespace BudrLib
                         return;
                     }
 
-                    JToken json8;
-                    if (json.TryGetValue("FailedDueToNoSpaceForStitch", out json8))
+                    JToken failedDueToNoSpace;
+                    if (json.TryGetValue("FailedDueToNoSpaceForStitch", out failedDueToNoSpace))
                     {
                         failedInAWayThatNeedsRetry = false;
                         logEntry.Status = BackupStatus.Failed;
@@ -1106,26 +1106,26 @@ namespace BudrLib
                         return;
                     }
 
-                    JToken json9;
-                    if (json.TryGetValue("CaughtWin32Error", out json9))
+                    JToken win32Error;
+                    if (json.TryGetValue("CaughtWin32Error", out win32Error))
                     {
                         failedInAWayThatNeedsRetry = true;
                         logEntry.Status = BackupStatus.Failed;
-                        logEntry.EntryText = Xlate.Format("{0} failed during the synthetic backup with the following error: {1}", machineInDialog, json9.Value<string>());
+                        logEntry.EntryText = Xlate.Format("{0} failed during the synthetic backup with the following error: {1}", machineInDialog, win32Error.Value<string>());
                         return;
                     }
 
-                    JToken json10;
-                    if (json.TryGetValue("CaughtException", out json10))
+                    JToken caughtException;
+                    if (json.TryGetValue("CaughtException", out caughtException))
                     {
                         failedInAWayThatNeedsRetry = true;
                         logEntry.Status = BackupStatus.Failed;
-                        logEntry.EntryText = Xlate.Format("{0} failed during the synthetic backup with the following error: {1}", machineInDialog, json10.Value<string>());
+                        logEntry.EntryText = Xlate.Format("{0} failed during the synthetic backup with the following error: {1}", machineInDialog, caughtException.Value<string>());
                         return;
                     }
 
-                    JToken json11;
-                    if (!json.TryGetValue("ProcessComplete", out json11))
+                    JToken processComplete;
+                    if (!json.TryGetValue("ProcessComplete", out processComplete))
                     {
                         failedInAWayThatNeedsRetry = true;
                         logEntry.Status = BackupStatus.Failed;

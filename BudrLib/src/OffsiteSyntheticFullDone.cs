@@ -127,7 +127,6 @@ namespace BudrLib
                 newSetName = Convert.ToString(resultsTable.Rows[0]["newSetName"]);
                 tibIdRelativePath = Convert.ToString(resultsTable.Rows[0]["tibIdPath"]);
                 newBackupTibName = Convert.ToString(resultsTable.Rows[0]["newBackupTibBaseName"]);
-                string backupsPath = Convert.ToString(resultsTable.Rows[0]["dirPath"]);
                 originalImageSize = Convert.ToInt64(resultsTable.Rows[0]["imageSize"]);
                 retryCount = Convert.ToInt32(resultsTable.Rows[0]["retryCount"]);
                 // Any name other than the volume name is treated as a folder backup, and that
@@ -264,8 +263,8 @@ namespace BudrLib
 								scriptId = @scriptId";
                     cmd = new SqlCommand(sql);
                     cmd.Parameters.Add(new SqlParameter("offsiteServerAgentGuid", offsiteServerAgentGuid));
-                    cmd.Parameters.Add(new SqlParameter("scriptId", 283));
-                    // The duration is measured from the last run of script 283 on this server.
+                    cmd.Parameters.Add(new SqlParameter("scriptId", (int)BackupScriptIds.OffsiteSyntheticFullBackup));
+                    // The duration is measured from the last run of the offsite synthetic full script on this server.
                     // When no run exists, start falls back to now and the duration is about 0.
                     DateTime start = (GenericClient.ExecuteScalar(cmd) as DateTime?) ?? DateTime.Now;
 
@@ -410,7 +409,7 @@ namespace BudrLib
             List<string> ignoreList = BackupUtilities.GetValidBackupSets(backupClientAgentGuid);
             ignoreList.Remove(newSetNameToRemove);
 
-            string offsiteIgnoreList = BackupUtilities.getMissingOffsiteContentsPathFromDirectoryPath(offsiteClientAgentGuid, backupClientAgentGuid);
+            string missingContentsPath = BackupUtilities.getMissingOffsiteContentsPathFromDirectoryPath(offsiteClientAgentGuid, backupClientAgentGuid);
 
             string offsiteMessage = Xlate.Format("Synthetic Full Backup failed during set {0} on the offsite server {1}. The full file will be transferred to the offsite server.", newSetNameToRemove, new AgentName(offsiteServerAgentGuid).DisplayName);
             string clientMessage = Xlate.Format("Synthetic Full Backup failed during set {0} for machine {1}. The full file will be transferred.", newSetNameToRemove, new AgentName(backupClientAgentGuid).DisplayName);
@@ -440,7 +439,7 @@ namespace BudrLib
                 Scripts.AddToIgnoreListScript script = new BudrLib.Scripts.AddToIgnoreListScript(agentGuid,
                     agentGuid == offsiteServerAgentGuid, null, null,
                     backupClientAgentGuid,
-                    ignoreList, offsiteIgnoreList);
+                    ignoreList, missingContentsPath);
                 script.CreateScript();
                 script.ScheduleOn(agentGuid);
             }
