@@ -406,7 +406,7 @@ namespace BudrLib
 				}
 
 				// The script id depends only on whether this is a volume or a folder backup.
-				int budrScriptId = (m_type == BackupType.Volume) ? 277 : 278;
+				int budrScriptId = (int)((m_type == BackupType.Volume) ? BackupScriptIds.SyntheticFullVolumeBackup : BackupScriptIds.SyntheticFullFolderBackup);
 				Pridavex.SB.VSAInterop.Scheduler.ClassicScheduler.ScheduleScript(budrScriptId, m_agentGuid, DateTime.Now);
 
 				return;
