@@ -902,7 +902,7 @@ namespace BudrLib
         /// </summary>
         protected void ScheduleCleanupScript()
         {
-            ScheduleCleanupScript((String)null);
+            ScheduleCleanupScript(null);
         }
 
         protected void ScheduleCleanupScript(String additionalSetToDelete)

@@ -150,7 +150,7 @@ namespace BudrLib
                 {
                     Parameters = 
                     { 
-                        new SqlParameter("statusType", (int)m_type == (int)BackupType.Volume ? (int)BackupLogType.VolumeFullBackup : (int)BackupLogType.VolumeIncrementalBackup),
+                        new SqlParameter("statusType", m_type == BackupType.Volume ? (int)BackupLogType.VolumeFullBackup : (int)BackupLogType.VolumeIncrementalBackup),
                         new SqlParameter("backupParamsId", m_parameters.Id)
                     }
                 });
@@ -213,7 +213,7 @@ namespace BudrLib
                 {
                     new SqlParameter("backupParamsId", m_parameters.Id),
                     new SqlParameter("backupResult", Succeeded ? 1 : 0), 
-                    new SqlParameter("statusType", (int)m_type == (int)BackupType.Volume ? (int)BackupLogType.VolumeFullBackup : (int)BackupLogType.VolumeIncrementalBackup)
+                    new SqlParameter("statusType", m_type == BackupType.Volume ? (int)BackupLogType.VolumeFullBackup : (int)BackupLogType.VolumeIncrementalBackup)
                 }
             });
         }
@@ -286,7 +286,7 @@ namespace BudrLib
                     new SqlParameter("eventTime", DateTime.Now),
                     new SqlParameter("description", description),
                     new SqlParameter("durationSec", verifyDuration),
-                    new SqlParameter("backupLogType", (int)m_type == (int)BackupType.Volume ? BackupLogType.VolumeVerification : BackupLogType.FolderVerification),
+                    new SqlParameter("backupLogType", m_type == BackupType.Volume ? BackupLogType.VolumeVerification : BackupLogType.FolderVerification),
                     new SqlParameter("backupResult", Succeeded ? 1 : 0)
                 }
             });
@@ -314,7 +314,7 @@ namespace BudrLib
 
             if (scheduleScript == true)
             {
-                ClassicScheduler.ScheduleScript((long)m_parameters.PostScriptId, m_agentGuid, DateTime.Now);
+                ClassicScheduler.ScheduleScript(m_parameters.PostScriptId, m_agentGuid, DateTime.Now);
             }
         }
     }
