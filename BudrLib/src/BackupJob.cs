@@ -304,24 +304,24 @@ namespace BudrLib
                 // figure before moving on to later steps. So we read the pitLog right after archiveIndex file,
                 // under the presumption that this is just after a full backup and thus starts at one
 
-                String log1 = Path.Combine(AuditDirectory, "pitLog.xml");
-                String log2 = Path.Combine(AuditDirectory, "pitLog-last.xml");
+                String pitLog = Path.Combine(AuditDirectory, "pitLog.xml");
+                String lastPitLog = Path.Combine(AuditDirectory, "pitLog-last.xml");
 
-                if (File.Exists(log2))
+                if (File.Exists(lastPitLog))
                 {
                     // File.Move throws if the destination exists, so the previous copy is removed
                     // first.
-                    File.Delete(log2);
+                    File.Delete(lastPitLog);
 
                 }
-                if (File.Exists(log1))
+                if (File.Exists(pitLog))
                 {
-                    AcronisLogReader reader2 = new AcronisLogReader(m_agentGuid, log1);
+                    AcronisLogReader pitLogReader = new AcronisLogReader(m_agentGuid, pitLog);
                     BackupLogEntry notNeeded;
 
                     // Only the index is wanted from pitLog.xml; the entry it yields is discarded.
-                    reader2.ReadBackupLog(out notNeeded, out m_acronisArchiveIndex);
-                    File.Move(log1, log2);
+                    pitLogReader.ReadBackupLog(out notNeeded, out m_acronisArchiveIndex);
+                    File.Move(pitLog, lastPitLog);
 
                 }
             }
@@ -809,7 +809,7 @@ namespace BudrLib
 
 
                             // Update the offsiteSyntheticFullQueue with the tibId.bin path
-                            String tibIdPath2 = "..\\..\\UserProfiles\\" + m_agentGuid + "\\Audit\\tibId-" + latestBackupSet + ".bin";
+                            String relativeTibIdPath = "..\\..\\UserProfiles\\" + m_agentGuid + "\\Audit\\tibId-" + latestBackupSet + ".bin";
 
                             String update = @"UPDATE offsiteSyntheticFullQueue SET tibIdPath = @tibIdPath
                                          WHERE serverAgentGuid = @serverAgentGuid 
@@ -823,7 +823,7 @@ namespace BudrLib
                                 new SqlParameter("clientAgentGuid", client),
                                 new SqlParameter("backupClientAgentGuid", m_agentGuid),
                                 new SqlParameter("syntheticFullBackupSetName", latestBackupSet),
-                                new SqlParameter("tibIdPath", tibIdPath2)
+                                new SqlParameter("tibIdPath", relativeTibIdPath)
                          }});
 
                             // Called once per server, after that server's queue row has its tibId
