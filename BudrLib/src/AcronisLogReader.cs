@@ -83,7 +83,7 @@ namespace BudrLib
         /// Everything up to and including the first " === " is dropped, so "x === Backup succeeded"
         /// yields "Backup succeeded".
         /// </summary>
-        protected IEnumerable<string> ReadLine()
+        protected IEnumerable<string> ReadLines()
         {
             XmlNodeList eventNodes = m_logXml.DocumentElement.SelectNodes("event");
             foreach (XmlElement eventNode in eventNodes)
@@ -134,7 +134,7 @@ namespace BudrLib
 
             bool incrRanAsFull = false;
             bool diffRanAsFull = false;
-            foreach(string line in ReadLine())
+            foreach(string line in ReadLines())
             {
                 string lowerInvariantLine = line.ToLowerInvariant();
                 
@@ -174,10 +174,10 @@ namespace BudrLib
                 }
                 else if (lowerInvariantLine.IndexOf("not found") >= 0)
                 {
-                    AgentCredentialUser ac = new AgentCredentialUser(m_agentGuid);
+                    AgentCredentialUser credentialUser = new AgentCredentialUser(m_agentGuid);
                     // The path is the text after the phrase, wherever it occurs in the line.
                     string path = line.Substring(lowerInvariantLine.IndexOf("not found") + "not found".Length);
-                    entry.AddDetailsText(Pridavex.Utility.Globalization.Xlate.Format("Path not found or {0} does not have rights to the path - {1}", ac.CredentialUserName, path));
+                    entry.AddDetailsText(Pridavex.Utility.Globalization.Xlate.Format("Path not found or {0} does not have rights to the path - {1}", credentialUser.CredentialUserName, path));
                 }
                 else if (lowerInvariantLine.IndexOf("user name or password for the remote resource") >= 0 &&
                         lowerInvariantLine.IndexOf("is incorrect. please check user name and password and type it again") >= 0)
@@ -191,8 +191,8 @@ namespace BudrLib
                 }
                 else if (lowerInvariantLine.IndexOf("failed to backup file or folder") >= 0)
                 {
-                    string details2 = new Regex("click retry", RegexOptions.IgnoreCase).Replace(line, "try again");
-                    entry.AddDetailsText(Pridavex.Utility.Globalization.Xlate.Format("{0} -- Consider running chkdsk.exe on this disk", details2));
+                    string details = new Regex("click retry", RegexOptions.IgnoreCase).Replace(line, "try again");
+                    entry.AddDetailsText(Pridavex.Utility.Globalization.Xlate.Format("{0} -- Consider running chkdsk.exe on this disk", details));
                 }
                 else if (lowerInvariantLine.IndexOf("warning: full backup creation is started instead of incremental") >= 0)
                 {
@@ -277,7 +277,7 @@ namespace BudrLib
             string lastLine = null;
             string lastFailureLine = null;
 
-            foreach (string line in ReadLine())
+            foreach (string line in ReadLines())
             {
                 string lowerInvariantLine = line.ToLowerInvariant();
 
