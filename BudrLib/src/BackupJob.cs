@@ -1239,7 +1239,7 @@ namespace BudrLib
                 // On success, AutoVerify suppresses the post script. On failure, the condition
                 // alone decides.
                 runScript = !m_parameters.AutoVerify && ((m_parameters.PostScriptCondition == BackupPostScriptCondition.SuccessOrFailure) ||
-                                  (m_parameters.PostScriptCondition == BackupPostScriptCondition.Succcess));
+                                  (m_parameters.PostScriptCondition == BackupPostScriptCondition.Success));
             }
             else
             {

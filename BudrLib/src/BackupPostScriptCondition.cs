@@ -16,6 +16,6 @@ namespace BudrLib
         /// <summary>
         /// run only if backup succeeded
         /// </summary>
-        Succcess = 1
+        Success = 1
     }
 }

@@ -307,7 +307,7 @@ namespace BudrLib
             // result.
             if (Succeeded)
                 scheduleScript = m_parameters.PostScriptCondition == BackupPostScriptCondition.SuccessOrFailure ||
-                                 m_parameters.PostScriptCondition == BackupPostScriptCondition.Succcess;
+                                 m_parameters.PostScriptCondition == BackupPostScriptCondition.Success;
             else
                 scheduleScript = m_parameters.PostScriptCondition == BackupPostScriptCondition.SuccessOrFailure ||
                                  m_parameters.PostScriptCondition == BackupPostScriptCondition.Failure;
