@@ -374,7 +374,7 @@ namespace BudrLib
 								offsiteBackupPathRelativeToBackupsDir = Path.Combine(offsiteBackupPathFromClientDir, offsiteBackupPathRelativeToBackupsDir);
 							}
 
-							string offsiteBackupPathToOldSet = Path.Combine(offsiteBackupPathRelativeToBackupsDir, newBackupSetName);
+							string offsiteBackupPathToNewSet = Path.Combine(offsiteBackupPathRelativeToBackupsDir, newBackupSetName);
 
 							string missingContentsPathFromPairDir = BackupUtilities.getMissingOffsiteContentsPathFromDirectoryPath(clientGuid, m_agentGuid);
 							// The same ignore list script is built and scheduled on both the
@@ -382,7 +382,7 @@ namespace BudrLib
 							// it runs on.
 							foreach (string agentGuidToScheduleScript in new string[] { serverGuid, clientGuid })
 							{
-								BudrLib.Scripts.AddToIgnoreListScript ignoreListScript = new BudrLib.Scripts.AddToIgnoreListScript(agentGuidToScheduleScript, agentGuidToScheduleScript == serverGuid, offsiteBackupPathToOldSet, null, m_agentGuid, backupSetTibNamesList, missingContentsPathFromPairDir);
+								BudrLib.Scripts.AddToIgnoreListScript ignoreListScript = new BudrLib.Scripts.AddToIgnoreListScript(agentGuidToScheduleScript, agentGuidToScheduleScript == serverGuid, offsiteBackupPathToNewSet, null, m_agentGuid, backupSetTibNamesList, missingContentsPathFromPairDir);
 								ignoreListScript.CreateScript();
 								ignoreListScript.ScheduleOn(agentGuidToScheduleScript);
 							}
