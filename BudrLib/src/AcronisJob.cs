@@ -148,12 +148,12 @@ namespace BudrLib
 		protected void CleanupOldLog(string backupLogFile, string logInfix)
 		{
 			//move the log file
-			string backupFileNameFormat = m_type == BackupType.Volume ? "vol" : "folder";
+			string logFileNamePrefix = m_type == BackupType.Volume ? "vol" : "folder";
 			string dateFormatString = "yyyy.MM.dd_HH.mm.ss";
 			string archivedLogFileName;
 			if (File.Exists(backupLogFile))
 			{
-				archivedLogFileName = String.Format("{0}{1}Log", backupFileNameFormat, logInfix);
+				archivedLogFileName = String.Format("{0}{1}Log", logFileNamePrefix, logInfix);
 				// The invariant culture keeps the date stamp the same on any server locale, so the
 				// regex below can read it back; the move throws if a file with that name already
 				// exists.
@@ -174,10 +174,10 @@ namespace BudrLib
 				// nothing is deleted.
 				long.TryParse(unformattedDateTime, out oldestTibCompleteTime);
 
-				Regex regEx = new Regex(String.Format(@"{0}{1}Log(?<datepart>[\d._]+)\.xml", backupFileNameFormat, logInfix));
+				Regex regEx = new Regex(String.Format(@"{0}{1}Log(?<datepart>[\d._]+)\.xml", logFileNamePrefix, logInfix));
 				List<string> logFilesToDelete = new List<string>();
 
-				foreach (string file in Directory.GetFiles(AuditDirectory, String.Format("{0}{1}Log*.xml", backupFileNameFormat, logInfix)))
+				foreach (string file in Directory.GetFiles(AuditDirectory, String.Format("{0}{1}Log*.xml", logFileNamePrefix, logInfix)))
 				{
 					Match match = regEx.Match(Path.GetFileName(file));
 					if (match.Success)

@@ -37,7 +37,7 @@ namespace BudrLib
                 m_incDiff = Convert.ToInt32(table.Rows[0]["incDiff"]);
                 m_incDiffFldr = Convert.ToInt32(table.Rows[0]["incDiffFldr"]);
                 m_autoVerifyVol = Convert.ToInt32(table.Rows[0]["autoVerifyVol"]);
-                m_autoVerifyVolFldr = Convert.ToInt32(table.Rows[0]["autoVerifyFldr"]);
+                m_autoVerifyFldr = Convert.ToInt32(table.Rows[0]["autoVerifyFldr"]);
                 m_imageLoc = Convert.ToString(table.Rows[0]["imageLoc"]);
                 m_ftpPath = Convert.ToString(table.Rows[0]["ftpPath"]);
                 m_afterVolScriptId = Convert.ToInt32(table.Rows[0]["afterVolScriptId"]);
@@ -97,7 +97,7 @@ namespace BudrLib
         }
 
         private int m_autoVerifyVol;
-        private int m_autoVerifyVolFldr;
+        private int m_autoVerifyFldr;
         /// <summary>
         /// Only a stored 1 means true; 0, 2 or any other value reads as false.
         /// </summary>
@@ -116,7 +116,7 @@ namespace BudrLib
                 }
                 else
                 {
-                    return m_autoVerifyVolFldr == 1;
+                    return m_autoVerifyFldr == 1;
                 }
             }
         }
