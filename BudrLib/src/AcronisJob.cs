@@ -148,12 +148,12 @@ namespace BudrLib
 		protected void CleanupOldLog(string backupLogFile, string logInfix)
 		{
 			//move the log file
-			string backupFileNameFormat = m_type == BackupType.Volume ? "vol" : "folder";
+			string logFileNamePrefix = m_type == BackupType.Volume ? "vol" : "folder";
 			string dateFormatString = "yyyy.MM.dd_HH.mm.ss";
 			string archivedLogFileName;
 			if (File.Exists(backupLogFile))
 			{
-				archivedLogFileName = String.Format("{0}{1}Log", backupFileNameFormat, logInfix);
+				archivedLogFileName = String.Format("{0}{1}Log", logFileNamePrefix, logInfix);
 				// The invariant culture keeps the date stamp the same on any server locale, so the
 				// regex below can read it back; the move throws if a file with that name already
 				// exists.
@@ -174,10 +174,10 @@ namespace BudrLib
 				// nothing is deleted.
 				long.TryParse(unformattedDateTime, out oldestTibCompleteTime);
 
-				Regex regEx = new Regex(String.Format(@"{0}{1}Log(?<datepart>[\d._]+)\.xml", backupFileNameFormat, logInfix));
+				Regex regEx = new Regex(String.Format(@"{0}{1}Log(?<datepart>[\d._]+)\.xml", logFileNamePrefix, logInfix));
 				List<string> logFilesToDelete = new List<string>();
 
-				foreach (string file in Directory.GetFiles(AuditDirectory, String.Format("{0}{1}Log*.xml", backupFileNameFormat, logInfix)))
+				foreach (string file in Directory.GetFiles(AuditDirectory, String.Format("{0}{1}Log*.xml", logFileNamePrefix, logInfix)))
 				{
 					Match match = regEx.Match(Path.GetFileName(file));
 					if (match.Success)
@@ -374,7 +374,7 @@ namespace BudrLib
 								offsiteBackupPathRelativeToBackupsDir = Path.Combine(offsiteBackupPathFromClientDir, offsiteBackupPathRelativeToBackupsDir);
 							}
 
-							string offsiteBackupPathToOldSet = Path.Combine(offsiteBackupPathRelativeToBackupsDir, newBackupSetName);
+							string offsiteBackupPathToNewSet = Path.Combine(offsiteBackupPathRelativeToBackupsDir, newBackupSetName);
 
 							string missingContentsPathFromPairDir = BackupUtilities.getMissingOffsiteContentsPathFromDirectoryPath(clientGuid, m_agentGuid);
 							// The same ignore list script is built and scheduled on both the
@@ -382,7 +382,7 @@ namespace BudrLib
 							// it runs on.
 							foreach (string agentGuidToScheduleScript in new string[] { serverGuid, clientGuid })
 							{
-								BudrLib.Scripts.AddToIgnoreListScript ignoreListScript = new BudrLib.Scripts.AddToIgnoreListScript(agentGuidToScheduleScript, agentGuidToScheduleScript == serverGuid, offsiteBackupPathToOldSet, null, m_agentGuid, backupSetTibNamesList, missingContentsPathFromPairDir);
+								BudrLib.Scripts.AddToIgnoreListScript ignoreListScript = new BudrLib.Scripts.AddToIgnoreListScript(agentGuidToScheduleScript, agentGuidToScheduleScript == serverGuid, offsiteBackupPathToNewSet, null, m_agentGuid, backupSetTibNamesList, missingContentsPathFromPairDir);
 								ignoreListScript.CreateScript();
 								ignoreListScript.ScheduleOn(agentGuidToScheduleScript);
 							}
@@ -406,7 +406,7 @@ namespace BudrLib
 				}
 
 				// The script id depends only on whether this is a volume or a folder backup.
-				int budrScriptId = (m_type == BackupType.Volume) ? 277 : 278;
+				int budrScriptId = (int)((m_type == BackupType.Volume) ? BackupScriptIds.SyntheticFullVolumeBackup : BackupScriptIds.SyntheticFullFolderBackup);
 				Pridavex.SB.VSAInterop.Scheduler.ClassicScheduler.ScheduleScript(budrScriptId, m_agentGuid, DateTime.Now);
 
 				return;
