@@ -44,11 +44,11 @@ namespace Pridavex.SB.VSAInterop.Alert {
 						"(alertType,alertTime) " +
 						" VALUES (@AlertId, CURRENT_TIMESTAMP); " +
 						" SELECT CAST(SCOPE_IDENTITY() AS int)";
-					SqlCommand cmd2 = new SqlCommand(q1, cn, tx);
-					cmd2.Parameters.Add(new SqlParameter("AlertId", (object)this.AlertId));
+					SqlCommand cmd = new SqlCommand(q1, cn, tx);
+					cmd.Parameters.Add(new SqlParameter("AlertId", (object)this.AlertId));
 					// SCOPE_IDENTITY is cast to int in SQL so this unboxing cast succeeds; without
 					// the CAST it returns a decimal and the cast throws.
-					int id = (int)cmd2.ExecuteScalar();
+					int id = (int)cmd.ExecuteScalar();
 				
 					// An empty collection still writes the alertAction row with no tuples.
 					foreach(System.Collections.DictionaryEntry entry in this.AlertParameters) {
@@ -56,9 +56,9 @@ namespace Pridavex.SB.VSAInterop.Alert {
 						string q2="INSERT INTO alertTuple " +
 									"(id, tupleName, tupleValue) " +
 									" VALUES (@id, @tupleName, @tupleValue); ";
-						cmd2=new SqlCommand(q2,cn,tx);
-						cmd2.Parameters.Add(new SqlParameter("id", id));
-						cmd2.Parameters.Add(new SqlParameter("tupleName", entry.Key));
+						cmd=new SqlCommand(q2,cn,tx);
+						cmd.Parameters.Add(new SqlParameter("id", id));
+						cmd.Parameters.Add(new SqlParameter("tupleName", entry.Key));
 						string tupleValue = null;
 						// A null value is passed as a null parameter rather than the string
 						// "null".
@@ -68,8 +68,8 @@ namespace Pridavex.SB.VSAInterop.Alert {
 							// value stores its first 3000.
 							tupleValue = tupleValue.Substring(0, Math.Min(tupleValue.Length, 3000));
                         }
-						cmd2.Parameters.Add(new SqlParameter("tupleValue", tupleValue));
-						cmd2.ExecuteNonQuery();
+						cmd.Parameters.Add(new SqlParameter("tupleValue", tupleValue));
+						cmd.ExecuteNonQuery();
 					}
 
 					tx.Commit();
