@@ -45,7 +45,7 @@ namespace Pridavex.SB.VSAInterop.Alert {
 						" VALUES (@AlertId, CURRENT_TIMESTAMP); " +
 						" SELECT CAST(SCOPE_IDENTITY() AS int)";
 					SqlCommand cmd = new SqlCommand(q1, cn, tx);
-					cmd.Parameters.Add(new SqlParameter("AlertId", (object)this.AlertId));
+					cmd.Parameters.Add(new SqlParameter("AlertId", this.AlertId));
 					// SCOPE_IDENTITY is cast to int in SQL so this unboxing cast succeeds; without
 					// the CAST it returns a decimal and the cast throws.
 					int id = (int)cmd.ExecuteScalar();
