@@ -54,7 +54,7 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure
         private string _Param2 = "";
         private string _Param3 = "";
         private int _OSTypeNum;
-        private string _ScriptName;
+        private string _StepName;
         private Script _Script;
         private ActionTypeEnum _ActionType;
 
@@ -111,8 +111,8 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure
         //SCRIPTNAME variable in DB must map to action.StepName (used by FE when creating new steps)
         public virtual string StepName
         {
-            get { return _ScriptName; }
-            set { _ScriptName = value; }
+            get { return _StepName; }
+            set { _StepName = value; }
         }
 
         /// <summary>
