@@ -131,11 +131,11 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure
             DataTable childScriptIds = DB.GenericClient.ExecuteDataTable(getChildScripts);
             scriptChain = scriptChain ?? new HashSet<long>();
             scriptChain.Add(scriptId);
-            foreach (DataRow childScriptId in childScriptIds.Rows)
+            foreach (DataRow childScriptRow in childScriptIds.Rows)
             {
-                long childScriptId64 = Convert.ToInt64(childScriptId["childScriptId"]);
+                long childScriptId = Convert.ToInt64(childScriptRow["childScriptId"]);
                 // A child with no prompts, or one already in the chain, gives null and adds nothing.
-                ScriptPrompt childScriptPrompt = scriptChain.Contains(childScriptId64) ? null : GetPromptForScript(childScriptId64, scriptChain);
+                ScriptPrompt childScriptPrompt = scriptChain.Contains(childScriptId) ? null : GetPromptForScript(childScriptId, scriptChain);
                 if (childScriptPrompt != null && childScriptPrompt.Variables != null)
                 {
                     vars.AddRange(childScriptPrompt.Variables);
