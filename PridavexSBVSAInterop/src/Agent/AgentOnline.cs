@@ -45,8 +45,7 @@ namespace Pridavex.SB.VSAInterop.Agent
         [Obsolete("Create an AgentOnline object and use the Connected property if you want Online or Idle, or the UsageStatus property if you care about the difference")]
         public static bool GetAgentOnline(string agentGuid)
         {
-            AgentOnline temp = new AgentOnline(agentGuid);
-            return temp.Connected;
+            return new AgentOnline(agentGuid).Connected;
         }
         private void LoadAgentState()
         {

@@ -192,8 +192,7 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure
             // Each variable becomes "~~name||value"; for example a with 1 and b with 2 gives
             // "~~a||1~~b||2". A name or value containing "~~" or "||" is written as it is.
             StringBuilder promptString = new StringBuilder();
-            var variables = this.Variables;
-            foreach (Variable variable in variables)
+            foreach (Variable variable in this.Variables)
             {
                 promptString.Append("~~");
                 promptString.Append(variable.Name);
