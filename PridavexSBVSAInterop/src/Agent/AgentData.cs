@@ -7,6 +7,7 @@ namespace Pridavex.SB.VSAInterop.Agent
 {
     using Admin;
     using DB;
+    using KServer;
 
     /// <summary>
     /// AgentData provides logic for checking what the remote control settings are
@@ -76,7 +77,7 @@ namespace Pridavex.SB.VSAInterop.Agent
             get
             {
                 // Allow tasks to use admin guid
-                if (m_agentGuid == "123456789")
+                if (m_agentGuid == KServerGuid.Value)
                 {
                     return true;
                 }

@@ -1,6 +1,7 @@
 using System;
 using Pridavex.SB.VSAInterop.Agent;
 using Pridavex.SB.VSAInterop.DB;
+using Pridavex.SB.VSAInterop.KServer;
 using System.Data.SqlClient;
 
 
@@ -50,7 +51,7 @@ namespace Pridavex.SB.VSAInterop.Agent
         private void LoadAgentState()
         {
             // Allow tasks to use admin guid
-            if (m_agentGuid == "123456789")
+            if (m_agentGuid == KServerGuid.Value)
             {
                 this.m_usageStatus = AgentUsageStatus.Online;
                 return;
