@@ -194,7 +194,7 @@ namespace Pridavex.SB.VSAInterop.Browser
             {
                 string url = ServerRoot + rootRelativePath;
 
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url.ToString());
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.ServerCertificateValidationCallback = cert;
                 request.Method = "POST";
                 request.ContentType = "application/x-www-form-urlencoded";

@@ -295,7 +295,7 @@ namespace Pridavex.SB.VSAInterop.ChartDirector
 			if (totalCount == 0 && FadeOnZero) {
 				colors = colors.ConvertAll(c => 
 				                    {
-				                        int original = (Int32) ((c >> 24) & 0xFF);
+				                        int original = (c >> 24) & 0xFF;
 				                        if (original == 0) original = 255;
 				                        int newAlpha = (Int32) (original * FadeOnZeroBy);
 				                        return (newAlpha << 24) + (c & 0xFFFFFF);
