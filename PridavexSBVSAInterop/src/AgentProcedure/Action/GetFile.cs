@@ -14,7 +14,7 @@ namespace Pridavex.SB.VSAInterop.AgentProcedure.Action
         {
             OverwriteExistingFileAndSendAlertIfFileChanged,
             OverwriteExistingFileWithoutAlert,
-            SaveExistingVersionThenGetGileAndSendAlertIfFileChanged,
+            SaveExistingVersionThenGetFileAndSendAlertIfFileChanged,
             SaveExistingVersionThenGetFileWithoutAlert,
             SendAlertIfFileIsUnchanged
         }
