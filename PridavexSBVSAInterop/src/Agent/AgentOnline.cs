@@ -1,6 +1,7 @@
 using System;
 using Pridavex.SB.VSAInterop.Agent;
 using Pridavex.SB.VSAInterop.DB;
+using Pridavex.SB.VSAInterop.KServer;
 using System.Data.SqlClient;
 
 
@@ -45,13 +46,12 @@ namespace Pridavex.SB.VSAInterop.Agent
         [Obsolete("Create an AgentOnline object and use the Connected property if you want Online or Idle, or the UsageStatus property if you care about the difference")]
         public static bool GetAgentOnline(string agentGuid)
         {
-            AgentOnline temp = new AgentOnline(agentGuid);
-            return temp.Connected;
+            return new AgentOnline(agentGuid).Connected;
         }
         private void LoadAgentState()
         {
             // Allow tasks to use admin guid
-            if (m_agentGuid == "123456789")
+            if (m_agentGuid == KServerGuid.Value)
             {
                 this.m_usageStatus = AgentUsageStatus.Online;
                 return;
