@@ -1,7 +1,7 @@
 using System;
 using System.Web;
 using System.IO;
-using NEWTONSOFT = Newtonsoft;
+using Newtonsoft.Json;
 using Pridavex.Utility.Session;
 using Newtonsoft.Json.Linq;
 
@@ -127,7 +127,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
                 string pluginsText = reader.ReadToEnd();
                 // A parse failure throws before the existing plugin list is replaced, so the old
                 // list stays in place.
-                plugins = NEWTONSOFT::Json.JsonConvert.DeserializeObject<JObject>( pluginsText );
+                plugins = JsonConvert.DeserializeObject<JObject>( pluginsText );
             }
 
             // Load into plugins collection
