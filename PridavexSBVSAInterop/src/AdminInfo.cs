@@ -640,9 +640,9 @@ public class  AdminInfo {
 		
 		protected static AdminInfo GetAdminInfoFromQuery(SqlCommand cmd, out string partitionId)
 		{
-			// The name reads backwards: this is true only for versions below 5.9, and that is when
-			// fixed defaults are used instead of the scope columns.
-			bool version59OrGreater = VSAInterop.KServer.VSAVersion.GetVSAVersion() < new Version(5,9);
+			// True only for versions below 5.9, which use fixed defaults instead of the scope
+			// columns.
+			bool olderThan59 = VSAInterop.KServer.VSAVersion.GetVSAVersion() < new Version(5,9);
 			
 			partitionId = null;
 			
@@ -652,8 +652,8 @@ public class  AdminInfo {
 				DataRow row = dt.Rows[0];
 
 				// Session scope was introduced with V5.9, partition scope introduced with V6
-				string scope = (version59OrGreater ? "0" : Convert.ToString(row["lastAdminScopeStr"]));
-				partitionId =  (version59OrGreater ? "1" : Convert.ToString(row["partitionStr"]));
+				string scope = (olderThan59 ? "0" : Convert.ToString(row["lastAdminScopeStr"]));
+				partitionId =  (olderThan59 ? "1" : Convert.ToString(row["partitionStr"]));
 
 				// A NULL adminId from the outer joins counts as 0.
 				int adminId = row["adminId"] == DBNull.Value ? 0 : Convert.ToInt32(row["adminId"]);
