@@ -430,18 +430,18 @@ namespace Pridavex.SB.VSAInterop.MachineList
 				{
 					foreach (SqlParameter tmpSqlParameter in tmpSqlParameters)
 					{
-						// Despite its name, this flag is true when a parameter with the same name
-						// is already collected; only the first occurrence is kept.
-						bool shouldIncludeParameter = false;
+						// True when a parameter with the same name is already collected; only the
+						// first occurrence is kept.
+						bool alreadyCollected = false;
 						foreach (SqlParameter sqlParameter in sqlParameterList)
 						{
 							if (tmpSqlParameter.ParameterName == sqlParameter.ParameterName)
 							{
-								shouldIncludeParameter = true;
+								alreadyCollected = true;
 								break;
 							}
 						}
-						if (!shouldIncludeParameter)
+						if (!alreadyCollected)
 							sqlParameterList.Add(tmpSqlParameter);
 					}
 				}
