@@ -296,7 +296,7 @@ namespace Pridavex.SB.VSAInterop.Scheduler
 			// schedule a script as a one-off.  Note that Exec Period = 24 hours is really
 			// what makes this happen once.  If we put in a minimum, it runs repeatedly 
 			// every minute
-			int iExecPeriodSecs = 24*60*60;				
+			int iExecPeriodSecs = SECONDS_IN_A_DAY;				
 
 			// convert the exec period if it is specified
 			if (execPeriod != null)
