@@ -395,7 +395,7 @@ namespace Pridavex.SB.VSAInterop.Scheduler
 		{
 			// The server is addressed through this fixed agent id. The reschedule method below
 			// must use the same value so that it finds these rows.
-			ScheduleScript(scriptId, "123456789", execScriptTime);
+			ScheduleScript(scriptId, KServerGuid.Value, execScriptTime);
 		}
 
 		/// <summary>
@@ -408,7 +408,7 @@ namespace Pridavex.SB.VSAInterop.Scheduler
 		/// <param name="execPeriod">How frequently the script should run</param>
 		public static void ScheduleScriptOnKServer(long scriptId, DateTime execScriptTime, int? runCount, int? logLevel, TimeSpan? execPeriod)
 		{
-			ScheduleScript(scriptId, "123456789", execScriptTime, runCount, logLevel, execPeriod);
+			ScheduleScript(scriptId, KServerGuid.Value, execScriptTime, runCount, logLevel, execPeriod);
 		}
 
 		/// <summary>
@@ -420,7 +420,7 @@ namespace Pridavex.SB.VSAInterop.Scheduler
 		public static int RescheduleScriptOnKServer(long scriptId, DateTime newTime)
 		{
 			// Only rows stored under the server's fixed agent id are moved.
-			return RescheduleScript(scriptId, "123456789", newTime);
+			return RescheduleScript(scriptId, KServerGuid.Value, newTime);
 		}
 
 		#endregion
