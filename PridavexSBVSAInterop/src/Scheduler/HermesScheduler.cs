@@ -207,7 +207,7 @@ namespace Pridavex.SB.VSAInterop.Scheduler
         public static void CancelScriptForAgentsInMachChecksTable(long scriptId)
 		{
             // 1. Delete anything in hermes
-            String orgCalenderSql =
+            String orgCalendarSql =
                     @"	SELECT
 												o.id
 											FROM		
@@ -231,10 +231,10 @@ namespace Pridavex.SB.VSAInterop.Scheduler
 			};
             // The selector must return orgCalendarSchedule ids and must use only the @scriptId and
             // @adminId parameters.
-            RemoveFromHermes(orgCalenderSql, sqlParams);
+            RemoveFromHermes(orgCalendarSql, sqlParams);
 
             // 2. Delete anything in scriptAssignment
-            String stmt1 =
+            String deleteAssignmentsSql =
                     @"	DELETE FROM
 									scriptAssignment
 								WHERE
@@ -249,7 +249,7 @@ namespace Pridavex.SB.VSAInterop.Scheduler
 											sessionAdminId = @adminId
 									)";
 
-            SqlCommand command = new SqlCommand(stmt1);
+            SqlCommand command = new SqlCommand(deleteAssignmentsSql);
             command.Parameters.AddRange(sqlParams);
             GenericClient.ExecuteNonQuery(command);
 
