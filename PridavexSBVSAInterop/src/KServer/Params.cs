@@ -427,13 +427,13 @@ namespace Pridavex.SB.VSAInterop.KServer
         {
             if ( Admin.AdminInfo.GetLoggedInAdminInfo().IsMaster )
             {
-                string command = "UPDATE kserverparams SET paramValue = " +
+                string sql = "UPDATE kserverparams SET paramValue = " +
                                 "@paramValue WHERE paramName = @paramName";
-                SqlCommand SQLCommand = new SqlCommand( command );
-                SQLCommand.Parameters.AddWithValue( "paramValue", paramValue );
-                SQLCommand.Parameters.AddWithValue( "paramName", paramName );
+                SqlCommand command = new SqlCommand( sql );
+                command.Parameters.AddWithValue( "paramValue", paramValue );
+                command.Parameters.AddWithValue( "paramName", paramName );
 
-                GenericClient.ExecuteNonQuery( SQLCommand );
+                GenericClient.ExecuteNonQuery( command );
                 ClearCache();
             }
         }
