@@ -38,13 +38,13 @@ namespace Pridavex.SB.VSAInterop.KServer
 									VSAVersion % 100 AS revision 
 									FROM siteParams";
 				
-				var ver = GenericClient.ExecuteDataTable(new SqlCommand(commandText));
+				var versionTable = GenericClient.ExecuteDataTable(new SqlCommand(commandText));
 			
 				// With no row, the field stays null and null is returned; the next call queries
 				// again.
-				if (ver.Rows.Count > 0)
+				if (versionTable.Rows.Count > 0)
 				{
-					var row = ver.Rows[0];
+					var row = versionTable.Rows[0];
 					int major    = Convert.ToInt32( row[1] );
 					int minor    = Convert.ToInt32( row[2] );
 					int build    = Convert.ToInt32( row[3] ); 
