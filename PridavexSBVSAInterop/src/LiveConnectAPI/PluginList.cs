@@ -56,7 +56,7 @@ namespace Pridavex.SB.VSAInterop.LiveConnectAPI
 
             // Each top-level JSON property is one plugin; its name is ignored and the "id" inside
             // it is the key.
-            foreach ( JProperty plugin in ( ( JToken )plugins ).Children() )
+            foreach ( JProperty plugin in plugins.Children() )
             {
                 Plugin loadedPlugin = new Plugin();
                 JToken pluginChildren;
