@@ -1004,85 +1004,18 @@ namespace Pridavex.SB.ServerInclude
             }
         }
 
-        // A WebClient whose requests take their own certificate check, so the check applies to
-        // them alone and not to every request of the process.
-        private class CertificateCheckWebClient : WebClient
-        {
-            private readonly RemoteCertificateValidationCallback m_check;
-
-            public CertificateCheckWebClient(RemoteCertificateValidationCallback check)
-            {
-                m_check = check;
-            }
-
-            protected override WebRequest GetWebRequest(Uri address)
-            {
-                HttpWebRequest request = (HttpWebRequest)base.GetWebRequest(address);
-                request.ServerCertificateValidationCallback = m_check;
-                return request;
-            }
-        }
-
 		[Obsolete("Use Pridavex.SB.VSAInterop.Browser.ASPInterop.GetUserListWhereFromASP instead")]
         // Calls an ASP page and returns the result - result can contain a string covered userListWhere to filter objects
 		public static string GetUserListWhereFromASP(string rootRelativePathToUserListWhereASP, ref Exception caughtException)
 		{
-			//////////////////////////////////////////////////////////////////////
-			//Allow domain mismatch in webserver certificates
-			//The request goes to localhost, so the certificate name never matches
-			//////////////////////////////////////////////////////////////////////
-			RemoteCertificateValidationCallback tmpSSLCheckCB = delegate(object sender, X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, SslPolicyErrors sslPolicyErrors)
-			{
-				// Only a name mismatch alone is accepted, because the request below always targets
-				// localhost. Any other error, or a mismatch combined with another error, still
-				// fails validation.
-				if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateNameMismatch)//ignore domain mismatch
-					return true;
-				return false;
-			};
-			try
-			{
-				StringBuilder urlBuilder = new StringBuilder();
-
-				// The scheme is copied from the incoming request so the loopback call uses the
-				// same protocol and port as the site.
-				if (HttpContext.Current.Request.Url.AbsoluteUri.ToLower().StartsWith("https"))
-				{
-					urlBuilder.Append("https://");
-				}
-				else
-				{
-					urlBuilder.Append("http://");
-				}
-
-				urlBuilder.Append("localhost");
-
-				if (!HttpContext.Current.Request.Url.IsDefaultPort)
-				{
-					urlBuilder.Append(":");
-					urlBuilder.Append(HttpContext.Current.Request.Url.Port);
-				}
-
-				urlBuilder.Append(rootRelativePathToUserListWhereASP);
-
-				WebClient webClient = new CertificateCheckWebClient(tmpSSLCheckCB);
-				webClient.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
-				// This throws if the request has no sessionId cookie; the catch below then reports
-				// the failure through caughtException and returns null.
-				string postData = "cookieSession=" + HttpContext.Current.Request.Cookies["sessionId"].Value;
-				byte[] responseArray = webClient.UploadData(urlBuilder.ToString(), "POST", System.Text.Encoding.ASCII.GetBytes(postData));
-				// The response is decoded as ASCII, so any non-ASCII bytes in it turn into '?'.
-				string retval = System.Text.Encoding.ASCII.GetString(responseArray);
-
-				return retval;
-			}
-			catch (Exception ex)
-			{
-				// Errors are not thrown to the caller; null plus a set caughtException signals
-				// failure, and caughtException is left untouched on success.
-				caughtException = ex;
-				return null;
-			}
+			// The newer twin makes the same loopback call, with the certificate check on its own request.
+			// Errors are not thrown to the caller; null plus a set caughtException signals failure, and
+			// caughtException is left untouched on success.
+			Exception fetchException = null;
+			string retval = Pridavex.SB.VSAInterop.Browser.ASPInterop.GetUserListWhereFromASP(rootRelativePathToUserListWhereASP, ref fetchException);
+			if (fetchException != null)
+				caughtException = fetchException;
+			return retval;
 		}
 
         #endregion
