@@ -1127,11 +1127,7 @@ namespace BudrLib
                     JToken processComplete;
                     if (!json.TryGetValue("ProcessComplete", out processComplete))
                     {
-                        failedInAWayThatNeedsRetry = true;
-                        logEntry.Status = BackupStatus.Failed;
-                        logEntry.EntryText = offsiteBackup ?
-                            Xlate.Format("The synthetic full process was interrupted on the offsite server (perhaps the machine was rebooted).") :
-                            Xlate.Format("The synthetic full process was interrupted (perhaps the machine was rebooted or the user killed the process).");
+                        SetSyntheticFullInterrupted(logEntry, offsiteBackup, ref failedInAWayThatNeedsRetry);
                         return;
                     }
 
@@ -1140,13 +1136,19 @@ namespace BudrLib
                 {
                     // A prep log that cannot be read, e.g. one cut short, is taken as an
                     // interrupted process.
-                    failedInAWayThatNeedsRetry = true;
-                    logEntry.Status = BackupStatus.Failed;
-                    logEntry.EntryText = offsiteBackup ?
-                        Xlate.Format("The synthetic full process was interrupted on the offsite server (perhaps the machine was rebooted).") :
-                        Xlate.Format("The synthetic full process was interrupted (perhaps the machine was rebooted or the user killed the process).");
+                    SetSyntheticFullInterrupted(logEntry, offsiteBackup, ref failedInAWayThatNeedsRetry);
                 }
             }
+        }
+
+        // Fails the run as an interrupted synthetic full process, to be retried.
+        private static void SetSyntheticFullInterrupted(BackupLogEntry logEntry, bool offsiteBackup, ref bool failedInAWayThatNeedsRetry)
+        {
+            failedInAWayThatNeedsRetry = true;
+            logEntry.Status = BackupStatus.Failed;
+            logEntry.EntryText = offsiteBackup ?
+                Xlate.Format("The synthetic full process was interrupted on the offsite server (perhaps the machine was rebooted).") :
+                Xlate.Format("The synthetic full process was interrupted (perhaps the machine was rebooted or the user killed the process).");
         }
 
         public static void InsertBackupLog(string agentGuid, BackupLogType logType, BackupLogResult logResult, string logMessage)
